@@ -1,0 +1,312 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Mvc;
+using MelveVo.Plugin.Shipping.SwissPostShipping.Domain;
+using MelveVo.Plugin.Shipping.SwissPostShipping.Factories;
+using MelveVo.Plugin.Shipping.SwissPostShipping.Models;
+using MelveVo.Plugin.Shipping.SwissPostShipping.Services;
+using Nop.Services.Common;
+using Nop.Services.Localization;
+using Nop.Services.Orders;
+using Nop.Services.Security;
+using Nop.Services.Shipping;
+using Nop.Web.Areas.Admin.Controllers;
+using Nop.Web.Framework.Mvc.Filters;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Shipping;
+using Nop.Web.Framework.Controllers;
+
+namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers;
+
+public partial class SwissPostShippingAdminController : BaseAdminController
+{
+    #region Methods
+
+	[HttpPost]
+	[CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
+	public async Task<IActionResult> RePrintShippingLabel(int orderId, int shipmentId)
+	{
+		if (await IsNotAuthenticatedAsync())
+			return AccessDeniedView();
+
+		var shipments = await GetShipmentsAsync(orderId, shipmentId);
+		if (!shipments.Any())
+		{
+			ErrorNotification("Расходная накладная не найдена");
+			
+			return RedirectToPrintAction(orderId, shipmentId);
+		}
+
+		var filenames = new List<string>();
+		foreach (var shipment in shipments)
+		{
+			if (string.IsNullOrWhiteSpace(shipment.TrackingNumber))
+				continue;
+
+			var files = bpy.GetShippingLabelFilePath(shipment.TrackingNumber.Trim());
+			if (!files.Any())
+			{
+				ErrorNotification(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.Этикетка.ФайлыНеСуществуют"), shipment.TrackingNumber.Trim()));
+			}
+			
+			filenames.AddRange(files);
+		}
+
+		if (!filenames.Any())
+			return RedirectToPrintAction(orderId, shipmentId);
+		
+		try
+		{
+			return await BuildActionResultAsync(filenames, false);
+		}
+		catch (Exception ex)
+		{
+			ErrorNotification("Невозможно отобразить этикетки" + ex.Message);
+			
+			return RedirectToPrintAction(orderId, shipmentId);
+		}
+	}
+	
+	[HttpPost]
+	[CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
+	public async Task<IActionResult> DiscardLabel(int orderId, int shipmentId)
+	{
+		string errorMessage;
+
+		if (await IsNotAuthenticatedAsync())
+		{
+			errorMessage = await bqa.GetResourceAsync("Plugins.Shipping.SwissPostShipping.Logs.NotAuthenticated");
+			
+			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "" }) });
+		}
+
+		if (orderId == 0)
+		{
+			errorMessage = string.Format(await GetLocaleResourceAsync("Plugins.Shipping.SwissPostShipping.DiscardLabel.OrderNotFound"), orderId, shipmentId);
+			ErrorNotification(errorMessage);
+
+			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "" }) });
+		}
+
+		var (needNewTracking, newShipmentId) = await CreateNewShipment(orderId, shipmentId);
+		if (needNewTracking)
+			return Json(new { success = false, message = "", url = Url.Action("ShippingLabel", "SwissPostShippingAdmin", new { area = "", orderId = orderId }) });
+		
+		shipmentId = newShipmentId;
+		Shipment shipment = null;
+		if (shipmentId != 0)
+			shipment = await bpx.GetShipmentByIdAsync(shipmentId);
+		
+		if (shipment == null)
+		{
+			errorMessage = string.Format(await GetLocaleResourceAsync("Plugins.Shipping.SwissPostShipping.PrePrintLabel.ShipmentNotFound"), shipmentId);
+			ErrorNotification(errorMessage);
+
+			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "", Id = orderId }) });
+		}
+
+		var trackingNumberStr = shipment.TrackingNumber?.Trim();
+		if (string.IsNullOrWhiteSpace(trackingNumberStr))
+		{
+			errorMessage = await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.TrakingNumberNotFound");
+			ErrorNotification(errorMessage);
+			
+			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "", Id = orderId }) });
+		}
+
+		// delivery date is not null then the order is already closed
+		if (shipment.DeliveryDateUtc.HasValue)
+		{
+			errorMessage = await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.Closed");
+			ErrorNotification(errorMessage);
+
+			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "", Id = orderId }) });
+		}
+
+		errorMessage = "";
+		var trackingNumbers = trackingNumberStr.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(t => t.Trim()).ToList();
+		foreach (var oneTrackingNum in trackingNumbers.ToList())
+		{
+			GetDiscardLabelResponse discardResponse = await bpy.DiscardLabelAsync(shipment, oneTrackingNum);
+
+			if (discardResponse.Success)
+			{
+				trackingNumbers.Remove(oneTrackingNum);
+				shipment.TrackingNumber = trackingNumbers.Any() ? string.Join(',', trackingNumbers) : "";
+				await bpx.UpdateShipmentAsync(shipment);
+
+				await bpu.InsertOrderNoteAsync(new OrderNote
+				{
+					OrderId = shipment.OrderId,
+					Note = "Plugins.Shipping.SwissPostShipping.DiscardLabel.OrderNotFound" + oneTrackingNum + " отменена.",
+					DisplayToCustomer = false,
+					CreatedOnUtc = DateTime.UtcNow
+				});
+
+				SuccessNotification(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.Успешно"), oneTrackingNum));
+				continue;
+			}
+
+			foreach (var error in discardResponse.Errors)
+			{
+				ErrorNotification(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.Ошибка"), oneTrackingNum, error));
+			}
+
+			errorMessage = string.Join("; ", discardResponse.Errors);
+		}
+
+		if (string.IsNullOrWhiteSpace(shipment.TrackingNumber))
+		{
+			await bpy.DeleteShipmentAsync(shipment);
+		}
+
+		return Json(new { success = string.IsNullOrWhiteSpace(errorMessage), message = errorMessage, url = Url.Action("Edit", "Order", new { area = "", Id = orderId }) });
+	}
+
+	[CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
+	public async Task<IActionResult> ReturnLabel(int orderId, int shipmentId)
+	{
+		if (await IsNotAuthenticatedAsync())
+			return AccessDeniedView();
+
+		if (string.IsNullOrWhiteSpace(bqe.GasFrankingLicense))
+		{
+			ErrorNotification(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.ReturnLabel.GasFrankingLicenseNeedFill"));
+
+			return RedirectToPrintAction(orderId, shipmentId);
+		}
+
+		var (needNewTracking, newShipmentId) = await CreateNewReturnShipment(orderId, shipmentId);
+		if (needNewTracking)
+			return RedirectToAction("ReturnLabel", new { orderId });
+
+		if (shipmentId == 0 && newShipmentId > 0)
+			return RedirectToAction("PrePrintReturnLabel", new { orderId = orderId, shipmentId = newShipmentId });
+
+		if (shipmentId == 0)
+		{
+			ErrorNotification(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.Logs.ShipmentNotFound"), shipmentId));
+			
+			return RedirectToAction("Details", "Order", new { area = "" });
+		}
+
+		var model = await bps.PrepareReturnLabelModelAsync(null, shipmentId);
+		if (model == null)
+		{
+			ErrorNotification(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.Logs.ShipmentNotFound"), shipmentId));
+
+			return RedirectToAction("Details", "Order", new { area = "" });
+		}
+		
+		if (model.Errors.Any())
+		{
+			foreach (var error in model.Errors)
+			{
+				ErrorNotification(error);
+			}
+
+			return RedirectToAction("Details", "Order", new { area = "" });
+		}
+
+		return View(GetFilePath("ReturnLabel.cshtml"), model);
+	}
+
+	[HttpPost, ActionName("ReturnLabel")]
+	[CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
+	[FormValueRequired("btnUpdateRates")]
+	public async Task<IActionResult> ReturnLabelUpdateRates(ReturnLabelModel model)
+	{
+		if (await IsNotAuthenticatedAsync())
+			return AccessDeniedView();
+
+		if (model.ShipmentId == 0)
+		{
+			return RedirectToAction("PrePrintReturnLabel", "", new { area = "" });
+		}
+
+		PickUpRatePackageParameters(model);
+		model = await bps.PrepareReturnLabelModelAsync(model, model.ShipmentId);
+		if (model == null)
+		{
+			return RedirectToAction("PrePrintReturnLabel", "", new { area = "" });
+		}
+
+		return View(GetFilePath("ReturnLabel.cshtml"), model);
+	}
+
+	[HttpPost, ActionName("ReturnLabel")]
+	[CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
+	[FormValueRequired("recalculate")]
+	public async Task<IActionResult> ReturnLabelRecalculate(ReturnLabelModel model)
+	{
+		if (await IsNotAuthenticatedAsync())
+			return AccessDeniedView();
+
+		if (model.ShipmentId == 0)
+		{
+			return RedirectToAction("GetReturnShippingInformation", "", new { area = "" });
+		}
+
+		model.Packages.Clear();
+		model = await bps.PrepareReturnLabelModelAsync(model, model.ShipmentId);
+		if (model == null)
+		{
+			return RedirectToAction("GetReturnShippingInformation", "", new { area = "" });
+		}
+
+		return View(GetFilePath("ReturnLabel.cshtml"), model);
+	}
+
+    [CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
+    [HttpPost]
+    public async Task<IActionResult> RePrintReturnLabel(int orderId, int shipmentId)
+    {
+        if (await IsNotAuthenticatedAsync())
+            return AccessDeniedView();
+
+        var shipments = await GetShipmentsAsync(orderId, shipmentId);
+        if (!shipments.Any())
+        {
+            ErrorNotification("Плагины.Доставка.SwissPostShipping.ReturnLabel.NotFound");
+            return RedirectToPrintAction(orderId, shipmentId);
+        }
+        
+        var filenames = new List<string>();
+        foreach (var shipment in shipments)
+        {
+            var trackingNumber = await bqb.GetAttributeAsync<string>(shipment, SwissPostShippingDefaults.GenericAttributeReturnLabel);
+            
+            if (string.IsNullOrWhiteSpace(trackingNumber))
+                continue;
+
+            var files = bpy.GetReturnLabelFilePath(trackingNumber);
+            if (!files.Any())
+            {
+                ErrorNotification(string.Format(
+                    await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.ReturnLabel.FilesNotFound"),
+                    trackingNumber));
+                continue;
+            }
+            
+            filenames.AddRange(files);
+        }
+
+        if (!filenames.Any())
+            return RedirectToPrintAction(orderId, shipmentId);
+
+        try
+        {
+            return await BuildActionResultAsync(filenames, true);
+        }
+        catch (Exception ex)
+        {
+            ErrorNotification("Невозможно отобразить отправления" + ex.Message);
+            return RedirectToPrintAction(orderId, shipmentId);
+        }
+    }
+
+	#endregion
+    
+}

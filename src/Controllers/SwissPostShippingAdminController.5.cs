@@ -1,0 +1,200 @@
+using FluentValidation;
+using MelveVo.Plugin.Shipping.SwissPostShipping.Core;
+using MelveVo.Plugin.Shipping.SwissPostShipping.Domain;
+using MelveVo.Plugin.Shipping.SwissPostShipping.Factories;
+using MelveVo.Plugin.Shipping.SwissPostShipping.Models;
+using MelveVo.Plugin.Shipping.SwissPostShipping.Validators;
+using Microsoft.AspNetCore.Mvc;
+using Nop.Core;
+using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Shipping;
+using Nop.Services.Common;
+using Nop.Services.Directory;
+using Nop.Services.Directory.Extensions;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Plugins;
+using Nop.Services.Security;
+using Nop.Services.Shipping;
+using Nop.Services.Shipping.Tracking;
+using Nop.Web.Areas.Admin.Infrastructure.Mapper.Extensions;
+using Nop.Web.Framework.Mvc.Filters;
+using Nop.Web.Framework.Validators;
+using System.Text;
+using StatusSwissPost = MelveVo.Plugin.Shipping.SwissPostShipping.Core.SwissPostDefaults.ShipmentDefaults.Status;
+
+namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers;
+
+public partial class SwissPostShippingAdminController : BaseAdminController
+{
+    #region Code
+
+    [AutoValidateAntiforgeryToken]
+    public async Task<IActionResult> ReturnLabelPopup(ReturnLabelModel model)
+    {
+        if (!await _permissionService.AuthorizeAsync(StandardPermission.Orders.SHIPMENTS_GET))
+            return AccessDeniedView();
+
+        if (model.ShipmentId == 0)
+        {
+            var redirectError = await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.ReturnLabelRedirectError");
+            _notificationService.ErrorNotification(string.Format(redirectError, model.ShipmentId), true);
+
+            return RedirectToAction("Shipments", "Order", new { area = AreaNames.ADMIN });
+        }
+
+        Shipment? shipment = await _shipmentService.GetShipmentByIdAsync(model.ShipmentId);
+        if (shipment is null)
+        {
+            _notificationService.ErrorNotification("Plugins.SwissPostShipping.ShipmentNotFound", true);
+
+            return RedirectToAction("Shipments", "Order", new { area = AreaNames.ADMIN });
+        }
+
+        Order? order = await _orderService.GetOrderByIdAsync(shipment.OrderId);
+        if (order is null)
+        {
+            _notificationService.ErrorNotification("Plugins.SwissPostShipping.OrderNotFound", true);
+
+            return RedirectToAction("Shipments", "Order", new { area = AreaNames.ADMIN });
+        }
+        model.OrderId = order.Id;
+
+        if (!await _swissPostShippingService.IsLabelAddressAllowedAsync(order, model.AddressFromId, model.AddressToId, throwException: true))
+        {
+            _notificationService.ErrorNotification("Plugins.SwissPostShipping.TransactionNotAllowed", true);
+
+            return RedirectToShipmentEdit(shipment.OrderId, model.ShipmentId);
+        }
+
+        if (string.IsNullOrWhiteSpace(shipment.TrackingNumber) || shipment.DeliveryDateUtc is null)
+        {
+            _notificationService.ErrorNotification("Plugins.SwissPostShipping.TransactionNotAllowed2", true);
+
+            return RedirectToShipmentEdit(shipment.OrderId, model.ShipmentId);
+        }
+
+        PreparePackagingModel(model);
+
+        if (string.IsNullOrWhiteSpace(_swissPostConfiguration.GasFrankingLicense))
+        {
+            var errors = new List<string>();
+            var errorText = await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.InvalidFrankingLicense");
+            errors.Add(errorText);
+
+            return await ReturnLabelPopupViewAsync(model, errors);
+        }
+
+        // It is better to create a separate request to have possibility to customize all request parameters
+        var srcAddress = await _addressService.GetAddressByIdAsync(model.AddressFromId);
+        var destAddress = await _addressService.GetAddressByIdAsync(model.AddressToId);
+
+        var swissPostShippingRequest = new GetReturnLabelRequest
+        {
+            Order = order,
+            Shipment = shipment,
+            AddressFrom = srcAddress,
+            AddressTo = destAddress,
+            SendLabelByEmail = model.SendLabelByEmail,
+        };
+
+        FillRequestOptions(swissPostShippingRequest, model);
+        swissPostShippingRequest.SaturdayDelivery = swissPostShippingRequest.Assurance = swissPostShippingRequest.Signature = false;
+        swissPostShippingRequest.Fragile = swissPostShippingRequest.PersonalDelivery = swissPostShippingRequest.ManualProcessing = false;
+        swissPostShippingRequest.DeliveryInstruction = string.Empty;
+
+
+        swissPostShippingRequest.NotifyRecipient = false;
+        GetReturnLabelResponse? swissPostShippingResponse;
+
+        try
+        {
+            swissPostShippingResponse = await _swissPostLabelService.GetReturnLabelAsync(swissPostShippingRequest);
+        }
+        catch (Exception ex)
+        {
+            await LogErrorAsync($"{SwissPostShippingDefaults.SystemName}: error on get the return label: {ex.Message}");
+
+            var errors = new List<string>();
+            var errorText = await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.ReturnLabelError");
+            errors.Add(string.Format(errorText, ex.Message));
+
+            return await ReturnLabelPopupViewAsync(model, errors);
+        }
+
+        if (!swissPostShippingResponse.Success)
+        {
+            foreach (var warning in swissPostShippingResponse.Warnings)
+                _notificationService.WarningNotification(warning, true);
+
+            return await ReturnLabelPopupViewAsync(model, swissPostShippingResponse.Errors);
+        }
+
+        var noteText = new StringBuilder($"The label with the tracking number(s) {string.Join(',', swissPostShippingResponse.TrackingNumbers)} has been created for this order. Product: {SwissPostProducts.GetDisplayName(swissPostShippingRequest.ProductCode)}. {(swissPostShippingResponse.IsSpecimen ? ". The return label is specimen!" : string.Empty)}.");
+        noteText.AppendLine();
+        if (!string.IsNullOrWhiteSpace(swissPostShippingResponse.EmailedTo))
+        {
+            noteText.AppendLine($"The label has also been emailed to {swissPostShippingResponse.EmailedTo}.");
+        }
+
+        noteText.AppendLine("Packages:");
+        foreach (var package in model.Packages)
+        {
+            noteText.AppendLine($"Weight: {package.Weight}, Length: {package.Length}, Width: {package.Width}, Height: {package.Height}");
+        }
+
+        await _orderService.InsertOrderNoteAsync(new OrderNote
+        {
+            OrderId = order.Id,
+            Note = noteText.ToString(),
+            DisplayToCustomer = false,
+            CreatedOnUtc = DateTime.UtcNow,
+        });
+
+        if (!swissPostShippingResponse.TrackingNumbers.Any())
+        {
+            var errors = new List<string>();
+            var errorText = await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.NoTrackingNumbers");
+            errors.Add(errorText);
+
+            return await ReturnLabelPopupViewAsync(model, errors);
+        }
+
+        foreach (var warning in swissPostShippingResponse.Warnings)
+            _notificationService.WarningNotification(warning, true);
+
+        if (!string.IsNullOrWhiteSpace(swissPostShippingResponse.EmailedTo))
+        {
+            var successText = await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.ReturnLabelCreatedSendByEmail");
+            _notificationService.SuccessNotification(string.Format(successText, swissPostShippingResponse.EmailedTo), true);
+        }
+
+        var attributeKeys = await _genericAttributeService.GetAttributeAsync<string>(shipment, SwissPostShippingDefaults.GenericAttributeReturnLabel);
+        IList<string> labelPaths = _swissPostLabelService.GetReturnLabelFilePath(attributeKeys);
+
+        if (!labelPaths.Any())
+        {
+            var successText = await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.ReturnLabelCreatedNotSaved");
+            _notificationService.SuccessNotification(successText, true);
+
+            return RedirectToShipmentEdit(model.OrderId, model.ShipmentId);
+        }
+
+        try
+        {
+            return await PrintReturnLabel(labelPaths, true);
+        }
+        catch (Exception exc)
+        {
+            _notificationService.ErrorNotification($"During printing a return label, an error occured: {exc.Message}", true);
+
+            return RedirectToAction("ReturnLabelPopup", new { orderId = shipment.OrderId, shipmentId = model.ShipmentId });
+        }
+    }
+
+
+    #endregion
+}

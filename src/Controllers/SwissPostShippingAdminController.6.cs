@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Shipping.SwissPostShipping.Models;
+using MelveVo.Plugin.Shipping.SwissPostShipping.Services;
+using Microsoft.AspNetCore.Mvc;
+using Nop.Web.Areas.Admin.Controllers;
+
+namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers;
+
+public partial class SwissPostShippingAdminController : BaseAdminController
+{
+    private async Task<IActionResult> ReturnLabelViewAsync(ReturnLabelModel model, IList<string> errors)
+    {
+        var preparedModel = await swissPostService.PrepareReturnLabelModelAsync(model, model.ShipmentId);
+        if (preparedModel == null)
+        {
+            foreach (var error in errors)
+            {
+                ErrorNotification(error, true);
+            }
+
+            return RedirectToShipmentDetails(model.OrderId, model.ShipmentId);
+        }
+
+        foreach (var error in errors)
+        {
+            preparedModel.Errors.Add(error);
+        }
+
+        return View(GetViewPath("~/Plugins/Shipping.SwissPostShipping/Views/ReturnLabel.cshtml"), preparedModel);
+    }
+
+    private async Task<IActionResult> ShippingLabelViewAsync(ShippingLabelModel model, IList<string> errors)
+    {
+        var preparedModel = await swissPostService.PrepareShippingLabelModelAsync(model, model.OrderId, model.ShipmentId);
+        if (preparedModel == null)
+        {
+            foreach (var error in errors)
+            {
+                ErrorNotification(error, true);
+            }
+
+            return RedirectToShipmentDetails(model.OrderId, model.ShipmentId);
+        }
+
+        foreach (var error in errors)
+        {
+            preparedModel.Errors.Add(error);
+        }
+
+        return View(GetViewPath("~/Plugins/Shipping.SwissPostShipping/Views/ShippingLabel.cshtml"), preparedModel);
+    }
+}
