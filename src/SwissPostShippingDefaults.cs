@@ -86,7 +86,7 @@ public class SwissPostShippingDefaults
     /// <summary>
     /// Swiss Post product codes
     /// </summary>
-    public static string ProductEconomy => "PRI";
+    public static string ProductEconomy => "ECO";
     public static string ProductPriority => "PRI";
     public static string ProductInternational => "INT";
 

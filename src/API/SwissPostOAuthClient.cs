@@ -74,7 +74,7 @@ public class SwissPostOAuthClient : SwissPostApiClientBase
             string responseBody;
             try
             {
-                responseBody = await SendAsync(request, requireAccessToken: false, logJsonPayload: false);
+                responseBody = await SendAsync(request, accessToken: null, logRequestBody: false);
             }
             catch (SwissPostApiException ex) when (ex.StatusCode == 400 || ex.StatusCode == 401)
             {

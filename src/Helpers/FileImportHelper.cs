@@ -375,3 +375,32 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Helpers
         }
     }
 }
+
+namespace MelveVo.Plugin.Shipping.SwissPostShipping.Helpers
+{
+    /// <summary>Texts and tokens of the delimited-file reader and writer.</summary>
+    internal static class DefaultFormat
+    {
+        public const string fileErrorPrefix = "File ";
+        public const string readErrorFragment = ": the file could not be read. ";
+        public const string commentPrefix = "#";
+        public const string headerParseErrorFragment = ", line ";
+        public const string headerOpenQuoteErrorFragment = ": the header has a quote that is never closed.";
+        public const string dataParseErrorFragment = ": the row has a quote that is never closed.";
+        public const string lineCountErrorFragment = ": the row has ";
+        public const string lineCountErrorFragment1 = " cells, but the header has ";
+        public const string lineCountErrorFragment2 = " (delimiter '";
+        public const string lineCountErrorFragment3 = "').";
+        public const string emptyFileErrorFragment = ": the file has no header row.";
+        public const string quote = "\"";
+        public const string doubleQuote = "\"\"";
+        public const string newlineSeparator = "\r\n";
+    }
+
+    /// <summary>Structure tokens of a delimited file.</summary>
+    internal static class BaseStructureDefault
+    {
+        /// <summary>The delimiter directive line ("sep=;"): these four characters, then the delimiter.</summary>
+        public const string XDelimitSelection = "sep=";
+    }
+}

@@ -1,6 +1,6 @@
 using MelveVo.Plugin.Shipping.SwissPostShipping.Core;
-using MelveVo.Plugin.Shipping.SwissPostShipping.Core.Helpers;
-using MelveVo.Plugin.Shipping.SwissPostShipping.Core.Importing;
+using System.Globalization;
+using MelveVo.Plugin.Shipping.SwissPostShipping.Helpers;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Domain;
 
 namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services;
@@ -29,7 +29,7 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
     {
         var imported = new SwissPostImportResult();
 
-        if (!SwissPostWorkbookHelper.TryReadWorksheet(stream, fileName, out var worksheet, out var readErrorMessage))
+        if (!FileImportHelper.TryReadDelimitedFile(stream, fileName, out var worksheet, out var readErrorMessage))
         {
             imported.Errors.Add(readErrorMessage!);
             return imported;
@@ -42,7 +42,7 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
 
         if (productColumn < 0 || zoneColumn < 0 || weightColumn < 0 || priceColumn < 0)
         {
-            imported.Errors.Add($"Worksheet {fileName} must contain columns: {string.Join(", ", worksheet.Headers.Where(header => !string.IsNullOrWhiteSpace(header)))}. Required columns: {string.Join(", ", RatesHeader)}.");
+            imported.Errors.Add($"Worksheet {fileName} must contain columns: {string.Join(", ", worksheet.HeaderColumns.Where(header => !string.IsNullOrWhiteSpace(header)))}. Required columns: {string.Join(", ", RatesHeader)}.");
             return imported;
         }
 
@@ -50,14 +50,14 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
         var importedRates = new List<ImportedRate>();
         var unknownZones = new List<string>();
 
-        foreach (var row in worksheet.Rows)
+        foreach (var row in worksheet.DataRows)
         {
             if (imported.Errors.Count >= MaxReportedErrors)
                 break;
 
-            var rowPrefix = $"Row {row.RowNumber}";
+            var rowPrefix = $"Row {row.lineNumber}";
 
-            if (!worksheet.TryGetCell(row, productColumn, out var productText))
+            if (!worksheet.TryReadField(row, productColumn, out var productText))
             {
                 imported.Errors.Add($"{rowPrefix}: missing product value.");
                 continue;
@@ -70,7 +70,7 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
                 continue;
             }
 
-            if (!worksheet.TryGetCell(row, zoneColumn, out var zoneText))
+            if (!worksheet.TryReadField(row, zoneColumn, out var zoneText))
             {
                 imported.Errors.Add($"{rowPrefix}: missing zone value.");
                 continue;
@@ -85,9 +85,11 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
             }
 
             var weight = 0m;
-            if (worksheet.TryGetCell(row, weightColumn, out var weightText))
+            if (worksheet.TryReadField(row, weightColumn, out var weightText))
             {
-                if (!SwissPostValueParser.TryParseWeight(weightText, out var parsedWeight, out var isWildcardWeight))
+                var isWildcardWeight = weightText.Trim() == "*";
+                var parsedWeight = 0m;
+                if (!isWildcardWeight && !decimal.TryParse(weightText, NumberStyles.Number, CultureInfo.InvariantCulture, out parsedWeight))
                 {
                     imported.Errors.Add($"{rowPrefix}: invalid weight '{weightText}'.");
                     continue;
@@ -96,13 +98,13 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
                 weight = isWildcardWeight ? 0m : parsedWeight;
             }
 
-            if (!worksheet.TryGetCell(row, priceColumn, out var priceText))
+            if (!worksheet.TryReadField(row, priceColumn, out var priceText))
             {
                 imported.Errors.Add($"{rowPrefix}: missing price value.");
                 continue;
             }
 
-            if (!SwissPostValueParser.TryParseDecimal(priceText, out var price) || price < 0m)
+            if (!decimal.TryParse(priceText, NumberStyles.Number, CultureInfo.InvariantCulture, out var price) || price < 0m)
             {
                 imported.Errors.Add($"{rowPrefix}: invalid price '{priceText}'.");
                 continue;
@@ -115,13 +117,13 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
 
             if (duplicate != null)
             {
-                imported.Errors.Add($"{rowPrefix}: duplicate rate for product {product}, zone {zone}, weight {(weight > 0m ? SwissPostValueParser.FormatInvariant(weight) + " kg" : "*")} (also defined in row {duplicate.RowNumber}).");
+                imported.Errors.Add($"{rowPrefix}: duplicate rate for product {product}, zone {zone}, weight {(weight > 0m ? SwissPostShippingDefaults.FormatNumber(weight) + " kg" : "*")} (also defined in row {duplicate.RowNumber}).");
                 continue;
             }
 
             importedRates.Add(new ImportedRate
             {
-                RowNumber = row.RowNumber,
+                RowNumber = row.lineNumber,
                 Product = product,
                 Zone = zone,
                 Weight = weight,
@@ -196,12 +198,12 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
             {
                 (rate.Product ?? string.Empty).Trim().ToUpperInvariant(),
                 rate.Zone.ToString(),
-                SwissPostValueParser.FormatInvariant(rate.Weight),
-                SwissPostValueParser.FormatInvariant(rate.Price)
+                SwissPostShippingDefaults.FormatNumber(rate.Weight),
+                SwissPostShippingDefaults.FormatNumber(rate.Price)
             }));
         }
 
-        return SwissPostWorkbookHelper.CreateWorkbook(workbook);
+        return FileImportHelper.EncodeAsUtf8Bytes(workbook);
     }
 
     // ── lookup helpers ─────────────────────────────────────────────────────
@@ -218,11 +220,11 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
         if (normalized.Length == 0)
             return false;
 
-        if (SwissPostValueParser.TryParseZone(normalized, out zone))
+        if (int.TryParse(normalized, NumberStyles.Integer, CultureInfo.InvariantCulture, out zone))
             return zone > 0;
 
         var separator = normalized.IndexOf(" – ", StringComparison.Ordinal);
-        if (separator > 0 && SwissPostValueParser.TryParseZone(normalized[..separator], out zone))
+        if (separator > 0 && int.TryParse(normalized[..separator], NumberStyles.Integer, CultureInfo.InvariantCulture, out zone))
             return zone > 0;
 
         foreach (var pair in zoneNames)

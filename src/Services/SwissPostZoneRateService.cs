@@ -421,7 +421,7 @@ public class SwissPostZoneRateService : ISwissPostZoneRateService
             transaction.Complete();
         }
 
-        await _staticCacheManager.RemoveByPrefixAsync(ModelCacheEventConsumer.SwissPostRate_All_Pattern);
+        await _staticCacheManager.RemoveByPrefixAsync(ModelCacheEventConsumer.SwissPostRate_Pattern_PrefixCacheKey);
     }
 
     /// <summary>
@@ -515,8 +515,8 @@ public class SwissPostZoneRateService : ISwissPostZoneRateService
 
         await _rateRepository.InsertAsync(SwissPostSeedData.CreateRates(), false);
 
-        await _staticCacheManager.RemoveByPrefixAsync(ModelCacheEventConsumer.SwissPostZone_All_Pattern);
-        await _staticCacheManager.RemoveByPrefixAsync(ModelCacheEventConsumer.SwissPostRate_All_Pattern);
+        await _staticCacheManager.RemoveByPrefixAsync(ModelCacheEventConsumer.SwissPostZone_Pattern_PrefixCacheKey);
+        await _staticCacheManager.RemoveByPrefixAsync(ModelCacheEventConsumer.SwissPostRate_Pattern_PrefixCacheKey);
 
         return true;
     }

@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Shipping.SwissPostShipping.Domain;
+using MelveVo.Plugin.Shipping.SwissPostShipping.Infrastructure.Cache;
 using Nop.Services.Caching;
 using System.Threading.Tasks;
 
@@ -11,7 +12,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services.Caching
     {
         protected override async Task ClearCacheAsync(SwissPostZone entity)
         {
-            await RemoveByPrefixAsync(SwissPostShippingDefaults.SwissPostZonePrefixCacheKey);
+            await RemoveByPrefixAsync(ModelCacheEventConsumer.SwissPostZone_Pattern_PrefixCacheKey);
         }
     }
 }
