@@ -86,9 +86,9 @@ public class SwissPostShippingDefaults
     /// <summary>
     /// Swiss Post product codes
     /// </summary>
-    public static string ProductEconomy => "ECO";
-    public static string ProductPriority => "PRI";
-    public static string ProductInternational => "INT";
+    public const string ProductEconomy = "ECO";
+    public const string ProductPriority = "PRI";
+    public const string ProductInternational = "INT";
 
     #endregion
 
@@ -467,6 +467,97 @@ public class SwissPostShippingDefaults
     {
         return value.ToString("0.##", CultureInfo.InvariantCulture);
     }
+
+    #endregion
+
+    #region Plug-in Constants
+
+    /// <summary>
+    /// Prefix of the plug-in's admin locale resources
+    /// </summary>
+    public static string LocalesPrefix => "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.";
+
+    /// <summary>
+    /// Locale resources of the credential test on the configuration page
+    /// </summary>
+    public static class Locales
+    {
+        public const string Label_ClientSusa = "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.Credentials.Validated";
+        public const string Label_PoPointsValidated = "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.Credentials.PickupPointsValidated";
+        public const string Label_PoPointsValidatedNone = "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.Credentials.PickupPointsNone";
+        public const string Label_CredentialsValidationFailed = "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.Credentials.Failed";
+    }
+
+    /// <summary>
+    /// Locale resources of the return label e-mail
+    /// </summary>
+    public static class ResourcePaths
+    {
+        public const string ReturnLabelEmailSubject = "Plugins.Shipping.SwissPostShipping.Messages.ReturnLabel.Subject";
+        public const string ReturnLabelEmailBody = "Plugins.Shipping.SwissPostShipping.Messages.ReturnLabel.Body";
+    }
+
+    /// <summary>
+    /// Locale resources of the measure checks
+    /// </summary>
+    public static string UnknownMeasureWeightResourceKey => "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.Errors.UnknownMeasureWeight";
+    public static string UnknownMeasureDimensionResourceKey => "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.Errors.UnknownMeasureDimension";
+
+    /// <summary>
+    /// Log messages of the packing
+    /// </summary>
+    public static string WarningPackageMissingDimensionsFormat => "Product '{0}' has no dimensions or weight: no package was made for it.";
+    public static string WarningNoPackagesCreated => "No packages could be made from the cart.";
+
+    /// <summary>
+    /// System keyword of the kilogram weight measure
+    /// </summary>
+    public static string MeasureWeightSystemKeywordKg => "kg";
+
+    /// <summary>
+    /// Generic attribute of a product holding its stock per warehouse
+    /// </summary>
+    public static string ProductMultipleWarehousesStockByProductAttribute => "SwissPostShipping.StockByWarehouse";
+
+    /// <summary>
+    /// The placeholder of the option name in the pickup option name format
+    /// </summary>
+    public static string PickupOptionTokenThree => "{0}";
+
+    /// <summary>
+    /// Separators of the country and pickup service lists shown on the configuration page
+    /// </summary>
+    public static string CountryCodeSeparator => ",";
+    public static string PickupServiceSeparatorDisplay => ", ";
+
+    /// <summary>
+    /// The end every API base URL has
+    /// </summary>
+    public static string UrlTrimEnd => "/";
+
+    /// <summary>
+    /// Two-letter ISO code of the default (origin) country
+    /// </summary>
+    public static string DefaultCountryCode => "CH";
+    public static string CountryCodeSwitzerland => "CH";
+
+    /// <summary>
+    /// Payment methods whose pending orders may be shipped
+    /// </summary>
+    public static string CashOnDeliveryPaymentName => "Payments.CashOnDelivery";
+    public static string COCPaymentName => "Payments.CashOnCollection";
+    public static string DirectDebit => "Payments.DirectDebit";
+
+    /// <summary>
+    /// Folders (virtual paths) of the label files
+    /// </summary>
+    public static string ShippingLabelsPath => "~/App_Data/SwissPostShipping/ShippingLabels";
+    public static string ReturnLabelsPath => "~/App_Data/SwissPostShipping/ReturnLabels";
+
+    /// <summary>
+    /// The label prints the recipient's address only
+    /// </summary>
+    public static string PrintAddressesOnlyRecipient => "ONLY_RECIPIENT";
 
     #endregion
 }

@@ -28,7 +28,7 @@ public class TestDataPlugin
         return Task.FromResult(false);
     }
 
-    public bool GetDebug() => false;
+    public string GetDebug() => "Licence server: trial renewal refused.";
 
     public bool HasErrors() => _errors.Any();
 

@@ -29,7 +29,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Components
         private readonly SwissPostShippingSettings _settings;
         private readonly TestDataPlugin _testDataPlugin;
         private readonly bool _isDebug;
-        private readonly FNSLogger _logger;
+        private readonly ZENDATRALogger _logger;
         public SwissPostShippingButtonsViewComponent
     (
     ISwissPostShippingFactory factory,
@@ -39,7 +39,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Components
     IShipmentService shipmentService,
     IWorkContext workContext,
     SwissPostShippingSettings settings,
-    TestDataPlugin testData, FNSLogger fnsLogger)
+    TestDataPlugin testData, ZENDATRALogger fnsLogger)
         {
             _spsFactory = factory;
             _addressService = addressService;

@@ -8,6 +8,7 @@ using MelveVo.Plugin.Shipping.SwissPostShipping.Services;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core.Infrastructure;
 using Nop.Services.Localization;
+using Nop.Web.Framework;
 using Nop.Web.Framework.Mvc.Filters;
 
 namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers
@@ -23,8 +24,8 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers
             var safeName = bqd.GetFileName(file ?? string.Empty);
             if (string.IsNullOrWhiteSpace(safeName) || safeName != file)
             {
-                WarningNotification(Resources.Constants.InvalidFilenameCaption + file + Resources.Constants.InvalidFilenameCaption2, true);
-                return RedirectToAction(nameof(Index), Routing.Constants.PauseAndSettleJobs, new { area = Carts.Models.Constants.RegionName });
+                WarningNotification($"The label file {file} was not found.", true);
+                return RedirectToAction("List", "Order", new { area = AreaNames.ADMIN });
             }
 
             var folder = isReturn ? bpy.GetReturnLabelsFolder() : bpy.GetShippingLabelsFolder();
@@ -38,8 +39,8 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers
             catch (Exception ex)
             {
                 await LogErrorAsync($"Download failed (file: {file}, isReturn: {isReturn}): {ex.Message}");
-                WarningNotification(Resources.Constants.InvalidFilenameCaption + file + Resources.Constants.InvalidFilenameCaption2, true);
-                return RedirectToAction(nameof(Index), Routing.Constants.PauseAndSettleJobs, new { area = Carts.Models.Constants.RegionName });
+                WarningNotification($"The label file {file} was not found.", true);
+                return RedirectToAction("List", "Order", new { area = AreaNames.ADMIN });
             }
         }
 
@@ -52,8 +53,8 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers
                 var name = bqd.GetFileName(filename ?? string.Empty);
                 if (string.IsNullOrWhiteSpace(name))
                 {
-                    WarningNotification(Resources.Constants.InvalidFilenameCaption + filename + Resources.Constants.InvalidFilenameCaption2, true);
-                    return RedirectToAction(nameof(Index), Routing.Constants.PauseAndSettleJobs, new { area = Carts.Models.Constants.RegionName });
+                    WarningNotification($"The label file {filename} was not found.", true);
+                    return RedirectToAction("List", "Order", new { area = AreaNames.ADMIN });
                 }
 
                 var folder = isReturn ? bpy.GetReturnLabelsFolder() : bpy.GetShippingLabelsFolder();
@@ -63,7 +64,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers
             }
 
             var model = await _modelFactory.PrepareInvoiceModelAsync(filenames, isReturn);
-            return View(GetViewPath(Views.Invoice), model);
+            return View(GetViewPath("Invoice"), model);
         }
 
         internal static decimal Decimal(string value)
@@ -143,7 +144,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers
 
         private async Task<string> GetLocaleResourceAsync(string key)
         {
-            return await _localizationService.GetResourceAsync(Resources.Constants.ResourcePrefix + key);
+            return await _localizationService.GetResourceAsync(key);
         }
     }
 }

@@ -7,7 +7,6 @@
  */
 using MelveVo.Plugin.Shipping.SwissPostShipping.Data;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Domain;
-using MelveVo.Plugin.Shipping.SwissPostShipping.Domain.Api;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Factories;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Helpers;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Models;

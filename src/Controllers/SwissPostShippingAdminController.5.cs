@@ -1,9 +1,7 @@
-using FluentValidation;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Core;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Domain;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Factories;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Models;
-using MelveVo.Plugin.Shipping.SwissPostShipping.Validators;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Core.Domain.Localization;
@@ -11,7 +9,6 @@ using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
 using Nop.Services.Common;
 using Nop.Services.Directory;
-using Nop.Services.Directory.Extensions;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Messages;
@@ -22,9 +19,9 @@ using Nop.Services.Shipping;
 using Nop.Services.Shipping.Tracking;
 using Nop.Web.Areas.Admin.Infrastructure.Mapper.Extensions;
 using Nop.Web.Framework.Mvc.Filters;
-using Nop.Web.Framework.Validators;
+using Nop.Web.Areas.Admin.Controllers;
+using Nop.Web.Framework;
 using System.Text;
-using StatusSwissPost = MelveVo.Plugin.Shipping.SwissPostShipping.Core.SwissPostDefaults.ShipmentDefaults.Status;
 
 namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers;
 
@@ -63,7 +60,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         }
         model.OrderId = order.Id;
 
-        if (!await _swissPostShippingService.IsLabelAddressAllowedAsync(order, model.AddressFromId, model.AddressToId, throwException: true))
+        if (!await _factory.IsLabelAddressAllowedAsync(order, model.AddressFromId, model.AddressToId, returnLabel: true))
         {
             _notificationService.ErrorNotification("Plugins.SwissPostShipping.TransactionNotAllowed", true);
 
@@ -116,7 +113,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         }
         catch (Exception ex)
         {
-            await LogErrorAsync($"{SwissPostShippingDefaults.SystemName}: error on get the return label: {ex.Message}");
+            await LogErrorAsync($"{PluginLog.SystemName}: error on get the return label: {ex.Message}");
 
             var errors = new List<string>();
             var errorText = await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.ReturnLabelError");

@@ -27,7 +27,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
             preparedModel.Errors.Add(error);
         }
 
-        return View(GetViewPath("~/Plugins/Shipping.SwissPostShipping/Views/ReturnLabel.cshtml"), preparedModel);
+        return View(GetViewPath("ReturnLabel"), preparedModel);
     }
 
     private async Task<IActionResult> ShippingLabelViewAsync(ShippingLabelModel model, IList<string> errors)
@@ -48,6 +48,6 @@ public partial class SwissPostShippingAdminController : BaseAdminController
             preparedModel.Errors.Add(error);
         }
 
-        return View(GetViewPath("~/Plugins/Shipping.SwissPostShipping/Views/ShippingLabel.cshtml"), preparedModel);
+        return View(GetViewPath("ShippingLabel"), preparedModel);
     }
 }

@@ -6,6 +6,8 @@ using MelveVo.Plugin.Shipping.SwissPostShipping.Models;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Services;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
 using Nop.Core.Infrastructure;
 using Nop.Services.Common;
@@ -38,6 +40,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
     private readonly SwissPostShippingSettings _swissPostShippingSettings;
     private readonly bool _showDebugInfo;
     private readonly ZENDATRALogger _zendatraLogger;
+    private readonly IPermissionService _permissionService;
 
     #endregion
 
@@ -58,7 +61,8 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         IWorkContext workContext,
         INopFileProvider fileProvider,
         SwissPostShippingSettings settings,
-        ZENDATRALogger zendatraLogger
+        ZENDATRALogger zendatraLogger,
+        IPermissionService permissionService
         )
     {
         _factory = factory;
@@ -76,6 +80,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         _swissPostShippingSettings = settings;
         _showDebugInfo = settings.showDebugInfo;
         _zendatraLogger = zendatraLogger;
+        _permissionService = permissionService;
     }
 
     #endregion
@@ -127,7 +132,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         {
             if (useUnshippedItems)
             {
-                var shipment = await _factory.PrepareShippingAsync(orderId);
+                var shipment = await _swissPostClient.CreateShipmentsAsync(await _orderService.GetOrderByIdAsync(orderId));
 
                 if (shipmentId == 0 && shipment is not null)
                 {
@@ -157,10 +162,10 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         var country = shipmentAddress.CountryId.HasValue ? await _countryService.GetCountryByIdAsync(
             shipmentAddress.CountryId.Value) : null;
 
-        if (country is not null && country.TwoLetterIsoCode == SwissPostDefaults.COUNTRYISOCODE)
+        if (country is not null && SwissPostShippingDefaults.IsDomesticCountry(country.TwoLetterIsoCode))
         {
             if (shipmentAddress.ZipPostalCode is null ||
-                !SwissPostDefaults.ValidPostcodes.Contains(shipmentAddress.ZipPostalCode))
+                !System.Text.RegularExpressions.Regex.IsMatch(shipmentAddress.ZipPostalCode, "^[0-9]{4}$"))
             {
                 return (true, 0);
             }
@@ -340,14 +345,10 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
         try
         {
-            var request = await _factory.PrepareSwissPostPostalCodeAddressRequestAsync(order);
-            if(request is null)
-            {
-                return null;
-            }
-            
-            var response = await _swissPostClient.GetLocationsByPostalCodeAndTypeAsync(request);
-            if(response is null)
+            var country = await _countryService.GetCountryByAddressAsync(recipientAddress);
+            var response = await _swissPostClient.GetPickupPointListAsync(country?.TwoLetterIsoCode, recipientAddress.ZipPostalCode, recipientAddress.City, recipientAddress.Address1);
+            var point = response.FirstOrDefault(item => item.Id == pointId);
+            if(point is null)
             {
                 return null;
             }
@@ -355,12 +356,13 @@ public partial class SwissPostShippingAdminController : BaseAdminController
             return new SwissPostSelectedPickupPoint
             {
                 Id = pointId,
-                Title = string.Empty,
-                Street = recipientAddress.Address1,
-                HouseNumber = null,
-                PostCode = recipientAddress.ZipPostalCode,
-                Location = recipientAddress.City,
-                CountryId = SwissPostDefaults.COUNTRYISOCODE
+                PpNumber = point.PpNumber,
+                Service = point.Service,
+                Name = point.GetDisplayName(),
+                Street = point.Street,
+                Zip = point.Zip,
+                City = point.City,
+                CountryCode = country?.TwoLetterIsoCode
             };
         }
         catch (Exception ex)
@@ -369,6 +371,55 @@ public partial class SwissPostShippingAdminController : BaseAdminController
             return null;
         }
     }
+    private ISwissPostClient bpy => _swissPostClient;
+    private ISwissPostClient _swissPostShippingOrderProcessingService => _swissPostClient;
+    private ISwissPostClient _swissPostLabelService => _swissPostClient;
+    private ISwissPostClient _swissPostShippingService => _swissPostClient;
+    private ISwissPostShippingFactory bps => _factory;
+    private ISwissPostShippingFactory _modelFactory => _factory;
+    private ISwissPostShippingFactory swissPostService => _factory;
+    private ISwissPostShippingFactory _swissPostAddressService => _factory;
+    private Nop.Services.Localization.ILocalizationService bqa => _localizationService;
+    private Nop.Services.Shipping.IShipmentService bpx => _shipmentService;
+    private Nop.Services.Orders.IOrderService bpu => _orderService;
+    private IGenericAttributeService bqb => _genericAttributeService;
+    private INopFileProvider bqd => _fileProvider;
+    private SwissPostShippingSettings bqe => _swissPostShippingSettings;
+    private SwissPostShippingSettings _swissPostConfiguration => _swissPostShippingSettings;
+    private bool _enableDetailedExceptionLogging => _showDebugInfo;
+    private ZENDATRALogger _logger => _zendatraLogger;
+
+    private Task<bool> IsNotAuthenticatedAsync() => AccessDeniedAsync();
+    private Task<bool> IsAccessDeniedAsync() => AccessDeniedAsync();
+    private Task<IList<Shipment>> GetShipmentsAsync(int orderId, int shipmentId) => GetCurrentContextShipmentsAsync(shipmentId, orderId);
+    private Task<(bool, int)> CreateNewShipment(int orderId, int shipmentId) => GetTrackedShipmentIdAsync(orderId, shipmentId);
+    private Task<(bool, int)> CreateNewReturnShipment(int orderId, int shipmentId) => GetDeliveredShipmentIdAsync(orderId, shipmentId);
+    private IActionResult RedirectToPrintAction(int orderId, int shipmentId) => RedirectToShippingLabel(orderId, shipmentId);
+    private IActionResult RedirectToShipmentEdit(int orderId, int shipmentId) => RedirectToShippingLabel(orderId, shipmentId);
+    private IActionResult RedirectToShipmentDetails(int orderId, int shipmentId) => RedirectToShippingLabel(orderId, shipmentId);
+    private IActionResult RedirectToShipment(int orderId, int shipmentId) => RedirectToShippingLabel(orderId, shipmentId);
+    private static string GetFilePath(string fileName) => GetViewPath(Path.GetFileNameWithoutExtension(fileName));
+    private void PickUpRatePackageParameters(CommonLabelModel model) => ParsePackages(model);
+    private void PreparePackagingModel(CommonLabelModel model) => ParsePackages(model);
+    private void LogCriticalErrors(CommonLabelModel model) => ParsePackages(model);
+    private Task<IActionResult> BuildActionResultAsync(IList<string> filenames, bool isReturn) => Invoice(filenames, isReturn);
+    private Task<IActionResult> PrintReturnLabel(IList<string> filenames, bool isReturn) => Invoice(filenames, isReturn);
+    private Task<IActionResult> ShowLabelAsync(IList<string> filenames, bool isReturn) => Invoice(filenames, isReturn);
+    private string Name(string fileName) => GetContentType(fileName);
+    private static decimal ParseDecimal(string value) => Decimal(value);
+    private Task LogErrorAsync(string message) => _zendatraLogger.ErrorAsync(message, null);
+    private Task WriteLogAsync(string message) => _zendatraLogger.ErrorAsync(message, null);
+    private static void FillRequestOptions(GetCommonLabelRequest request, CommonLabelModel model) => ApplyCommonLabelSettings(request, model);
+    private static void ProcessShippingLabel(GetCommonLabelRequest request, CommonLabelModel model) => ApplyCommonLabelSettings(request, model);
+    private Task<SwissPostSelectedPickupPoint> PlugSelectedPickupPointAsync(Order order, Address address, string pointId) => SwissPostSetPickupPoint(order, address, pointId);
+    private Task<IActionResult> PopulateAndShowHomeAsync(ShippingLabelModel model, IList<string> errors) => ShippingLabelViewAsync(model, errors);
+    private Task<IActionResult> ReturnLabelPopupViewAsync(ReturnLabelModel model, IList<string> errors) => ReturnLabelViewAsync(model, errors);
+    private void ErrorNotification(string message, bool showMessage = true) => ShowErrorMessage(message, showMessage);
+    private void SuccessNotification(string message, bool showMessage = true) => ShowSuccessMessage(message, showMessage);
+    private void WarningNotification(string message, bool showMessage = true) => ShowWarningMessage(message, showMessage);
+    private void WriteToLog(string message, bool showMessage = true) => ShowErrorMessage(message, showMessage);
+    private void WriteWarningToLog(string message, bool showMessage = true) => ShowWarningMessage(message, showMessage);
+
     #endregion
 
     #region Methods

@@ -31,18 +31,23 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
     public IActionResult ClearLogFile()
     {
-        w.ClearLogFile();
+        _logger.ClearLogFile();
 
         return EmptyResponse();
     }
 
+    private IActionResult EmptyResponse() => new NullJsonResult();
+
+    private static string GetViewName(string viewName)
+        => viewName.StartsWith("~/", StringComparison.Ordinal) ? viewName : $"~/Plugins/MelveVo.Plugin.Shipping.SwissPostShipping/Views/SwissPost{viewName}.cshtml";
+
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
     public async System.Threading.Tasks.Task<IActionResult> GetLogFile()
     {
-        var content = await w.ReadAllBytesAsync();
+        var content = await _logger.ReadAllBytesAsync();
         if (content != null)
         {
-            return File(content, MimeTypes.ApplicationOctetStream, ccs.GetFileName(w.GetLogFilePath()));
+            return File(content, MimeTypes.ApplicationOctetStream, _fileProvider.GetFileName(_logger.GetLogFilePath()));
         }
 
         return EmptyResponse();
@@ -54,16 +59,16 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
     public virtual async System.Threading.Tasks.Task<IActionResult> RateList(SwissPostRateSearchModel searchModel)
     {
-        var rates = await cce.GetAllRatesAsync();
-        var zoneNames = await cce.GetZoneNamesAsync();
+        var rates = await _zoneRateService.GetAllRatesAsync();
+        var zoneNames = await _zoneRateService.GetZoneNamesAsync();
 
         var data = new List<SwissPostRateModel>();
         foreach (var rate in rates)
         {
             var rateModel = rate.ToModel<SwissPostRateModel>();
             rateModel.ProductName = SwissPostProducts.GetDisplayName(rate.Product) + " (" + (rate.Product ?? string.Empty).Trim().ToUpperInvariant() + ")";
-            rateModel.ZoneName = GetZoneName(rate.Zone, zoneNames);
-            rateModel.WeightText = await GetWeightTextAsync(rate, rates);
+            rateModel.ZoneName = FormatIdWithName(rate.Zone, zoneNames);
+            rateModel.WeightText = await GetMessageAboutFreeShippingAsync(rate, rates);
             data.Add(rateModel);
         }
 
@@ -82,7 +87,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     public virtual async System.Threading.Tasks.Task<IActionResult> RatePivot()
     {
         var viewName = GetViewName("~/Plugins/MelveVo.Plugin.Shipping.SwissPostShipping/Views/SwissPostRateList.cshtml");
-        var pivot = await BuildPivotAsync();
+        var pivot = await CreateRatePivotListModelAsync();
         return PartialView(viewName, pivot);
     }
 
@@ -91,16 +96,16 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     public virtual async System.Threading.Tasks.Task<IActionResult> RateAdd(ConfigureModel model)
     {
         var rateModel = model.NewRate ?? new SwissPostRateModel();
-        var validationErrors = await ValidateRateAsync(rateModel);
+        var validationErrors = await ValidateRateAsync(rateModel, 0);
         if (validationErrors.Any())
         {
             foreach (var message in validationErrors)
-                ErrorNotification(message);
+                NotifyError(message);
 
             return EmptyResponse();
         }
 
-        await cce.InsertRateAsync(new SwissPostRate
+        await _zoneRateService.InsertRateAsync(new SwissPostRate
         {
             Product = rateModel.Product,
             Zone = rateModel.Zone,
@@ -108,7 +113,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
             Price = rateModel.Price
         });
 
-        SuccessNotification(await GetResourceStringAsync("ZENDATRA.SwissPostShipping.Rates.SavedSuccessfully"));
+        NotifySuccess(await _localizationService.GetResourceAsync("ZENDATRA.SwissPostShipping.Rates.SavedSuccessfully"));
         return EmptyResponse();
     }
 
@@ -116,9 +121,9 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
     public virtual async System.Threading.Tasks.Task<IActionResult> RateDelete(int id)
     {
-        var rate = await cce.GetRateByIdAsync(id);
+        var rate = await _zoneRateService.GetRateByIdAsync(id);
         if (rate != null)
-            await cce.DeleteRateAsync(rate);
+            await _zoneRateService.DeleteRateAsync(rate);
 
         return new NullJsonResult();
     }
@@ -126,7 +131,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
     public virtual async System.Threading.Tasks.Task<IActionResult> RateEdit(int id)
     {
-        var rate = await cce.GetRateByIdAsync(id);
+        var rate = await _zoneRateService.GetRateByIdAsync(id);
         if (rate == null)
             return RedirectToAction("Configure");
 
@@ -143,7 +148,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
     public virtual async System.Threading.Tasks.Task<IActionResult> RateEdit(SwissPostRateModel model, bool continueEditing)
     {
-        var rate = await cce.GetRateByIdAsync(model.Id);
+        var rate = await _zoneRateService.GetRateByIdAsync(model.Id);
         if (rate == null)
             return RedirectToAction("Configure");
 
@@ -162,9 +167,9 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
         rate.Zone = model.Zone;
         rate.Weight = model.Weight;
         rate.Price = model.Price;
-        await cce.UpdateRateAsync(rate);
+        await _zoneRateService.UpdateRateAsync(rate);
 
-        SuccessNotification(await GetResourceStringAsync("ZENDATRA.SwissPostShipping.Rates.SavedSuccessfully"));
+        NotifySuccess(await _localizationService.GetResourceAsync("ZENDATRA.SwissPostShipping.Rates.SavedSuccessfully"));
         return continueEditing
             ? RedirectToAction("RateEdit", new { id = rate.Id })
             : RedirectToAction("Configure");
@@ -178,12 +183,12 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
     public virtual async System.Threading.Tasks.Task<IActionResult> ZoneList(SwissPostZoneSearchModel searchModel)
     {
-        var zones = await cce.GetAllZonesAsync();
+        var zones = await _zoneRateService.GetAllZonesAsync();
 
-        var countries = (await cch.GetAllCountriesAsync(showHidden: true))
+        var countries = (await _countryService.GetAllCountriesAsync(showHidden: true))
             .ToDictionary(country => country.Id, country => country.Name);
 
-        var anyCountry = await GetResourceStringAsync("ZENDATRA.SwissPostShipping.Zones.AnyCountry");
+        var anyCountry = await _localizationService.GetResourceAsync("ZENDATRA.SwissPostShipping.Zones.AnyCountry");
 
         var data = zones
             .Select(zone =>
@@ -216,12 +221,12 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
         if (validationErrors.Any())
         {
             foreach (var message in validationErrors)
-                ErrorNotification(await GetResourceStringAsync(message));
+                NotifyError(await _localizationService.GetResourceAsync(message));
 
             return EmptyResponse();
         }
 
-        await cce.InsertZoneAsync(new SwissPostZone
+        await _zoneRateService.InsertZoneAsync(new SwissPostZone
         {
             Zone = zoneModel.Zone,
             Name = zoneModel.Name,
@@ -231,9 +236,9 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
             ZipTo = zoneModel.ZipTo,
             DisplayOrder = zoneModel.DisplayOrder
         });
-        await cce.RenameZoneAsync(zoneModel.Zone, zoneModel.Name);
+        await _zoneRateService.RenameZoneAsync(zoneModel.Zone, zoneModel.Name);
 
-        SuccessNotification(await GetResourceStringAsync("ZENDATRA.SwissPostShipping.Zones.SavedSuccessfully"));
+        NotifySuccess(await _localizationService.GetResourceAsync("ZENDATRA.SwissPostShipping.Zones.SavedSuccessfully"));
         return EmptyResponse();
     }
 
@@ -241,9 +246,9 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
     public virtual async System.Threading.Tasks.Task<IActionResult> ZoneDelete(int id)
     {
-        var zone = await cce.GetZoneByIdAsync(id);
+        var zone = await _zoneRateService.GetZoneByIdAsync(id);
         if (zone != null)
-            await cce.DeleteZoneAsync(zone);
+            await _zoneRateService.DeleteZoneAsync(zone);
 
         return new NullJsonResult();
     }
@@ -251,12 +256,12 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
     public virtual async System.Threading.Tasks.Task<IActionResult> ZoneEdit(int id)
     {
-        var zone = await cce.GetZoneByIdAsync(id);
+        var zone = await _zoneRateService.GetZoneByIdAsync(id);
         if (zone == null)
             return RedirectToAction("Configure");
 
         var model = zone.ToModel<SwissPostZoneModel>();
-        await PopulateZoneCountriesAsync(model);
+        await PrepareModelsAsync(model);
 
         return View(GetViewName("~/Plugins/MelveVo.Plugin.Shipping.SwissPostShipping/Views/SwissPostZoneEdit.cshtml"), model);
     }
@@ -266,16 +271,16 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
     public virtual async System.Threading.Tasks.Task<IActionResult> ZoneEdit(SwissPostZoneModel model, bool continueEditing)
     {
-        var zone = await cce.GetZoneByIdAsync(model.Id);
+        var zone = await _zoneRateService.GetZoneByIdAsync(model.Id);
         if (zone == null)
             return RedirectToAction("Configure");
 
         foreach (var message in await ValidateZoneAsync(model))
-            ModelState.AddModelError(string.Empty, await GetResourceStringAsync(message));
+            ModelState.AddModelError(string.Empty, await _localizationService.GetResourceAsync(message));
 
         if (!ModelState.IsValid)
         {
-            await PopulateZoneCountriesAsync(model);
+            await PrepareModelsAsync(model);
             return View(GetViewName("ZoneEdit"), model);
         }
 
@@ -286,11 +291,11 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
         zone.ZipFrom = model.ZipFrom;
         zone.ZipTo = model.ZipTo;
         zone.DisplayOrder = model.DisplayOrder;
-        await cce.UpdateZoneAsync(zone);
-        await cce.RenameZoneAsync(zone.Zone, zone.Name);
+        await _zoneRateService.UpdateZoneAsync(zone);
+        await _zoneRateService.RenameZoneAsync(zone.Zone, zone.Name);
 
-        var msg = await GetResourceStringAsync("ZENDATRA.SwissPostShipping.Zones.UpdateSuccess");
-        SuccessNotification(msg);
+        var msg = await _localizationService.GetResourceAsync("ZENDATRA.SwissPostShipping.Zones.UpdateSuccess");
+        NotifySuccess(msg);
 
         return continueEditing
             ? RedirectToAction("ZoneEdit", new { id = zone.Id })
@@ -309,24 +314,24 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
         {
             if (importratesfile == null || importratesfile.Length == 0)
             {
-                ErrorNotification(await ccm.GetResourceAsync("ZENDATRA.SwissPostShipping.Rates.File.Missing"));
+                NotifyError(await _localizationService.GetResourceAsync("ZENDATRA.SwissPostShipping.Rates.File.Missing"));
                 return EmptyResponse();
             }
 
             SwissPostImportResult result;
             await using (var stream = importratesfile.OpenReadStream())
             {
-                result = await ccf.ImportRatesAsync(stream, importratesfile.FileName, replaceRates);
+                result = await _importExportService.ImportRatesAsync(stream, importratesfile.FileName, replaceRates);
             }
 
-            await ReportImportResultAsync("importratesfile", importratesfile.FileName, result,
+            await HandleImportResultAsync("importratesfile", importratesfile.FileName, result,
                 "ZENDATRA.SwissPostShipping.Rates.Import.Success",
                 "ZENDATRA.SwissPostShipping.Rates.Import.Partial",
                 result.Count);
         }
         catch (System.Exception exc)
         {
-            await ccn.ErrorNotificationAsync(exc);
+            await _notificationService.ErrorNotificationAsync(exc);
         }
 
         return EmptyResponse();
@@ -335,7 +340,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
     public virtual async System.Threading.Tasks.Task<IActionResult> ExportRates()
     {
-        var content = await ccf.ExportRatesAsync();
+        var content = await _importExportService.ExportRatesAsync();
         return File(content, MimeTypes.TextCsv, "swisspost-rates.csv");
     }
 
@@ -345,27 +350,27 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
     public async System.Threading.Tasks.Task<IActionResult> ExtendTrial()
     {
-        var trialIsOver = !await ccx.RenewTrialPeriodAsync();
+        var trialIsOver = !await _testDataPlugin.RenewTrialPeriodAsync();
 
         if (trialIsOver)
         {
-            await SaveDebugValueAsync(ccx.GetDebug());
+            await LogInformationAsync(_testDataPlugin.GetDebug());
 
-            if (ccx.HasErrors())
+            if (_testDataPlugin.HasErrors())
             {
-                foreach (var errorMessage in ccx.GetErrors())
-                    ErrorNotification(errorMessage);
+                foreach (var errorMessage in _testDataPlugin.GetErrors())
+                    NotifyError(errorMessage);
             }
         }
         else
         {
-            SuccessNotification("Trial period renewed successfully.");
+            NotifySuccess("Trial period renewed successfully.");
         }
 
         return EmptyResponse();
     }
 
-    private static SwissPostRatePivotRowModel BuildPivotRow(decimal weight, bool perKg, PivotRowBuildContext context)
+    private static SwissPostRatePivotRowModel BuildPivotRow(decimal weight, bool perKg, IList<SwissPostRate> productRates, IList<int> zones)
     {
         var row = new SwissPostRatePivotRowModel
         {
@@ -373,9 +378,9 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
             IsPerKg = perKg
         };
 
-        foreach (var zone in context.Zones)
+        foreach (var zone in zones)
         {
-            var rate = context.ProductRates.FirstOrDefault(r => r.Zone == zone && (perKg ? r.IsPerKg : r.Weight == weight));
+            var rate = productRates.FirstOrDefault(r => r.Zone == zone && (perKg ? r.IsPerKg : r.Weight == weight));
             row.Cells.Add(new SwissPostRatePivotCellModel
             {
                 RateId = rate?.Id ?? 0,

@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using MelveVo.CommonLibrary;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Core;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Domain;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Factories;
@@ -8,6 +7,7 @@ using MelveVo.Plugin.Shipping.SwissPostShipping.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core;
+using Nop.Core.Caching;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Shipping;
 using Nop.Services.Configuration;
@@ -27,15 +27,6 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_METHODS)]
         public async Task<IActionResult> Configure(ConfigureModel model)
         {
-            var stateKeys = ModelState.Keys
-                .Where(key => key.StartsWith(nameof(model.LocalizedFormattingValues), StringComparison.OrdinalIgnoreCase) || key.StartsWith(nameof(TrackingInfo.TrackingNumber), StringComparison.OrdinalIgnoreCase))
-                .ToList();
-
-            foreach (var stateKey in stateKeys)
-            {
-                ModelState.Remove(stateKey);
-            }
-
             if (!ModelState.IsValid)
             {
                 return await Configure();
@@ -79,9 +70,9 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers
             swissPostShippingSettings.PackingType = (PackingType)model.PackingType;
             swissPostShippingSettings.PackingPackageVolume = model.PackingPackageVolume;
             swissPostShippingSettings.MinimumPackageWeight = Math.Max(model.MinimumPackageWeight, 0);
-            swissPostShippingSettings.LabelLayout = Enum.IsDefined(typeof(LabelLayoutType), model.LabelLayout) ? (LabelLayoutType)model.LabelLayout : LabelLayoutType.A4;
+            swissPostShippingSettings.LabelLayout = Enum.IsDefined(typeof(LabelLayoutType), model.LabelLayout) ? (LabelLayoutType)model.LabelLayout : LabelLayoutType.A6;
             swissPostShippingSettings.LabelFormat = Enum.IsDefined(typeof(LabelFormatType), model.LabelFormat) ? (LabelFormatType)model.LabelFormat : LabelFormatType.PDF;
-            swissPostShippingSettings.LabelResolution = Enum.IsDefined(typeof(LabelResolution), model.LabelResolution) ? (LabelResolution)model.LabelResolution : LabelResolution.DPI300;
+            swissPostShippingSettings.LabelResolution = Enum.IsDefined(typeof(LabelResolution), model.LabelResolution) ? (LabelResolution)model.LabelResolution : LabelResolution.Dpi300;
             swissPostShippingSettings.MarkShipmentAsShipped = model.MarkShipmentAsShipped;
             swissPostShippingSettings.DefaultProduct = SwissPostProducts.NormalizeLabelProduct(model.DefaultProduct);
             swissPostShippingSettings.DefaultSignature = model.DefaultSignature;
@@ -126,13 +117,23 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers
                 await localizationService.SaveLocalizedSettingAsync(swissPostShippingSettings, x => x.InternationalDescription, item.LanguageId, (item.InternationalDescription ?? string.Empty).Trim());
             }
 
-            await settingsFactory.RefreshRegisterAsync();
-
             string refreshHelper = await localizationService.GetResourceAsync("Plugins.Misc.SwissPostShipping.RefreshHelper");
-            DisplayNotification(refreshHelper, true);
+            NotifySuccess(refreshHelper);
+
+            await TestCredentialsAsync(model);
 
             return await Configure();
         }
+
+        private ShippingSettings shippingSettings => _shippingSettings;
+        private ISettingService settingService => _settingService;
+        private SwissPostShippingSettings swissPostShippingSettings => _settings;
+        private IStaticCacheManager memoryCache => _staticCacheManager;
+        private ILocalizationService localizationService => _localizationService;
+
+        private static string NormalizeUrlSetting(string url, string defaultUrl, bool appendSuffix) => NormalizeUrl(url, defaultUrl, appendSuffix);
+        private static string NormalizePickupPointServices(string value) => FormatPickupServices(value);
+        private static string NormalizePickupPointCountries(string value) => FormatCountryCodes(value);
 
         private async Task<IList<SelectListItem>> GetEnumSelectionAsync<TEnum>(int selected) where TEnum : struct, Enum
         {

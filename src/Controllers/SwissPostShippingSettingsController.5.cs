@@ -33,11 +33,11 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     private async Task<string> GetMessageAboutFreeShippingAsync (SwissPostRate rate, IList<SwissPostRate> rates)
     {
         if (!rate.IsPerKg)
-            return string.Format (await GetResourceAsync(e.a("src/MelveVo.Plugin.Shipping.SwissPostShipping/Controllers/SwissPostShippingSettingsController.cs", 15299)), SwissPostRateConverter.DisplayKilograms (rate.Weight));
+            return string.Format (await GetResourceAsync(e.a("src/MelveVo.Plugin.Shipping.SwissPostShipping/Controllers/SwissPostShippingSettingsController.cs", 15299)), SwissPostShippingDefaults.FormatNumber (rate.Weight));
 
         var productRates = rates.Where (r => r.IsPerKg);
         var kgFreeFrom = productRates.Select (r => r.Weight).DefaultIfEmpty ().Max ();
-        return string.Format (await GetResourceAsync(e.a("src/MelveVo.Plugin.Shipping.SwissPostShipping/Controllers/SwissPostShippingSettingsController.cs", 15579)), SwissPostRateConverter.DisplayKilograms (kgFreeFrom));
+        return string.Format (await GetResourceAsync(e.a("src/MelveVo.Plugin.Shipping.SwissPostShipping/Controllers/SwissPostShippingSettingsController.cs", 15579)), SwissPostShippingDefaults.FormatNumber (kgFreeFrom));
     }
 
     private async Task<string> GetResourceAsync (string key)
@@ -47,17 +47,17 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
 
     private async Task LogActivityAsync (string message)
     {
-        if (!_debugging)
+        if (!_showDebugInfo)
             return;
 
-        await _log.LogMessageAsync (message);
+        await _logger.LogMessageAsync (message);
     }
 
     private async Task LogLicenceAsync ()
     {
-        var text = await _licenceService.GetMessageAboutLicenceAsync ();
+        var text = await _testDataPlugin.GetMessageAboutLicenceAsync ();
         if (!string.IsNullOrEmpty (text))
-            LogToSystemLogAsync (text, true);
+            await LogInformationAsync (text);
     }
 
     private async Task<IList<SelectListItem>> PrepareSelectListsAsync (int selected)
@@ -78,8 +78,8 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
 
     private async Task<SwissPostRatePivotListModel> CreateRatePivotListModelAsync ()
     {
-        var rates = await _rateService.GetAllRatesAsync ();
-        var zoneNames = await _rateService.GetZoneNamesAsync ();
+        var rates = await _zoneRateService.GetAllRatesAsync ();
+        var zoneNames = await _zoneRateService.GetZoneNamesAsync ();
         var model = new SwissPostRatePivotListModel {
             PrimaryStoreCurrencyCode = (await _currencyService.GetCurrencyByIdAsync (_currencySettings.PrimaryStoreCurrencyId))?.CurrencyCode
         };
@@ -103,10 +103,10 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
             var regularWeights = productRates.Where (rate => !rate.IsPerKg).Select (rate => rate.Weight).Distinct ().OrderBy (weight => weight).ToList ();
             productModel.MaxWeight = regularWeights.LastOrDefault ();
             foreach (var weight in regularWeights)
-                productModel.Rows.Add (CreateRatePivotRowModel (weight, false, productRates, zones));
+                productModel.Rows.Add (BuildPivotRow (weight, false, productRates, zones));
 
             if (productRates.Any (rate => rate.IsPerKg))
-                productModel.Rows.Add (CreateRatePivotRowModel (decimal.Zero, true, productRates, zones));
+                productModel.Rows.Add (BuildPivotRow (decimal.Zero, true, productRates, zones));
 
             model.Pivots.Add (productModel);
         }

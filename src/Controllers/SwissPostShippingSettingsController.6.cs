@@ -13,7 +13,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
 
     private async Task<IList<SelectListItem>> GetAvailableZonesAsync(int selected)
     {
-        var zoneNames = await _zoneService.GetZoneNamesAsync();
+        var zoneNames = await _zoneRateService.GetZoneNamesAsync();
         var values = zoneNames.Keys.ToList();
         if (selected > 0 && !values.Contains(selected))
             values.Add(selected);
@@ -35,9 +35,9 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
 
     private async Task PrepareModelsAsync(SwissPostZoneModel model)
     {
-        model.AvailableCountries = await GetAvailableCountriesAsync(model.CountryId);
+        model.AvailableCountries = await PrepareSelectListsAsync(model.CountryId);
 
-        var zoneNames = await _zoneService.GetZoneNamesAsync();
+        var zoneNames = await _zoneRateService.GetZoneNamesAsync();
         model.AvailableZoneNames = zoneNames.Values
             .Where(name => !string.IsNullOrWhiteSpace(name))
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -56,8 +56,8 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
         if (result.Success)
         {
             var format = await _localizationService.GetResourceAsync(successResource);
-            SuccessNotification(string.Format(format, successArgs), true);
-            await WriteLogAsync($"{what} imported from '{fileName}': {result.Count}");
+            NotifySuccess(string.Format(format, successArgs), true);
+            await LogInformationAsync($"{what} imported from '{fileName}': {result.Count}");
             return;
         }
 
@@ -65,8 +65,8 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
         if (result.Errors.Count > 10)
             errors.Add($"And {result.Errors.Count - 10} more.");
         var notice = await _localizationService.GetResourceAsync(failedResource);
-        ErrorNotification(System.Net.WebUtility.HtmlEncode(notice) + ", " + string.Join(", ", errors), false);
-        await WriteLogAsync($"{what} import from '{fileName}' failed: " + string.Join(", ", result.Errors));
+        NotifyError(System.Net.WebUtility.HtmlEncode(notice) + ", " + string.Join(", ", errors), false);
+        await LogInformationAsync($"{what} import from '{fileName}' failed: " + string.Join(", ", result.Errors));
     }
 
     #endregion

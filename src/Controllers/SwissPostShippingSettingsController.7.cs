@@ -20,10 +20,10 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers;
 
 public partial class SwissPostShippingSettingsController : BaseAdminController
 {
-    [HttpPost]
-    [AuthorizeAdmin]
-    [AutoValidateAntiforgeryToken]
-    public async Task<IActionResult> Configure(ConfigureModel model)
+    /// <summary>
+    /// Tests the saved credentials: a fresh token and a test label, and with pickup points on, a pickup-point search.
+    /// </summary>
+    private async Task TestCredentialsAsync(ConfigureModel model)
     {
         var settings = new SwissPostShippingSettings
         {
@@ -39,9 +39,9 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
             PickupPointsEnabled  = model.PickupPointsEnabled,
             LabelLayout          = Enum.IsDefined(typeof(LabelLayoutType), model.LabelLayout)  ? (LabelLayoutType)model.LabelLayout  : default,
             LabelFormat          = Enum.IsDefined(typeof(LabelFormatType), model.LabelFormat)  ? (LabelFormatType)model.LabelFormat  : default,
-            LabelResolution      = Enum.IsDefined(typeof(LabelResolution), model.LabelResolution) ? (LabelResolution)model.LabelResolution : LabelResolution.Resolution_300,
+            LabelResolution      = Enum.IsDefined(typeof(LabelResolution), model.LabelResolution) ? (LabelResolution)model.LabelResolution : LabelResolution.Dpi300,
             PrintPreview         = true,
-            showDebugInfo        = _swissPostShippingSettings.showDebugInfo
+            showDebugInfo        = _settings.showDebugInfo
         };
 
         // Resolve shipper address + company info
@@ -57,21 +57,21 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
         {
             SwissPostOAuthClient.InvalidateToken();
             var testSusaNr = await _swissPostClient.TestLabelAsync(settings, shippingOrigin, companyName);
-            _swissPostShippingSettings.ClientId         = settings.ClientId;
-            _swissPostShippingSettings.ClientSecret     = settings.ClientSecret;
-            _swissPostShippingSettings.FrankingLicense  = settings.FrankingLicense;
+            _settings.ClientId         = settings.ClientId;
+            _settings.ClientSecret     = settings.ClientSecret;
+            _settings.FrankingLicense  = settings.FrankingLicense;
 
-            await _settingService.SaveSettingAsync(_swissPostShippingSettings, x => x.ClientId);
-            await _settingService.SaveSettingAsync(_swissPostShippingSettings, x => x.ClientSecret);
-            await _settingService.SaveSettingAsync(_swissPostShippingSettings, x => x.FrankingLicense);
+            await _settingService.SaveSettingAsync(_settings, x => x.ClientId);
+            await _settingService.SaveSettingAsync(_settings, x => x.ClientSecret);
+            await _settingService.SaveSettingAsync(_settings, x => x.FrankingLicense);
             await _settingService.ClearCacheAsync();
             await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
-            WriteSuccessNotification(string.Format(
-                await GetLocaleStringAsync(SwissPostShippingDefaults.Locales.Label_ClientSusa),
+            NotifySuccess(string.Format(
+                await _localizationService.GetResourceAsync(SwissPostShippingDefaults.Locales.Label_ClientSusa),
                 settings.ClientId, settings.FrankingLicense), true);
 
-            await SaveLogAsync($"Credentials validated — Client SUSA: {settings.ClientId}, SUSAnr (test label): {testSusaNr}. Settings saved.");
+            await LogInformationAsync($"Credentials validated — Client SUSA: {settings.ClientId}, SUSAnr (test label): {testSusaNr}. Settings saved.");
 
             if (settings.PickupPointsEnabled)
             {
@@ -82,23 +82,23 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
                     var count = await _swissPostClient.TestPickupPointsAsync(settings, zip, city);
                     if (count > 0)
                     {
-                        WriteSuccessNotification(string.Format(
-                            await GetLocaleStringAsync(SwissPostShippingDefaults.Locales.Label_PoPointsValidated),
+                        NotifySuccess(string.Format(
+                            await _localizationService.GetResourceAsync(SwissPostShippingDefaults.Locales.Label_PoPointsValidated),
                             count, zip, city), true);
                     }
                     else
                     {
                         _notificationService.WarningNotification(string.Format(
-                            await GetLocaleStringAsync(SwissPostShippingDefaults.Locales.Label_PoPointsValidatedNone),
+                            await _localizationService.GetResourceAsync(SwissPostShippingDefaults.Locales.Label_PoPointsValidatedNone),
                             zip, city), true);
                     }
                 }
                 catch (Exception ppEx)
                 {
-                    await SaveLogAsync(string.Concat("Pickup points test failed: ", ppEx.Message));
+                    await LogInformationAsync(string.Concat("Pickup points test failed: ", ppEx.Message));
                     _notificationService.WarningNotification(string.Concat(
                         string.Format(
-                            await GetLocaleStringAsync(SwissPostShippingDefaults.Locales.Label_PoPointsValidatedNone),
+                            await _localizationService.GetResourceAsync(SwissPostShippingDefaults.Locales.Label_PoPointsValidatedNone),
                             zip, city),
                         " — ",
                         ppEx.Message), true);
@@ -107,12 +107,10 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
         }
         catch (Exception testEx)
         {
-            await SaveLogAsync(string.Concat("Credentials validation failed: ", testEx.Message));
-            WriteErrorNotification(string.Format(
-                await GetLocaleStringAsync(SwissPostShippingDefaults.Locales.Label_CredentialsValidationFailed),
+            await LogInformationAsync(string.Concat("Credentials validation failed: ", testEx.Message));
+            NotifyError(string.Format(
+                await _localizationService.GetResourceAsync(SwissPostShippingDefaults.Locales.Label_CredentialsValidationFailed),
                 testEx.Message), true);
         }
-
-        return await Configure();
     }
 }

@@ -17,13 +17,13 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
 
         var product = SwissPostProducts.NormalizeProduct(model.Product);
         if (product == null)
-            errors.Add(await LocalizeAsync("Admin.Plugins.MelveVo.SwissPostShipping.Rates.Product.Invalid"));
+            errors.Add(await _localizationService.GetResourceAsync("Admin.Plugins.MelveVo.SwissPostShipping.Rates.Product.Invalid"));
         else
             model.Product = product;
 
         var zoneNames = await _zoneRateService.GetZoneNamesAsync();
         if (model.Zone <= 0 || !zoneNames.ContainsKey(model.Zone))
-            errors.Add(string.Format(await LocalizeAsync("Admin.Plugins.MelveVo.SwissPostShipping.Rates.Zone.Invalid"), model.Zone));
+            errors.Add(string.Format(await _localizationService.GetResourceAsync("Admin.Plugins.MelveVo.SwissPostShipping.Rates.Zone.Invalid"), model.Zone));
 
         model.Weight = Math.Max(model.Weight, decimal.Zero);
         model.Price = Math.Max(model.Price, decimal.Zero);
@@ -32,7 +32,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
         {
             var existing = await _zoneRateService.GetRateAsync(product, model.Zone, model.Weight);
             if (existing != null && existing.Id != excludeRateId)
-                errors.Add(string.Format(await LocalizeAsync("Admin.Plugins.MelveVo.SwissPostShipping.Rates.Duplicate"),
+                errors.Add(string.Format(await _localizationService.GetResourceAsync("Admin.Plugins.MelveVo.SwissPostShipping.Rates.Duplicate"),
                     SwissPostProducts.GetDisplayName(product), model.Zone));
         }
 

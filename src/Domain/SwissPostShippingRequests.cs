@@ -20,7 +20,7 @@ public class GetShippingRateRequest
 {
     public int StoreId { get; set; }
     public bool ShowAllRates { get; set; }
-    public List<NopShipmentPackage> Items { get; set; } = [];
+    public IList<NopShipmentPackage> Items { get; set; } = [];
     public Customer Customer { get; set; }
     public Address ShippingAddress { get; set; }
     public Warehouse WarehouseFrom { get; set; }

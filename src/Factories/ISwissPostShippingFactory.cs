@@ -7,7 +7,6 @@ using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
 using Nop.Services.Shipping;
 using Nop.Core;
-using AutoMapper;
 
 namespace MelveVo.Plugin.Shipping.SwissPostShipping.Factories;
 

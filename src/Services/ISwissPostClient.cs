@@ -26,7 +26,7 @@ public interface ISwissPostClient
     /// Returns the weight unit, the dimension unit and the currency together as one tuple for a
     /// single store. The prepare step above takes no store argument.
     /// </summary>
-    Task<(MeasureWeight measureWeight, MeasureDimension measureDimension, Currency nopCurrency)> GetMeasureValuesAsync(int storeId);
+    Task<(MeasureWeight MeasureWeight, MeasureDimension MeasureDimension, Currency BaseCurrency)> GetMeasureValuesAsync(int storeId);
     /// <summary>
     /// Turns the request's package items into a list of packages, guided by the packing type, the
     /// customer and the checkout attributes XML.
@@ -64,7 +64,7 @@ public interface ISwissPostClient
     /// <summary>
     /// Returns an author and authorKey pair for the customer, the address and the named service.
     /// </summary>
-    Task<(string author, string authorKey)> RegisterPickPostUserAsync(
+    Task<(string Id, string Verified)> RegisterPickPostUserAsync(
         Customer customer, Address address, string service);
     Task<GetShippingLabelResponse> GetShippingLabelAsync(GetShippingLabelRequest createLabelRequest);
     Task<GetReturnLabelResponse> GetReturnLabelAsync(GetReturnLabelRequest createLabelRequest);

@@ -19,7 +19,7 @@ public partial class SwissPostClient : ISwissPostClient
     /// </summary>
     /// <param name="shippingRateRequest">Shipping rate request</param>
     /// <returns>Represents a response of getting shipping rate</returns>
-    public async Task<GetShippingRateResponse> GetShippingRateAsync(GetShippingRateRequest shippingRateRequest)
+    public virtual async Task<GetShippingRateResponse> GetShippingRatesAsync(GetShippingRateRequest shippingRateRequest)
     {
         if (shippingRateRequest == null)
             throw new ArgumentNullException(nameof(shippingRateRequest));
@@ -28,7 +28,7 @@ public partial class SwissPostClient : ISwissPostClient
 
         // Resolve country ISO and zip from shipping address
         var country = shippingRateRequest.ShippingAddress is not null
-            ? await countryService.GetCountryByAddressAsync(shippingRateRequest.ShippingAddress)
+            ? await _countryService.GetCountryByAddressAsync(shippingRateRequest.ShippingAddress)
             : null;
 
         var countryIso = country?.TwoLetterIsoCode ?? string.Empty;
@@ -36,7 +36,7 @@ public partial class SwissPostClient : ISwissPostClient
 
         // Resolve the delivery zone of the destination
         var destinationDeliveryZone = country is not null
-            ? await swissPostService.ResolveZoneAsync(country.Id, zip)
+            ? await _zoneRateService.ResolveZoneAsync(country.Id, zip)
             : null;
 
         // Use the cart items; if there are none, use a single package of 0.1 kg
@@ -51,13 +51,13 @@ public partial class SwissPostClient : ISwissPostClient
 
         foreach (var productCode in SwissPostProducts.AllProducts.Keys)
         {
-            if (!IsProductEnabled(productCode) && !shippingRateRequest.ShowAllRates)
+            if (!IsModuleEnabled(productCode) && !shippingRateRequest.ShowAllRates)
                 continue;
 
             var (rawRate, isBulky) = (null as decimal?, false);
 
             if (destinationDeliveryZone.HasValue)
-                (rawRate, isBulky) = await CalculateRateAsync(productCode, destinationDeliveryZone.Value, items);
+                (rawRate, isBulky) = await CalculateRateAsync(items, productCode, destinationDeliveryZone.Value);
 
             if (!rawRate.HasValue && !shippingRateRequest.ShowAllRates)
                 continue;
@@ -83,13 +83,13 @@ public partial class SwissPostClient : ISwissPostClient
                 : $"No DeliveryZone found for country {countryIso}, zip {zip} — please check your zone assignments.");
         }
 
-        if (debugMode)
+        if (showDebugInfo)
         {
             var sb = new StringBuilder();
             sb.AppendLine($"OPC-Rate: country {countryIso}, zip {zip}, zone {destinationDeliveryZone?.ToString() ?? string.Empty}, weight {SwissPostShippingDefaults.FormatNumber(totalWeightKg)} kg, packages {items.Count}");
             foreach (var rate in result.ShippingRates)
                 sb.AppendLine($"  ProductCode={rate.ProductCode}, Name={rate.Name}, Rate={rate.Rate}, HasRate={rate.HasRate}, IsBulky={rate.IsBulky}");
-            await LogDebugAsync(sb.ToString());
+            await LogMessageAsync(sb.ToString());
         }
 
         return result;

@@ -12,16 +12,12 @@ using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
-using Nop.Core.Domain.Logging;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
 using Nop.Services.Attributes;
 using Nop.Services.Catalog;
 using Nop.Services.Directory;
-using Nop.Services.Measures;
 using Nop.Services.Shipping;
-using Nop.Services.Tax;
-using Nop.Web.Framework.UI;
 
 namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
 {
@@ -41,17 +37,17 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
         {
             var response = new GetShippingOptionResponse();
 
-            var licenseStatus = LicenseStatus.Valid;
+            var licenseStatus = LicenseStatus.Unregistered;
 
             try
             {
-                licenseStatus = await _swissPostLicenseManager.GetLicenseStatusAsync();
+                licenseStatus = await _vsn.GetLicenseStatusAsync();
             }
             catch (Exception exception)
             {
                 try
                 {
-                    await _swissPostLogger.ErrorAsync(exception.Message, exception);
+                    await _zendatraLogger.ErrorAsync(exception.Message, exception);
                 }
                 catch
                 {
@@ -61,7 +57,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
 
             if (licenseStatus is LicenseStatus.Expired or LicenseStatus.TrialExpired)
             {
-                await AddGeneralMessageAsync($"Swiss Post shipping option quote skipped because license status is {licenseStatus}.");
+                await LogMessageAsync($"Swiss Post shipping option quote skipped because license status is {licenseStatus}.");
                 return response;
             }
 
@@ -107,7 +103,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
 
             var isPickupDestinationEligible = pickupRestrictionMessage == null;
 
-            var rateResponse = await GetShippingRateAsync(rateRequest);
+            var rateResponse = await GetShippingRatesAsync(rateRequest);
             if (rateResponse.Success)
             {
                 foreach (var rate in rateResponse.ShippingRates)
@@ -150,7 +146,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
             if (response.ShippingOptions.Any())
                 response.Errors.Clear();
 
-            if (_logDiagnostics)
+            if (showDebugInfo)
             {
                 var sb = new StringBuilder();
                 sb.AppendLine("Swiss Post shipping options request:");
@@ -168,7 +164,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
                 {
                     sb.AppendLine($"Option={option.Name}, Rate={option.Rate}");
                 }
-                await AddGeneralMessageAsync(sb.ToString());
+                await LogMessageAsync(sb.ToString());
             }
 
             return response;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Shipping.SwissPostShipping.API;
-using MelveVo.Plugin.Shipping.SwissPostShipping.API.Models;
-using MelveVo.Plugin.Shipping.SwissPostShipping.Configuration;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Domain;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
@@ -20,13 +18,11 @@ using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
 using Nop.Services.Events;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
 using Nop.Services.Shipping;
 using Nop.Services.Shipping.Tracking;
-using Nop.Services.Tax;
 using System.Net;
 using System.Security.Cryptography;
 
@@ -64,7 +60,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
             };
 
             var weight = await _shippingService.GetTotalWeightAsync(request, includeCheckoutAttributes: false, ignoreFreeShippedItems: true);
-            var attributeWeight = await ParseWeightFromXmlAsync(checkoutAttributesXml);
+            var attributeWeight = await GetEstimatedStickersWeightAsync(checkoutAttributesXml);
             var totalWeightInGrams = weight + attributeWeight;
             var convertedWeight = await _measureService.ConvertFromPrimaryMeasureWeightAsync(totalWeightInGrams, _measureWeight);
             var roundedWeight = Math.Ceiling(convertedWeight * 10) / 10; // Round up to the nearest tenth
@@ -83,7 +79,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
         {
             try
             {
-                return (await _workContext.GetWorkingLanguageAsync())?.LanguageCulture;
+                return (await WorkContext.GetWorkingLanguageAsync())?.LanguageCulture;
             }
             catch
             {
@@ -94,7 +90,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
         public async Task<T> SafeRequestAsync<T>(SwissPostShippingSettings settings, Func<string, Task<T>> action)
         {
             //create a client for authentication requests
-            var authenticationClient = new SwissPostOAuthClient(_httpClientFactory, settings);
+            var authenticationClient = new SwissPostOAuthClient(CreateHttpClient(), settings, GetTrackingScope(settings));
 
             //get token
             var token = await authenticationClient.GetAccessTokenAsync();
@@ -116,7 +112,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
                     throw new NopException(string.Format(ERROR_API + "An error occurred while sending the request: {0} ({1})", response.StatusDescription, response.StatusCode), webException);
 
                 //otherwise, try to get a new token again
-                authenticationClient.RemoveAccessToken();
+                SwissPostOAuthClient.InvalidateToken();
                 token = await authenticationClient.GetAccessTokenAsync();
                 return await action(token);
             }
@@ -124,10 +120,15 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
 
         #region Utilities
 
+        private const string ERROR_API = "Swiss Post API: ";
+        private const string WEIGHT_KG_SYSTEM_KEYWORD = "kg";
+        private const string MEASURE_HEIGHT_SYSTEM_KEYWORD = "cm";
+        private const string INCHE_HEIGHT_SYSTEM_KEYWORD = "inches";
+
         private async Task LogMessageAsync(string message)
         {
-            if (_isDebug)
-                await _logger.LogMessageAsync(message);
+            if (showDebugInfo)
+                await _zendatraLogger.LogMessageAsync(message);
         }
 
         private async Task CreateOrUpdateShippedPickedUpOrderAsync(Order order, Shipment shipment, bool notifyCustomer)
@@ -154,10 +155,10 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
             _measureWeight = await _measureService.GetMeasureWeightBySystemKeywordAsync(WEIGHT_KG_SYSTEM_KEYWORD)
                 ?? throw new NopException(ERROR_API + "Measure weight could not be loaded");
 
-            _measureHeight = await _measureService.GetMeasureDimensionBySystemKeywordAsync(MEASURE_HEIGHT_SYSTEM_KEYWORD)
+            _measureDimension = await _measureService.GetMeasureDimensionBySystemKeywordAsync(MEASURE_HEIGHT_SYSTEM_KEYWORD)
                 ?? await _measureService.GetMeasureDimensionBySystemKeywordAsync(INCHE_HEIGHT_SYSTEM_KEYWORD);
 
-            if (_measureHeight == null)
+            if (_measureDimension == null)
             {
                 var measureService = _measureService;
                 var newHeight = new MeasureDimension
@@ -169,13 +170,13 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
                 };
 
                 await measureService.InsertMeasureDimensionAsync(newHeight);
-                _measureHeight = await _measureService.GetMeasureDimensionBySystemKeywordAsync(INCHE_HEIGHT_SYSTEM_KEYWORD);
+                _measureDimension = await _measureService.GetMeasureDimensionBySystemKeywordAsync(INCHE_HEIGHT_SYSTEM_KEYWORD);
             }
 
-            if (_measureHeight == null)
+            if (_measureDimension == null)
                 throw new NopException(ERROR_API + "Measure Height 'cm' could not be loaded");
 
-            _primaryStoreCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
+            _baseCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
         }
 
         #endregion

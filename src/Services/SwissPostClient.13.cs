@@ -1,3 +1,4 @@
+using MelveVo.Plugin.Shipping.SwissPostShipping.API;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Core;
 using MelveVo.Plugin.Shipping.SwissPostShipping.Domain;
 using Nop.Core;
@@ -6,9 +7,7 @@ using Nop.Core.Configuration;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Shipping;
-using Nop.Core.Domain.Tax;
 using Nop.Core.Infrastructure;
-using Nop.Services.Authentication.External;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Directory;
@@ -41,12 +40,12 @@ public partial class SwissPostClient : ISwissPostClient
     {
         var packages = packingType switch
         {
-            PackingType.PackByVolume => await PackByVolumeAsync(packageItems, customer, checkoutAttributesXml),
-            PackingType.PackByOneItemPerPackage => await PackByOneItemPerPackageAsync(packageItems, customer, checkoutAttributesXml),
-            _ => await PackByDimensionsAsync(packageItems, customer, checkoutAttributesXml)
+            PackingType.PackByVolume => await GetPackageAsync(packageItems, customer, checkoutAttributesXml),
+            PackingType.PackByOneItemPerPackage => await GetShipmentPackagesByOnePackageItemPerPackageAsync(packageItems, customer, checkoutAttributesXml),
+            _ => await GetShipmentPackageByWholeOrderAsync(packageItems, customer, checkoutAttributesXml)
         };
 
-        if (verboseLogging)
+        if (showDebugInfo)
         {
             var summary = new StringBuilder();
             summary.AppendLine("Calculated shipment packages:");
@@ -58,7 +57,7 @@ public partial class SwissPostClient : ISwissPostClient
                     $"  package {package.Width}x{package.Length}x{package.Height} cm, {package.Weight} kg, bulky={SwissPostShippingDefaults.IsBulky(package.Length, package.Width, package.Height)}");
             }
 
-            await LogInformationAsync(summary.ToString());
+            await LogMessageAsync(summary.ToString());
         }
 
         return packages.ToList();
@@ -78,21 +77,21 @@ public partial class SwissPostClient : ISwissPostClient
             if (SwissPostShippingDefaults.IsBulky(package.Length, package.Width, package.Height))
             {
                 heaviestBand = true;
-                var heaviestBandLimit = await _swissPostRateService.GetHeaviestBandAsync(productCode, zone);
+                var heaviestBandLimit = await _zoneRateService.GetHeaviestBandAsync(productCode, zone);
                 if (heaviestBandLimit != null && package.Weight <= heaviestBandLimit.Weight)
                 {
                     total += heaviestBandLimit.Price;
                 }
                 else
                 {
-                    var heaviestBandRate = await _swissPostRateService.FindRateAsync(productCode, zone, package.Weight);
+                    var heaviestBandRate = await _zoneRateService.FindRateAsync(productCode, zone, package.Weight);
 
                     if (heaviestBandRate == null)
                     {
                         return (null, heaviestBand);
                     }
 
-                    total += _swissPostRateService.CalculatePrice(heaviestBandRate, package.Weight);
+                    total += _zoneRateService.CalculatePrice(heaviestBandRate, package.Weight);
                 }
 
                 var surcharge = SwissPostProducts.IsDomestic(productCode)
@@ -102,13 +101,13 @@ public partial class SwissPostClient : ISwissPostClient
             }
             else
             {
-                var rate = await _swissPostRateService.FindRateAsync(productCode, zone, package.Weight);
+                var rate = await _zoneRateService.FindRateAsync(productCode, zone, package.Weight);
                 if (rate == null)
                 {
                     return (null, heaviestBand);
                 }
 
-                total += _swissPostRateService.CalculatePrice(rate, package.Weight);
+                total += _zoneRateService.CalculatePrice(rate, package.Weight);
             }
         }
 
@@ -178,24 +177,38 @@ public partial class SwissPostClient : ISwissPostClient
             string.Join(
                 ":",
                 SwissPostShippingDefaults.PickupPointsCacheKeyPrefix,
-                NormalizeCachePart(_swissPostShippingSettings.ClientId),
+                GetHash(_swissPostShippingSettings.ClientId),
                 (countryCode ?? string.Empty).ToUpperInvariant(),
                 (postalCode ?? string.Empty).ToUpperInvariant(),
                 (city ?? string.Empty).ToUpperInvariant(),
-                NormalizeCachePart(street),
+                GetHash(street),
                 service,
                 maxResults.ToString(CultureInfo.InvariantCulture)))
         {
             CacheTime = SwissPostShippingDefaults.PickupPointCacheMinutes
         };
 
-        return await _staticCacheManager.GetAsync(cacheKey, async () => await GetPickupPointsInternalAsync(
+        return await StaticCacheManager.GetAsync(cacheKey, async () => await GetPickupPointsInternalAsync(
             countryCode,
             postalCode,
             city,
             street,
             service,
             maxResults));
+    }
+    private async Task<IList<SwissPostPickupPoint>> GetPickupPointsInternalAsync(
+        string countryCode,
+        string postalCode,
+        string city,
+        string street,
+        string service,
+        int maxResults)
+    {
+        var request = BuildLocationPointsRequest(countryCode, postalCode, city, street, service);
+        var points = await GetTrackingAccessTokenResultAsync(_swissPostShippingSettings,
+            token => new SwissPostPickPostClient(CreateHttpClient(), _swissPostShippingSettings, token).GetPointsAsync(request));
+
+        return ConvertPoints(points, service, maxResults);
     }
     #endregion Pickup points
 }

@@ -33,22 +33,22 @@ public partial class SwissPostClient : ISwissPostClient
         if (order == null)
             return null;
 
-        var id = (await tk.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupPointId))?.Trim();
+        var id = (await _genericAttributeService.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupPointId))?.Trim();
         if (string.IsNullOrWhiteSpace(id))
             return null;
 
-        var service = (await tk.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupPointService))?.Trim();
+        var service = (await _genericAttributeService.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupPointService))?.Trim();
 
         return new SwissPostSelectedPickupPoint
         {
             Id = $"{service}-{id}",
             PpNumber = id,
             Service = service,
-            Name = (await tk.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupPointName))?.Trim(),
-            Zip = (await tk.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupPointZip))?.Trim(),
-            City = (await tk.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupPointCity))?.Trim(),
-            UserId = (await tk.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupUserId))?.Trim(),
-            Verified = (await tk.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupUserVerified))?.Trim()
+            Name = (await _genericAttributeService.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupPointName))?.Trim(),
+            Zip = (await _genericAttributeService.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupPointZip))?.Trim(),
+            City = (await _genericAttributeService.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupPointCity))?.Trim(),
+            UserId = (await _genericAttributeService.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupUserId))?.Trim(),
+            Verified = (await _genericAttributeService.GetAttributeAsync<string>(order, SwissPostShippingDefaults.GenericAttributePickupUserVerified))?.Trim()
         };
     }
 
@@ -63,13 +63,13 @@ public partial class SwissPostClient : ISwissPostClient
         if (order == null)
             return;
 
-        await tk.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupPointId, point?.PpNumber?.Trim() ?? string.Empty);
-        await tk.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupPointName, point?.Name?.Trim() ?? string.Empty);
-        await tk.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupPointService, point?.Service?.Trim() ?? string.Empty);
-        await tk.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupPointZip, point?.Zip?.Trim() ?? string.Empty);
-        await tk.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupPointCity, point?.City?.Trim() ?? string.Empty);
-        await tk.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupUserId, point?.UserId?.Trim() ?? string.Empty);
-        await tk.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupUserVerified, point?.Verified?.Trim() ?? string.Empty);
+        await _genericAttributeService.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupPointId, point?.PpNumber?.Trim() ?? string.Empty);
+        await _genericAttributeService.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupPointName, point?.Name?.Trim() ?? string.Empty);
+        await _genericAttributeService.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupPointService, point?.Service?.Trim() ?? string.Empty);
+        await _genericAttributeService.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupPointZip, point?.Zip?.Trim() ?? string.Empty);
+        await _genericAttributeService.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupPointCity, point?.City?.Trim() ?? string.Empty);
+        await _genericAttributeService.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupUserId, point?.UserId?.Trim() ?? string.Empty);
+        await _genericAttributeService.SaveAttributeAsync(order, SwissPostShippingDefaults.GenericAttributePickupUserVerified, point?.Verified?.Trim() ?? string.Empty);
     }
 
     /// <summary>
@@ -132,7 +132,7 @@ public partial class SwissPostClient : ISwissPostClient
         {
             var intervals = day.Day?.OpeningIntervals
                 ?.Where(interval => !string.IsNullOrWhiteSpace(interval?.From))
-                .Select(interval => $"{ug(interval.From)}-{ug(interval.To)}")
+                .Select(interval => $"{NormalizeOpeningTime(interval.From)}-{NormalizeOpeningTime(interval.To)}")
                 .ToList();
             if (intervals != null && intervals.Any())
                 result.Add($"{day.Date.Value.ToString("ddd", CultureInfo.InvariantCulture)}: {string.Join(", ", intervals)}");
@@ -183,10 +183,10 @@ public partial class SwissPostClient : ISwissPostClient
         };
     }
 
-    private static IList<SwissPostPickupPoint> ConvertPoints(IList<SwissPostPoint> points, string service)
+    private static IList<SwissPostPickupPoint> ConvertPoints(IList<SwissPostPoint> points, string service, int maxResults)
     {
         var result = new List<SwissPostPickupPoint>();
-        foreach (var point in points ?? new List<SwissPostPoint>())
+        foreach (var point in (points ?? new List<SwissPostPoint>()).Take(maxResults))
         {
             if (string.IsNullOrWhiteSpace(point?.PpNumber))
                 continue;
@@ -221,25 +221,25 @@ public partial class SwissPostClient : ISwissPostClient
     public virtual async Task<IList<SwissPostPickupPoint>> GetPickupPointListAsync(string countryCode, string postalCode, string city, string street = null)
     {
         var result = new List<SwissPostPickupPoint>();
-        if (!tw.PickupPointsEnabled)
+        if (!_swissPostShippingSettings.PickupPointsEnabled)
             return result;
 
         countryCode = (countryCode ?? string.Empty).Trim().ToUpperInvariant();
         postalCode = (postalCode ?? string.Empty).Trim();
         city = (city ?? string.Empty).Trim();
 
-        if (!countryCode.Any() || !SwissPostZoneRateService.IsCountryAllowed(tw.PickupPointCountries, countryCode))
+        if (!countryCode.Any() || !SwissPostZoneRateService.IsCountryAllowed(_swissPostShippingSettings.PickupPointCountries, countryCode))
             return result;
 
         if (!postalCode.Any())
             return result;
 
-        var maxResults = tw.PickupPointsMaxNumber > 0
-            ? Math.Min(tw.PickupPointsMaxNumber, SwissPostShippingDefaults.MaxPickupPointsNumber)
+        var maxResults = _swissPostShippingSettings.PickupPointsMaxNumber > 0
+            ? Math.Min(_swissPostShippingSettings.PickupPointsMaxNumber, SwissPostShippingDefaults.MaxPickupPointsNumber)
             : SwissPostShippingDefaults.DefaultPickupPointsNumber;
         var pointsByService = new List<IList<SwissPostPickupPoint>>();
-        foreach (var service in SwissPostShippingDefaults.ParsePickupServices(tw.PickupPointServices))
-            pointsByService.Add(await GetPickupPointsForServiceAsync(countryCode, postalCode, city, street, service, maxResults));
+        foreach (var service in SwissPostShippingDefaults.ParsePickupServices(_swissPostShippingSettings.PickupPointServices))
+            pointsByService.Add(await GetPickupPointsAsync(countryCode, postalCode, city, street, service, maxResults));
 
         var seenPointIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         for (var index = 0; result.Count < maxResults && pointsByService.Any(list => list.Count > index); index++)
@@ -254,7 +254,7 @@ public partial class SwissPostClient : ISwissPostClient
             }
         }
 
-        await a($"MyPOST/PickPost: location lookup for {countryCode}, ZIP {postalCode}, city {city}, points returned: {result.Count}");
+        await LogMessageAsync($"MyPOST/PickPost: location lookup for {countryCode}, ZIP {postalCode}, city {city}, points returned: {result.Count}");
 
         return result;
     }
@@ -264,7 +264,7 @@ public partial class SwissPostClient : ISwissPostClient
         if (address == null)
             throw new ArgumentNullException(nameof(address));
 
-        var country = await tg.GetCountryByAddressAsync(address);
+        var country = await _countryService.GetCountryByAddressAsync(address);
         var (street, houseNumber) = SwissPostShippingDefaults.SplitStreet(address.Address1);
         var gender = (customer?.Gender ?? string.Empty).Trim().ToUpperInvariant();
         var email = string.IsNullOrWhiteSpace(address.Email) ? customer?.Email : address.Email;
@@ -274,9 +274,9 @@ public partial class SwissPostClient : ISwissPostClient
             UserDetails = new SwissPostPickPostUserDetails
             {
                 Gender = gender == "M" ? "MR" : gender == "F" ? "MRS" : null,
-                FirstName = e(string.IsNullOrWhiteSpace(address.FirstName) ? customer?.FirstName : address.FirstName, 35),
-                LastName = e(string.IsNullOrWhiteSpace(address.LastName) ? customer?.LastName : address.LastName, 35),
-                Language = SwissPostShippingDefaults.GetLabelLanguage(await k())
+                FirstName = TruncateField(string.IsNullOrWhiteSpace(address.FirstName) ? customer?.FirstName : address.FirstName, 35),
+                LastName = TruncateField(string.IsNullOrWhiteSpace(address.LastName) ? customer?.LastName : address.LastName, 35),
+                Language = SwissPostShippingDefaults.GetLabelLanguage(await GetShopLanguageCodeAsync())
             },
             Address = new SwissPostPickPostAddress
             {
@@ -295,18 +295,18 @@ public partial class SwissPostClient : ISwissPostClient
             Notification = new SwissPostPickPostNotification
             {
                 NotifyMode = "EMAIL",
-                Email = f(email)
+                Email = NormalizeOptionalField(email)
             },
             Service = string.Equals(service, SwissPostShippingDefaults.PickupServiceMyPost24, StringComparison.OrdinalIgnoreCase)
                 ? SwissPostShippingDefaults.PickupServiceMyPost24
                 : SwissPostShippingDefaults.PickupServicePickPost
         };
 
-        var answer = await d<SwissPostPickPostUserResponse>(tw, token => new SwissPostPickPostClient(b(), tw, token).CreateUserAsync(body));
+        var answer = await GetTrackingAccessTokenResultAsync<SwissPostPickPostUserResponse>(_swissPostShippingSettings, token => new SwissPostPickPostClient(CreateHttpClient(), _swissPostShippingSettings, token).CreateUserAsync(body));
         if (string.IsNullOrWhiteSpace(answer?.Id))
             throw new NopException("P.o.Net API 1.5 did not return MyPOST/PickPost user ID.");
 
-        await a($"MyPOST/PickPost: registered user {customer?.Id} for service {body.Service}, userId {answer.Id}, verified {answer.Verified}");
+        await LogMessageAsync($"MyPOST/PickPost: registered user {customer?.Id} for service {body.Service}, userId {answer.Id}, verified {answer.Verified}");
 
         return (answer.Id.Trim(), answer.Verified?.Trim());
     }

@@ -38,32 +38,32 @@ public partial class SwissPostClient : ISwissPostClient
             var shipmentEvents = new List<ShipmentStatusEvent>();
             foreach (var code in trackingNumber.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(code => code.Trim()))
             {
-                shipmentEvents.AddRange(await sz.GetEventsAsync(code));
+                shipmentEvents.AddRange(await _trackingClient.GetEventsAsync(code));
             }
 
             return shipmentEvents;
         }
         catch (Exception exception)
         {
-            await LogErrorAsync($"{SwissPostShippingDefaults.PluginSystemName}: Get shipment events for {trackingNumber} failed: {exception.Message}");
+            await ErrorAsync($"{PluginLog.SystemName}: Get shipment events for {trackingNumber} failed: {exception.Message}");
             return [];
         }
     }
 
     public string GetShippingLabelsFolder()
     {
-        var folder = tu.MapPath(SwissPostShippingDefaults.ShippingLabelsPath);
-        if (!tu.DirectoryExists(folder))
-            tu.CreateDirectory(folder);
+        var folder = _fileProvider.MapPath(SwissPostShippingDefaults.ShippingLabelsPath);
+        if (!_fileProvider.DirectoryExists(folder))
+            _fileProvider.CreateDirectory(folder);
 
         return folder;
     }
 
     public string GetReturnLabelsFolder()
     {
-        var folder = tu.MapPath(SwissPostShippingDefaults.ReturnLabelsPath);
-        if (!tu.DirectoryExists(folder))
-            tu.CreateDirectory(folder);
+        var folder = _fileProvider.MapPath(SwissPostShippingDefaults.ReturnLabelsPath);
+        if (!_fileProvider.DirectoryExists(folder))
+            _fileProvider.CreateDirectory(folder);
 
         return folder;
     }
@@ -79,7 +79,7 @@ public partial class SwissPostClient : ISwissPostClient
             if (!SwissPostShippingDefaults.IsValidTrackingNumber(identCode))
                 continue;
 
-            files.AddRange(tu.EnumerateFiles(folder, $"{identCode}.*", true));
+            files.AddRange(_fileProvider.EnumerateFiles(folder, $"{identCode}_*.*", true));
         }
 
         return files.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -97,7 +97,7 @@ public partial class SwissPostClient : ISwissPostClient
         {
             try
             {
-                tu.DeleteFile(file);
+                _fileProvider.DeleteFile(file);
             }
             catch
             {
@@ -143,13 +143,13 @@ public partial class SwissPostClient : ISwissPostClient
     {
         await PrepareMeasureValuesAsync();
 
-        var response = new GetShippingLabelResponse { IsSpecimen = tw.PrintPreview };
+        var response = new GetShippingLabelResponse { IsSpecimen = _swissPostShippingSettings.PrintPreview };
         var order = createLabelRequest.Order;
         var shipment = createLabelRequest.Shipment;
 
         try
         {
-            var (identCodes, warnings, error) = await FetchReturnLabelsAsync(createLabelRequest, false, GetShippingLabelsFolder());
+            var (identCodes, warnings, error) = await GenerateLabelsAsync(createLabelRequest, false, GetShippingLabelsFolder());
 
             foreach (var warning in warnings)
                 response.AddWarning(warning);
@@ -162,10 +162,10 @@ public partial class SwissPostClient : ISwissPostClient
                 }
 
                 shipment.TrackingNumber = string.Join(", ", identCodes);
-                await tc.UpdateShipmentAsync(shipment);
-                await tk.SaveAttributeAsync(shipment, SwissPostShippingDefaults.GenericAttributeShipmentProduct,
+                await _shipmentService.UpdateShipmentAsync(shipment);
+                await _genericAttributeService.SaveAttributeAsync(shipment, SwissPostShippingDefaults.GenericAttributeShipmentProduct,
                     SwissPostProducts.NormalizeLabelProduct(createLabelRequest.ProductCode));
-                await tk.SaveAttributeAsync(shipment, SwissPostShippingDefaults.GenericAttributeShipmentBulky,
+                await _genericAttributeService.SaveAttributeAsync(shipment, SwissPostShippingDefaults.GenericAttributeShipmentBulky,
                     createLabelRequest.IsBulky || createLabelRequest.Items.Any(p => SwissPostShippingDefaults.IsBulky(p.Length, p.Width, p.Height)));
             }
 
@@ -175,26 +175,26 @@ public partial class SwissPostClient : ISwissPostClient
                 return response;
             }
 
-            if (tw.MarkShipmentAsShipped)
+            if (_swissPostShippingSettings.MarkShipmentAsShipped)
             {
                 try
                 {
-                    await MarkShipmentAsShippedAsync(shipment, order, notifyCustomer: true);
+                    await CreateOrUpdateShippedPickedUpOrderAsync(order, shipment, notifyCustomer: true);
                 }
                 catch (Exception exc)
                 {
-                    await LogErrorAsync($"{SwissPostShippingDefaults.PluginSystemName}: Mark shipment as shipped failed: {exc.Message}");
-                    await tv.ErrorAsync($"{SwissPostShippingDefaults.PluginSystemName} mark shipment as shipped", exc);
+                    await ErrorAsync($"{PluginLog.SystemName}: Mark shipment as shipped failed: {exc.Message}");
+                    await _logger.ErrorAsync($"{PluginLog.SystemName} mark shipment as shipped", exc);
                 }
             }
 
-            await LogErrorAsync($"{SwissPostShippingDefaults.PluginSystemName}: Created shipping labels {string.Join(", ", identCodes)}, print preview mode: {tw.PrintPreview}");
+            await ErrorAsync($"{PluginLog.SystemName}: Created shipping labels {string.Join(", ", identCodes)}, print preview mode: {_swissPostShippingSettings.PrintPreview}");
         }
         catch (Exception exception)
         {
-            await LogErrorAsync($"{SwissPostShippingDefaults.PluginSystemName}: Create shipping label failed: {exception.Message}{Environment.NewLine}{exception.StackTrace}");
-            await tv.ErrorAsync($"{SwissPostShippingDefaults.PluginSystemName} create shipping label", exception);
-            response.AddError("Partner shipping error. " + EncodeErrorMessage(exception.Message));
+            await ErrorAsync($"{PluginLog.SystemName}: Create shipping label failed: {exception.Message}{Environment.NewLine}{exception.StackTrace}");
+            await _logger.ErrorAsync($"{PluginLog.SystemName} create shipping label", exception);
+            response.AddError("Partner shipping error. " + System.Net.WebUtility.HtmlEncode(exception.Message));
         }
 
         return response;
@@ -204,12 +204,12 @@ public partial class SwissPostClient : ISwissPostClient
     {
         await PrepareMeasureValuesAsync();
 
-        var response = new GetReturnLabelResponse { IsSpecimen = tw.PrintPreview };
+        var response = new GetReturnLabelResponse { IsSpecimen = _swissPostShippingSettings.PrintPreview };
         var shipment = createLabelRequest.Shipment;
 
         try
         {
-            var (identCodes, warnings, error) = await FetchReturnLabelsAsync(createLabelRequest, true, GetReturnLabelsFolder());
+            var (identCodes, warnings, error) = await GenerateLabelsAsync(createLabelRequest, true, GetReturnLabelsFolder());
 
             foreach (var warning in warnings)
                 response.AddWarning(warning);
@@ -221,7 +221,7 @@ public partial class SwissPostClient : ISwissPostClient
                     response.TrackingNumbers.Add(identCode);
                 }
 
-                await tk.SaveAttributeAsync(shipment, SwissPostShippingDefaults.GenericAttributeReturnLabel, string.Join(", ", identCodes));
+                await _genericAttributeService.SaveAttributeAsync(shipment, SwissPostShippingDefaults.GenericAttributeReturnLabel, string.Join(", ", identCodes));
             }
 
             if (!string.IsNullOrWhiteSpace(error))
@@ -234,22 +234,22 @@ public partial class SwissPostClient : ISwissPostClient
             {
                 try
                 {
-                    response.EmailedTo = await EmailLabelAsync(createLabelRequest.Order, createLabelRequest.AddressFrom, identCodes);
+                    response.EmailedTo = await SendReturnLabelEmailAsync(createLabelRequest.Order, createLabelRequest.AddressFrom, identCodes);
                 }
                 catch (Exception exc)
                 {
-                    await LogErrorAsync($"{SwissPostShippingDefaults.PluginSystemName}: Email return label failed: {exc.Message}");
-                    response.AddWarning(EncodeErrorMessage(exc.Message));
+                    await ErrorAsync($"{PluginLog.SystemName}: Email return label failed: {exc.Message}");
+                    response.AddWarning(System.Net.WebUtility.HtmlEncode(exc.Message));
                 }
             }
 
-            await LogErrorAsync($"{SwissPostShippingDefaults.PluginSystemName}: Created return labels {string.Join(", ", identCodes)}, emailed to {response.EmailedTo}");
+            await ErrorAsync($"{PluginLog.SystemName}: Created return labels {string.Join(", ", identCodes)}, emailed to {response.EmailedTo}");
         }
         catch (Exception exception)
         {
-            await LogErrorAsync($"{SwissPostShippingDefaults.PluginSystemName}: Create return label failed: {exception.Message}{Environment.NewLine}{exception.StackTrace}");
-            await tv.ErrorAsync($"{SwissPostShippingDefaults.PluginSystemName} create return label", exception);
-            response.AddError("Partner shipping error. " + EncodeErrorMessage(exception.Message));
+            await ErrorAsync($"{PluginLog.SystemName}: Create return label failed: {exception.Message}{Environment.NewLine}{exception.StackTrace}");
+            await _logger.ErrorAsync($"{PluginLog.SystemName} create return label", exception);
+            response.AddError("Partner shipping error. " + System.Net.WebUtility.HtmlEncode(exception.Message));
         }
 
         return response;
@@ -268,12 +268,12 @@ public partial class SwissPostClient : ISwissPostClient
         try
         {
             DeleteLabelFiles(GetShippingLabelsFolder(), trackingNumber);
-            await LogErrorAsync($"{SwissPostShippingDefaults.PluginSystemName}: Discarded label for shipment {shipment?.Id}, tracking number: {trackingNumber}");
+            await ErrorAsync($"{PluginLog.SystemName}: Discarded label for shipment {shipment?.Id}, tracking number: {trackingNumber}");
         }
         catch (Exception exception)
         {
-            await LogErrorAsync($"{SwissPostShippingDefaults.PluginSystemName}: Discard label failed: {exception.Message}");
-            response.AddError(EncodeErrorMessage(exception.Message));
+            await ErrorAsync($"{PluginLog.SystemName}: Discard label failed: {exception.Message}");
+            response.AddError(System.Net.WebUtility.HtmlEncode(exception.Message));
         }
 
         return response;

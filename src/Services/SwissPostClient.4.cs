@@ -34,8 +34,8 @@ public partial class SwissPostClient : ISwissPostClient
             recipient = new SwissPostLabelRecipient
             {
                 Name1 = customer.Name1,
-                Street = Truncate(street, 35),
-                HouseNo = ToHouseNumber(houseNumber),
+                Street = TruncateField(street, 35),
+                HouseNo = NormalizeOptionalField(houseNumber),
                 Zip = customer.Zip,
                 City = customer.City,
                 Country = SwissPostShippingDefaults.IsDomesticCountry(customer.Country) ? customer.Country : defaultSender.ToUpperInvariant()
@@ -43,17 +43,17 @@ public partial class SwissPostClient : ISwissPostClient
 
             //a foreign origin address is replaced by the test recipient
             if (!SwissPostShippingDefaults.IsDomesticCountry(customer.Country))
-                recipient = testPoBoxRecipient;
+                recipient = GetOwnerAddress;
         }
         else
         {
-            recipient = testPoBoxRecipient;
+            recipient = GetOwnerAddress;
             customer = new SwissPostLabelCustomer
             {
-                Name1 = string.IsNullOrWhiteSpace(storeName) ? defaultSender : Truncate(storeName, 35),
-                Street = testPoBoxStreet,
-                Zip = testPoBoxZip,
-                City = testPoBoxCity,
+                Name1 = string.IsNullOrWhiteSpace(storeName) ? defaultSender : TruncateField(storeName, 35),
+                Street = GetOwnerAddress.Street,
+                Zip = GetOwnerAddress.Zip,
+                City = GetOwnerAddress.City,
                 Country = defaultSender.ToUpperInvariant()
             };
         }
@@ -71,12 +71,12 @@ public partial class SwissPostClient : ISwissPostClient
             LabelFormat = probeSettings.LabelFormat,
             LabelResolution = probeSettings.LabelResolution,
             PrintPreview = true,
-            showDebugInfo = tw.showDebugInfo
+            showDebugInfo = _swissPostShippingSettings.showDebugInfo
         };
 
         var body = new SwissPostGenerateLabelRequest
         {
-            Language = SwissPostShippingDefaults.GetLabelLanguage(await GetCurrentLanguageCodeAsync()),
+            Language = SwissPostShippingDefaults.GetLabelLanguage(await GetShopLanguageCodeAsync()),
             FrankingLicense = probeSettings.FrankingLicense.Trim(),
             PpFranking = false,
             Customer = customer,
@@ -94,7 +94,7 @@ public partial class SwissPostClient : ISwissPostClient
             }
         };
 
-        var response = (await CallWithTokenAsync(testSettings, async tokenResult => await new SwissPostBarcodeClient(GetHttpClient(), testSettings, tokenResult).GenerateAddressLabelAsync(body))).Item1;
+        var response = (await GetTrackingAccessTokenResultAsync(testSettings, async tokenResult => await new SwissPostBarcodeClient(CreateHttpClient(), testSettings, tokenResult).GenerateAddressLabelAsync(body))).Item1;
         var identCode = response?.Item?.IdentCode?.Trim();
 
         //require a real tracking number and at least one printable label part
@@ -111,9 +111,9 @@ public partial class SwissPostClient : ISwissPostClient
     /// <returns>Number of service points found.</returns>
     public virtual async Task<int> TestPickupPointsAsync(SwissPostShippingSettings probeSettings, string zip, string city)
     {
-        var body = BuildPickupPointsRequest(DefaultCountryCode, zip, city, null, SwissPostShippingDefaults.PickupServicePickPost);
+        var body = BuildLocationPointsRequest(SwissPostShippingDefaults.DefaultCountryCode, zip, city, null, SwissPostShippingDefaults.PickupServicePickPost);
 
-        var points = await CallWithTokenAsync(probeSettings, async tokenResult => await new SwissPostPickPostClient(GetHttpClient(), probeSettings, tokenResult).GetPointsAsync(body));
+        var points = await GetTrackingAccessTokenResultAsync(probeSettings, async tokenResult => await new SwissPostPickPostClient(CreateHttpClient(), probeSettings, tokenResult).GetPointsAsync(body));
 
         return points?.Count ?? 0;
     }
@@ -134,20 +134,20 @@ public partial class SwissPostClient : ISwissPostClient
             CreatedOnUtc = DateTime.UtcNow
         };
 
-        await tc.InsertShipmentAsync(shipment);
+        await _shipmentService.InsertShipmentAsync(shipment);
 
         var newItemAdded = false;
 
-        foreach (var orderItem in await tb.GetOrderItemsAsync(order.Id, isShipEnabled: true))
+        foreach (var orderItem in await _orderService.GetOrderItemsAsync(order.Id, isShipEnabled: true))
         {
-            var maxQtyToAdd = await tb.GetTotalNumberOfItemsCanBeAddedToShipmentAsync(orderItem);
+            var maxQtyToAdd = await _orderService.GetTotalNumberOfItemsCanBeAddedToShipmentAsync(orderItem);
             if (maxQtyToAdd <= 0)
                 continue;
 
             //the warehouse the item is shipped from
-            var product = await ta.GetProductByIdAsync(orderItem.ProductId);
+            var product = await _productService.GetProductByIdAsync(orderItem.ProductId);
             var warehouseId = product.ManageInventoryMethod == ManageInventoryMethod.ManageStock && product.UseMultipleWarehouses
-                ? await GetProductQuantity(product, maxQtyToAdd)
+                ? await GetFirstAvailableWarehouseIdAsync(product, maxQtyToAdd)
                 : product.WarehouseId;
 
             var qtyToAdd = maxQtyToAdd;
@@ -157,7 +157,7 @@ public partial class SwissPostClient : ISwissPostClient
             if (itemWeight.HasValue)
                 totalWeight = (totalWeight ?? 0) + itemWeight.Value;
 
-            await tc.InsertShipmentItemAsync(new ShipmentItem
+            await _shipmentService.InsertShipmentItemAsync(new ShipmentItem
             {
                 ShipmentId = shipment.Id,
                 OrderItemId = orderItem.Id,
@@ -170,14 +170,14 @@ public partial class SwissPostClient : ISwissPostClient
 
         if (!newItemAdded)
         {
-            await tc.DeleteShipmentAsync(shipment);
+            await _shipmentService.DeleteShipmentAsync(shipment);
             return null;
         }
 
         shipment.TotalWeight = totalWeight;
-        await tc.UpdateShipmentAsync(shipment);
+        await _shipmentService.UpdateShipmentAsync(shipment);
 
-        await tb.InsertOrderNoteAsync(new OrderNote
+        await _orderService.InsertOrderNoteAsync(new OrderNote
         {
             OrderId = order.Id,
             Note = "Shipment has been added",
@@ -196,35 +196,35 @@ public partial class SwissPostClient : ISwissPostClient
         if (shipment is null)
             throw new ArgumentNullException(nameof(shipment));
 
-        var stockMessage = string.Format(await tj.GetResourceAsync("Admin.StockQuantityHistory.Messages.DeleteShipment"), shipment.OrderId);
+        var stockMessage = string.Format(await _localizationService.GetResourceAsync("Admin.StockQuantityHistory.Messages.DeleteShipment"), shipment.OrderId);
 
-        foreach (var shipmentItem in await tc.GetShipmentItemsByShipmentIdAsync(shipment.Id))
+        foreach (var shipmentItem in await _shipmentService.GetShipmentItemsByShipmentIdAsync(shipment.Id))
         {
-            var orderItem = await tb.GetOrderItemByIdAsync(shipmentItem.OrderItemId);
+            var orderItem = await _orderService.GetOrderItemByIdAsync(shipmentItem.OrderItemId);
             if (orderItem is null)
                 continue;
 
-            var product = await ta.GetProductByIdAsync(orderItem.ProductId);
+            var product = await _productService.GetProductByIdAsync(orderItem.ProductId);
             if (product is null)
                 continue;
 
-            await ta.ReverseBookedInventoryAsync(product, shipmentItem, stockMessage);
+            await _productService.ReverseBookedInventoryAsync(product, shipmentItem, stockMessage);
         }
 
-        await tc.DeleteShipmentAsync(shipment);
+        await _shipmentService.DeleteShipmentAsync(shipment);
 
         //recompute the shipping status of the order
-        var order = await tb.GetOrderByIdAsync(shipment.OrderId);
+        var order = await _orderService.GetOrderByIdAsync(shipment.OrderId);
         if (order is null)
             return;
 
-        order.ShippingStatus = await GetSupportedShippingStatus(order);
+        order.ShippingStatus = await GetShippingStatusAsync(order);
         if (order.OrderStatus is OrderStatus.Complete)
             order.OrderStatus = OrderStatus.Processing;
 
-        await tb.UpdateOrderAsync(order);
+        await _orderService.UpdateOrderAsync(order);
 
-        await tb.InsertOrderNoteAsync(new OrderNote
+        await _orderService.InsertOrderNoteAsync(new OrderNote
         {
             OrderId = order.Id,
             Note = "Shipment has been deleted",
@@ -238,7 +238,7 @@ public partial class SwissPostClient : ISwissPostClient
     /// </summary>
     private async Task<decimal> ConvertDimensionAsync(decimal dimension)
     {
-        dimension = await tn.ConvertFromPrimaryMeasureDimensionAsync(dimension, tz);
+        dimension = await _measureService.ConvertFromPrimaryMeasureDimensionAsync(dimension, _measureDimension);
         dimension = Convert.ToInt32(Math.Ceiling(dimension));
         return Math.Max(dimension, decimal.One);
     }
@@ -271,10 +271,10 @@ public partial class SwissPostClient : ISwissPostClient
 
         return new SwissPostLabelCustomer
         {
-            Name1 = Truncate(FoldAscii(name), 35),
-            Street = Truncate(FoldAscii(address.Address1), 35),
-            Zip = Truncate((address.ZipPostalCode ?? string.Empty).Trim(), 10),
-            City = Truncate(FoldAscii(address.City), 35),
+            Name1 = TruncateField(ConvertNonWestern(name), 35),
+            Street = TruncateField(ConvertNonWestern(address.Address1), 35),
+            Zip = TruncateField((address.ZipPostalCode ?? string.Empty).Trim(), 10),
+            City = TruncateField(ConvertNonWestern(address.City), 35),
             Country = (country?.TwoLetterIsoCode ?? SwissPostShippingDefaults.CountryCodeSwitzerland).ToUpperInvariant(),
             DomicilePostOffice = null
         };

@@ -36,37 +36,37 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
 
             var recipient = new SwissPostLabelRecipient
             {
-                Name1 = Sanitize(GetAscii(company.Length > 0 ? company : fullName), 35),
-                Name2 = company.Length > 0 && fullName.Length > 0 ? Sanitize(GetAscii(fullName), 35) : null,
-                Zip = Sanitize((address.ZipPostalCode ?? string.Empty).Trim(), 10),
-                City = Sanitize(GetAscii(address.City), 35),
+                Name1 = TruncateField(ConvertNonWestern(company.Length > 0 ? company : fullName), 35),
+                Name2 = company.Length > 0 && fullName.Length > 0 ? TruncateField(ConvertNonWestern(fullName), 35) : null,
+                Zip = TruncateField((address.ZipPostalCode ?? string.Empty).Trim(), 10),
+                City = TruncateField(ConvertNonWestern(address.City), 35),
                 Country = (country?.TwoLetterIsoCode ?? string.Empty).ToUpperInvariant(),
-                Phone = isReturn ? null : PhoneE164OrNull(NormalizeCustomerPhone(address.PhoneNumber)),
-                Email = isReturn ? null : PhoneE164OrNull(Sanitize(address.Email, 160))
+                Phone = isReturn ? null : NormalizeOptionalField(address.PhoneNumber),
+                Email = isReturn ? null : NormalizeOptionalField(TruncateField(address.Email, 160))
             };
 
             if (SwissPostShippingDefaults.IsPostOfficeBox(address.Address1))
             {
-                recipient.Street = Sanitize(GetAscii(address.Address1), 35);
+                recipient.Street = TruncateField(ConvertNonWestern(address.Address1), 35);
                 recipient.HouseNo = null;
             }
             else
             {
                 var (streetPart, housePart) = SwissPostShippingDefaults.SplitStreet(address.Address1);
-                recipient.Street = Sanitize(GetAscii(streetPart), 35);
-                recipient.HouseNo = PhoneE164OrNull(Sanitize(housePart, 10));
+                recipient.Street = TruncateField(ConvertNonWestern(streetPart), 35);
+                recipient.HouseNo = NormalizeOptionalField(TruncateField(housePart, 10));
             }
 
             if (!isReturn && !string.IsNullOrWhiteSpace(request.PickupPointId))
             {
-                recipient.Name1 = Sanitize(GetAscii(fullName.Length > 0 ? fullName : company), 35);
+                recipient.Name1 = TruncateField(ConvertNonWestern(fullName.Length > 0 ? fullName : company), 35);
                 recipient.Name2 = SwissPostShippingDefaults.GetPickupName2(request.PickupService, request.PickupUserId);
 
                 if (!string.IsNullOrWhiteSpace(request.PickupZip))
                     recipient.Zip = request.PickupZip.Trim();
 
                 if (!string.IsNullOrWhiteSpace(request.PickupCity))
-                    recipient.City = Sanitize(GetAscii(request.PickupCity), 35);
+                    recipient.City = TruncateField(ConvertNonWestern(request.PickupCity), 35);
             }
 
             return recipient;
@@ -80,7 +80,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
         /// <returns>A task that represents the asynchronous operation</returns>
         private async Task<int> GetFirstAvailableWarehouseIdAsync(Product product, int quantity)
         {
-            var records = (await _productWarehouseInventoryService
+            var records = (await _productService
                 .GetAllProductWarehouseInventoryRecordsAsync(product.Id))
                 .OrderBy(pwi => pwi.WarehouseId)
                 .ToList();

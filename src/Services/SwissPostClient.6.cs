@@ -23,9 +23,9 @@ public partial class SwissPostClient : ISwissPostClient
         var barcodeCodes = new List<string>();
         var packageLabelFiles = new List<string>();
         var order = request.Order;
-        var store = await storeService.GetStoreByIdAsync(order.StoreId);
+        var store = await _storeService.GetStoreByIdAsync(order.StoreId);
         var sender = store?.CompanyName ?? store?.Name;
-        var frankingLicense = (isReturn ? settings.GasFrankingLicense : settings.FrankingLicense)?.Trim() ?? string.Empty;
+        var frankingLicense = (isReturn ? _swissPostShippingSettings.GasFrankingLicense : _swissPostShippingSettings.FrankingLicense)?.Trim() ?? string.Empty;
 
         if (string.IsNullOrWhiteSpace(frankingLicense))
             return (barcodeCodes, packageLabelFiles, isReturn ? "SwissPost gas franking license is not configured." : "SwissPost franking license is not configured.");
@@ -35,14 +35,14 @@ public partial class SwissPostClient : ISwissPostClient
         var senderAddress = request.AddressFrom;
         if (isReturn)
         {
-            var shippingSettings = await settingService.LoadSettingAsync<ShippingSettings>(order.StoreId);
-            senderAddress = (await addressService.GetAddressByIdAsync(shippingSettings.ShippingOriginAddressId)) ?? request.AddressTo;
+            var shippingSettings = await _settingService.LoadSettingAsync<ShippingSettings>(order.StoreId);
+            senderAddress = (await _addressService.GetAddressByIdAsync(shippingSettings.ShippingOriginAddressId)) ?? request.AddressTo;
         }
 
-        var customer = await GetLabelCustomerAsync(senderAddress, sender);
-        var recipient = await GetLabelRecipientAsync(request.AddressTo, request, isReturn);
-        var missingFields = GetMissingFields("sender", customer.Name1, customer.Street, customer.Zip, customer.City, customer.Country)
-            .Concat(GetMissingFields("recipient", recipient.Name1, recipient.Street, recipient.Zip, recipient.City, recipient.Country))
+        var customer = await BuildLabelCustomerAsync(senderAddress, sender);
+        var recipient = await BuildRecipientAsync(request.AddressTo, isReturn, request);
+        var missingFields = ValidateCommonAddresses("sender", customer.Name1, customer.Country, customer.Zip, customer.City, customer.Street)
+            .Concat(ValidateCommonAddresses("recipient", recipient.Name1, recipient.Country, recipient.Zip, recipient.City, recipient.Street))
             .ToList();
         if (!isReturn && !string.IsNullOrWhiteSpace(request.PickupPointId) && string.IsNullOrWhiteSpace(request.PickupUserId))
             missingFields.Add("PickupUserId");
@@ -51,8 +51,8 @@ public partial class SwissPostClient : ISwissPostClient
         if (missingFields.Any())
             return (barcodeCodes, packageLabelFiles, string.Join(", ", missingFields));
 
-        var notificationLanguage = SwissPostShippingDefaults.GetLabelLanguage(await GetWorkingLanguageCodeAsync());
-        var labelDefinition = GetLabelDefinition(settings);
+        var notificationLanguage = SwissPostShippingDefaults.GetLabelLanguage(await GetShopLanguageCodeAsync());
+        var labelDefinition = GetLabelDefinition(_swissPostShippingSettings);
         var items = request.Items.Any() ? request.Items : new List<NopShipmentPackage> { new() { Weight = 0.1M } };
         var totalPackages = items.Count;
         var baseReference = string.IsNullOrWhiteSpace(request.Reference) ? order.CustomOrderNumber : request.Reference.Trim();
@@ -68,13 +68,13 @@ public partial class SwissPostClient : ISwissPostClient
 
             var item = new SwissPostLabelItem
             {
-                ItemId = Truncate($"{order.CustomOrderNumber}-{request.Shipment?.Id ?? 0}-{i + 1}", 35),
+                ItemId = TruncateField($"{order.CustomOrderNumber}-{request.Shipment?.Id ?? 0}-{i + 1}", 35),
                 Recipient = recipient,
                 Attributes = new SwissPostLabelAttributes
                 {
                     Przl = przl,
                     Weight = SwissPostShippingDefaults.ToGrams(package.Weight),
-                    FreeText = FinalizeFreeText(Truncate(SanitizeLabelText(totalPackages > 1 ? $"{baseReference} {i + 1}/{totalPackages}" : baseReference), 34))
+                    FreeText = NormalizeOptionalField(TruncateField(ConvertNonWestern(totalPackages > 1 ? $"{baseReference} {i + 1}/{totalPackages}" : baseReference), 34))
                 }
             };
             if (!isReturn && request.NotifyRecipient && !string.IsNullOrWhiteSpace(recipient.Email))
@@ -104,12 +104,12 @@ public partial class SwissPostClient : ISwissPostClient
 
             try
             {
-                var (response, warnings) = await ExecuteAsync(settings, accessToken => PostGenerateLabelAsync(accessToken, generateLabelRequest));
+                var (response, warnings) = await GetTrackingAccessTokenResultAsync(_swissPostShippingSettings, accessToken => new SwissPostBarcodeClient(CreateHttpClient(), _swissPostShippingSettings, accessToken).GenerateAddressLabelAsync(generateLabelRequest));
                 var barcodeCode = response?.Item?.IdentCode?.Trim();
                 if (string.IsNullOrWhiteSpace(barcodeCode))
                     throw new NopException("SwissPost did not return a label IdentCode.");
 
-                await SaveBase64PdfAsync(folder, response!.Item!.Label, barcodeCode, isReturn ? "return" : "label");
+                await SaveLabelsAsync(barcodeCode, response!.Item!.Label, folder, isReturn ? "return" : "label");
                 barcodeCodes.Add(barcodeCode);
 
                 foreach (var warning in warnings!)
@@ -119,17 +119,17 @@ public partial class SwissPostClient : ISwissPostClient
             }
             catch (Exception ex)
             {
-                var errorMessage = ParseApiErrorMessage(ex.Message);
-                await LogPackageErrorAsync($"Failed to generate the SwissPost label {i + 1}/{totalPackages}: {errorMessage}");
+                var errorMessage = ex.Message;
+                await ErrorAsync($"Failed to generate the SwissPost label {i + 1}/{totalPackages}: {errorMessage}");
                 if (ex is not SwissPostApiException)
-                    await logger.ErrorAsync($"{PluginLog.SystemName}: failed to generate label {i + 1}/{totalPackages} for order {order.CustomOrderNumber}.", ex);
+                    await _logger.ErrorAsync($"{PluginLog.SystemName}: failed to generate label {i + 1}/{totalPackages} for order {order.CustomOrderNumber}.", ex);
                 var message = totalPackages > 1 ? $"Package {i + 1}/{totalPackages}: {errorMessage}" : errorMessage;
                 if (barcodeCodes.Any())
                     message = $"{message} Successfully generated package barcodes for this transport: {string.Join(", ", barcodeCodes)}.";
                 return (barcodeCodes, packageLabelFiles, message);
             }
         }
-        if (settings.PrintPreview)
+        if (_swissPostShippingSettings.PrintPreview)
             packageLabelFiles.Add("Print preview is enabled.");
 
         return (barcodeCodes, packageLabelFiles, null);

@@ -42,7 +42,7 @@ public partial class SwissPostClient : ISwissPostClient
         if (string.IsNullOrWhiteSpace(customerEmail))
             throw new NopException(@"The customer does not have an email address.");
         
-        var emailAccount = await _emailAccountService.GetEmailAccountByIdAsync(_settingsService.ReturnLabelEmailAccountId)
+        var emailAccount = await _emailAccountService.GetEmailAccountByIdAsync(_swissPostShippingSettings.ReturnLabelEmailAccountId)
                            ?? await _emailAccountService.GetEmailAccountByIdAsync(_emailAccountSettings.DefaultEmailAccountId)
                            ?? (await _emailAccountService.GetAllEmailAccountsAsync()).FirstOrDefault()
                            ?? throw new NopException(@"No email account could be loaded");
@@ -70,7 +70,7 @@ public partial class SwissPostClient : ISwissPostClient
 					Subject = string.Format(subject, order.CustomOrderNumber),
                     Body = string.Format(bodyTemplate, WebUtility.HtmlEncode(customerName), order.CustomOrderNumber,SwissPostShippingDefaults.FormatConsignmentNumber(identCode)),
                     AttachmentFilePath = filePath,
-                    AttachmentFileName = _nopFileProvider.GetFileName(filePath),
+                    AttachmentFileName = _fileProvider.GetFileName(filePath),
                     CreatedOnUtc = DateTime.UtcNow,
                     EmailAccountId = emailAccount.Id
                 });
@@ -80,10 +80,17 @@ public partial class SwissPostClient : ISwissPostClient
         return customerEmail;
     }
 
+    /// <summary>
+    /// Turns a Swiss Post rate (CHF) into the option's rate: the additional handling charge, the rounding and the
+    /// conversion to the store currency.
+    /// </summary>
+    private async Task<decimal> ConvertFromSwissPostAsync(decimal rate)
+        => await ConvertRateAsync(await GetRoundedRateAsync(AdditionalHandlingCharge(rate)));
+
     private async Task<decimal> GetRoundedRateAsync(decimal rate)
     {
-        rate = Round(rate);
-        if (_settingsService.RoundToFiveRappen)
+        rate = Math.Round(rate, 2);
+        if (_swissPostShippingSettings.RoundToFiveRappen)
         {
             var currency = await GetPrimaryStoreCurrencyAsync();
             if (string.Equals(currency?.CurrencyCode, SwissPostShippingDefaults.SwissCurrencyCode, StringComparison.OrdinalIgnoreCase))
@@ -105,7 +112,7 @@ public partial class SwissPostClient : ISwissPostClient
             return decimal.Zero;
 
         decimal weight = 0;
-        var attributeValues = await _checkoutAttributeParserService.ParseAttributeValues(checkoutAttributesXml)
+        var attributeValues = await _checkoutAttributeParser.ParseAttributeValues(checkoutAttributesXml)
             .SelectMany(x => x.Item2)
             .ToListAsync();
 

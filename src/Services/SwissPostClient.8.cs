@@ -28,7 +28,7 @@ public partial class SwissPostClient : ISwissPostClient
         try
         {
             int currentLanguageId = languageId ??
-                (await _workContext.GetWorkingLanguageAsync()).Id;
+                (await WorkContext.GetWorkingLanguageAsync()).Id;
             return await _localizationService.GetLocalizedSettingAsync(
                 _swissPostShippingSettings,
                 keySelector,
@@ -120,10 +120,10 @@ public partial class SwissPostClient : ISwissPostClient
             }
             height = length = width = Math.Max(size, 1);
         }
-        decimal weight = ConvertWeight(await GetTotalWeightAsync(packageItems, customer, checkoutAttributesXml));
-        int packagesByWeight = weight > MaxPackageWeight ? Convert.ToInt32(Math.Ceiling(weight / MaxPackageWeight)) : 1;
+        decimal weight = await ConvertWeightToKgAsync(await GetShippingOptionAsync(packageItems, customer, checkoutAttributesXml));
+        int packagesByWeight = weight > MaxParcelWeightKg ? Convert.ToInt32(Math.Ceiling(weight / MaxParcelWeightKg)) : 1;
         int packageCount = Math.Max(Math.Max(packagesByVolume, packagesByWeight), 1);
-        return CreatePackages(
+        return CreateUnpackedPackages(
             packageCount,
             width,
             length,

@@ -37,16 +37,16 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
 
             foreach (var packageItem in packageItems)
             {
-                (decimal length, decimal width, decimal height) = await GetPackageItemDimensions(packageItem.ShoppingCartItem, packageItem.Product);
-                var weight = await GetPackageItemWeightAsync(packageItem.ShoppingCartItem, customer, packageItem.Product);
-                var unitWeight = GetShippmentDetailsWeight(weight);
+                (decimal length, decimal width, decimal height) = await GetItemDimensionsAsync(packageItem.ShoppingCartItem, packageItem.Product);
+                var weight = await GetProductWeightAsync(packageItem.ShoppingCartItem, packageItem.Product, customer);
+                var unitWeight = await ConvertWeightToKgAsync(weight);
 
                 // Each cart line gets its own parcels, built from its quantity and the dimensions
                 // and weight of one unit.
-                shipmentPackages.AddRange(GetShipmentPackages(packageItem.GetQuantity(), length, width, height, unitWeight));
+                shipmentPackages.AddRange(CreateUnpackedPackages(packageItem.GetQuantity(), length, width, height, unitWeight));
             }
 
-            var weightAttribute = await GetCheckoutAttributesWeightInGrams(checkoutAttributesXml);
+            var weightAttribute = await GetEstimatedStickersWeightAsync(checkoutAttributesXml);
 
             // Checkout option weight goes only onto the first parcel; with an empty cart there is
             // no parcel to carry it, so it is dropped.
@@ -74,31 +74,20 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
             var (length, width, height) = await GetPackageDimensionsAsync(packageItems);
             // Checkout option weight is passed in here, so it is part of the whole-order total
             // before any split.
-            var weight = GetShippmentDetailsWeight(await GetPackageWeightAsync(packageItems, customer, checkoutAttributesXml));
+            var weight = await ConvertWeightToKgAsync(await GetShippingOptionAsync(packageItems, customer, checkoutAttributesXml));
 
             //the whole order fits into one package
-            if (weight <= MAX_PACKAGE_WEIGHT)
-                return new[] { GetShipmentPackage(length, width, height, weight) };
+            if (weight <= MaxParcelWeightKg)
+                return new[] { CreateNopPackage(length, width, height, weight) };
 
             //split the order weight into several packages
-            var packagesCount = Convert.ToInt32(Math.Ceiling(weight / MAX_PACKAGE_WEIGHT));
+            var packagesCount = Convert.ToInt32(Math.Ceiling(weight / MaxParcelWeightKg));
             // Spreads the weight evenly and rounds each share up to a tenth, so the parcels
             // together never weigh less than the order, e.g. 45.1 over 2 parcels gives 22.55,
             // which becomes 22.6.
             var unitWeight = Math.Max(Math.Ceiling(weight / packagesCount * 10) / 10, (decimal)0.1);
 
-            return GetShipmentPackages(packagesCount, length, width, height, unitWeight);
-        }
-
-        /// <summary>
-        /// Get the primary store currency
-        /// </summary>
-        /// <returns>Currency</returns>
-        private async Task<Currency> GetPrimaryStoreCurrencyAsync()
-        {
-            // Only the first call queries the currency service; if that lookup returns null, the
-            // next call queries again.
-            return _primaryStoreCurrency ??= await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
+            return CreateUnpackedPackages(packagesCount, length, width, height, unitWeight);
         }
 
         #endregion

@@ -175,6 +175,13 @@ namespace Nop.Services.InMemory
             }
         }
 
+        public async Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null)
+        {
+            var names = resourceNames.Select(name => name.Trim().ToLowerInvariant()).ToHashSet();
+            await resources.DeleteAsync(resources.Table
+                .Where(r => names.Contains(r.ResourceName) && (!languageId.HasValue || r.LanguageId == languageId)).ToList());
+        }
+
         public async Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null)
         {
             var prefix = resourceNamePrefix.Trim().ToLowerInvariant();

@@ -164,6 +164,7 @@ namespace Nop.Services.Localization
             int languageId, TPropType value) where TSettings : ISettings, new();
         Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
         Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
+        Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null);
     }
 
     public interface ILanguageService
