@@ -41,7 +41,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping
 
         public override string GetConfigurationPageUrl()
         {
-            return _webHelper.GetStoreLocation() + "Admin/SwissPostShipping/Configure";
+            return _webHelper.GetStoreLocation() + "Admin/SwissPostShippingSettings/Configure";
         }
 
         public Task<IList<string>> GetWidgetZonesAsync()

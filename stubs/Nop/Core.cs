@@ -193,6 +193,14 @@ namespace Nop.Core.Infrastructure
         public object Resolve(Type type) => Provider.GetRequiredService(type);
     }
 
+    /// <summary>A plug-in's startup: registers its services and configures the application.</summary>
+    public interface INopStartup
+    {
+        void ConfigureServices(IServiceCollection services, Microsoft.Extensions.Configuration.IConfiguration configuration);
+        void Configure(Microsoft.AspNetCore.Builder.IApplicationBuilder application);
+        int Order { get; }
+    }
+
     public static class EngineContext
     {
         public static IEngine Current { get; private set; }
