@@ -150,7 +150,7 @@ public class SwissPostShippingDefaults
     /// <summary>
     /// Default names of the delivery options offering the selection of the pickup point
     /// </summary>
-    public static string DefaultEconomyName => "Priority parcel to pickup point";
+    public static string DefaultEconomyName => "Economy parcel to pickup point";
     public static string DefaultPriorityName => "Priority parcel to pickup point";
     public static string DefaultInternationalName => "international Priority parcel to pickup point";
 

@@ -85,6 +85,7 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
             }
 
             var weight = 0m;
+            var isPerKg = false;
             if (worksheet.TryReadField(row, weightColumn, out var weightText))
             {
                 var isWildcardWeight = weightText.Trim() == "*";
@@ -96,6 +97,7 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
                 }
 
                 weight = isWildcardWeight ? 0m : parsedWeight;
+                isPerKg = isWildcardWeight;
             }
 
             if (!worksheet.TryReadField(row, priceColumn, out var priceText))
@@ -127,7 +129,8 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
                 Product = product,
                 Zone = zone,
                 Weight = weight,
-                Price = price
+                Price = price,
+                IsPerKg = isPerKg
             });
         }
 
@@ -155,7 +158,8 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
                 Product = rate.Product,
                 Zone = rate.Zone,
                 Weight = rate.Weight,
-                Price = rate.Price
+                Price = rate.Price,
+                IsPerKg = rate.IsPerKg
             })
             .ToList();
 
@@ -170,7 +174,8 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
                     Product = rate.Product,
                     Zone = rate.Zone,
                     Weight = rate.Weight,
-                    Price = rate.Price
+                    Price = rate.Price,
+                    IsPerKg = rate.IsPerKg
                 })
                 .ToList();
 
@@ -198,7 +203,7 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
             {
                 (rate.Product ?? string.Empty).Trim().ToUpperInvariant(),
                 rate.Zone.ToString(),
-                SwissPostShippingDefaults.FormatNumber(rate.Weight),
+                rate.IsPerKg ? "*" : SwissPostShippingDefaults.FormatNumber(rate.Weight),
                 SwissPostShippingDefaults.FormatNumber(rate.Price)
             }));
         }
@@ -274,5 +279,7 @@ public class SwissPostRateImportExportService : ISwissPostRateImportExportServic
         public decimal Weight { get; set; }
 
         public decimal Price { get; set; }
+
+        public bool IsPerKg { get; set; }
     }
 }
