@@ -144,6 +144,14 @@ namespace Nop.Core.Domain.Localization
         public int DisplayOrder { get; set; }
     }
 
+    public class LocalizedProperty : BaseEntity
+    {
+        public string LocaleKeyGroup { get; set; }
+        public string LocaleKey { get; set; }
+        public int LanguageId { get; set; }
+        public string LocaleValue { get; set; }
+    }
+
     public class LocaleStringResource : BaseEntity
     {
         public int LanguageId { get; set; }

@@ -104,10 +104,11 @@ namespace Nop.Services.InMemory
         }
     }
 
-    public class InMemoryLocalizationService(IRepository<LocaleStringResource> resources, ILanguageService languageService,
-        IWorkContext workContext) : ILocalizationService
+    public class InMemoryLocalizationService(IRepository<LocaleStringResource> resources, IRepository<LocalizedProperty> localizedProperties,
+        ILanguageService languageService, IWorkContext workContext) : ILocalizationService
     {
-        private readonly ConcurrentDictionary<(Type, string, int), string> _localizedSettings = new();
+        private LocalizedProperty FindLocalizedSetting(Type settingsType, string name, int languageId)
+            => localizedProperties.Table.FirstOrDefault(p => p.LocaleKeyGroup == settingsType.Name && p.LocaleKey == name && p.LanguageId == languageId);
 
         public async Task<string> GetResourceAsync(string resourceKey)
             => await GetResourceAsync(resourceKey, (await workContext.GetWorkingLanguageAsync())?.Id ?? 0);
@@ -137,21 +138,22 @@ namespace Nop.Services.InMemory
             Expression<Func<TSettings, TPropType>> keySelector, int languageId, int storeId, bool returnDefaultValue = true,
             bool ensureTwoPublishedLanguages = true) where TSettings : ISettings, new()
         {
-            var name = Json.PropertyName(keySelector);
-            if (_localizedSettings.TryGetValue((typeof(TSettings), name, languageId), out var json))
-                return Task.FromResult(Json.Read<TPropType>(json));
+            var stored = FindLocalizedSetting(typeof(TSettings), Json.PropertyName(keySelector), languageId);
+            if (stored != null)
+                return Task.FromResult(Json.Read<TPropType>(stored.LocaleValue));
             return Task.FromResult(returnDefaultValue ? keySelector.Compile()(settings) : default);
         }
 
-        public Task SaveLocalizedSettingAsync<TSettings, TPropType>(TSettings settings, Expression<Func<TSettings, TPropType>> keySelector,
+        public async Task SaveLocalizedSettingAsync<TSettings, TPropType>(TSettings settings, Expression<Func<TSettings, TPropType>> keySelector,
             int languageId, TPropType value) where TSettings : ISettings, new()
         {
-            var key = (typeof(TSettings), Json.PropertyName(keySelector), languageId);
-            if (value == null || value is string { Length: 0 })
-                _localizedSettings.TryRemove(key, out _);
-            else
-                _localizedSettings[key] = Json.Write(value);
-            return Task.CompletedTask;
+            var name = Json.PropertyName(keySelector);
+            var stored = FindLocalizedSetting(typeof(TSettings), name, languageId);
+            if (stored != null)
+                await localizedProperties.DeleteAsync(stored);
+            if (value != null && value is not string { Length: 0 })
+                await localizedProperties.InsertAsync(new LocalizedProperty
+                    { LocaleKeyGroup = typeof(TSettings).Name, LocaleKey = name, LanguageId = languageId, LocaleValue = Json.Write(value) });
         }
 
         public async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> values, int? languageId = null)
@@ -476,14 +478,17 @@ namespace Nop.Services.InMemory
         }
     }
 
-    /// <summary>Notifications of the current request, kept for the page (TempData in nopCommerce).</summary>
+    /// <summary>Notifications kept until a page shows them (TempData in nopCommerce); held as HTML.</summary>
     public class InMemoryNotificationService : INotificationService
     {
         public List<(string Type, string Message)> Messages { get; } = [];
 
-        public void ErrorNotification(string message, bool encode = true) => Messages.Add(("error", message));
-        public void SuccessNotification(string message, bool encode = true) => Messages.Add(("success", message));
-        public void WarningNotification(string message, bool encode = true) => Messages.Add(("warning", message));
+        public void ErrorNotification(string message, bool encode = true) => Add("error", message, encode);
+        public void SuccessNotification(string message, bool encode = true) => Add("success", message, encode);
+        public void WarningNotification(string message, bool encode = true) => Add("warning", message, encode);
+
+        private void Add(string type, string message, bool encode)
+            => Messages.Add((type, encode ? System.Net.WebUtility.HtmlEncode(message) : message));
 
         public Task ErrorNotificationAsync(Exception exception, bool logException = true)
         {
