@@ -45,6 +45,9 @@ public partial class SwissPostClient : ISwissPostClient
             _ => await GetShipmentPackageByWholeOrderAsync(packageItems, customer, checkoutAttributesXml)
         };
 
+        foreach (var package in packages)
+            package.Weight = ClampParcelWeightKg(package.Weight);
+
         if (showDebugInfo)
         {
             var summary = new StringBuilder();

@@ -37,13 +37,13 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
 
             foreach (var packageItem in packageItems)
             {
-                (decimal length, decimal width, decimal height) = await GetItemDimensionsAsync(packageItem.ShoppingCartItem, packageItem.Product);
+                (decimal width, decimal length, decimal height) = await GetItemDimensionsAsync(packageItem.ShoppingCartItem, packageItem.Product);
                 var weight = await GetProductWeightAsync(packageItem.ShoppingCartItem, packageItem.Product, customer);
                 var unitWeight = await ConvertWeightToKgAsync(weight);
 
                 // Each cart line gets its own parcels, built from its quantity and the dimensions
                 // and weight of one unit.
-                shipmentPackages.AddRange(CreateUnpackedPackages(packageItem.GetQuantity(), length, width, height, unitWeight));
+                shipmentPackages.AddRange(CreateUnpackedPackages(packageItem.GetQuantity(), width, length, height, unitWeight));
             }
 
             var weightAttribute = await GetEstimatedStickersWeightAsync(checkoutAttributesXml);
@@ -71,14 +71,14 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
         private async Task<IList<NopShipmentPackage>> GetShipmentPackageByWholeOrderAsync(IList<GetShippingOptionRequest.PackageItem> packageItems, 
             Customer customer, string checkoutAttributesXml)
         {
-            var (length, width, height) = await GetPackageDimensionsAsync(packageItems);
+            var (width, length, height) = await GetPackageDimensionsAsync(packageItems);
             // Checkout option weight is passed in here, so it is part of the whole-order total
             // before any split.
             var weight = await ConvertWeightToKgAsync(await GetShippingOptionAsync(packageItems, customer, checkoutAttributesXml));
 
             //the whole order fits into one package
             if (weight <= MaxParcelWeightKg)
-                return new[] { CreateNopPackage(length, width, height, weight) };
+                return new[] { CreateNopPackage(width, length, height, weight) };
 
             //split the order weight into several packages
             var packagesCount = Convert.ToInt32(Math.Ceiling(weight / MaxParcelWeightKg));
@@ -87,7 +87,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
             // which becomes 22.6.
             var unitWeight = Math.Max(Math.Ceiling(weight / packagesCount * 10) / 10, (decimal)0.1);
 
-            return CreateUnpackedPackages(packagesCount, length, width, height, unitWeight);
+            return CreateUnpackedPackages(packagesCount, width, length, height, unitWeight);
         }
 
         #endregion
