@@ -280,7 +280,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Components
         /// <returns>Widget view name</returns>
         private static string GetWidgetViewName(string viewPath)
         {
-            return $"~/Plugins/{PluginLog.SystemName}/Views/{viewPath}.cshtml";
+            return $"~/Plugins/MelveVo.Plugin.Shipping.SwissPostShipping/Views/{viewPath}.cshtml";
         }
 
         #endregion

@@ -81,7 +81,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Components
         }
         private static string ToSubPublicViewPath(string viewName)
         {
-            return "~/Plugins/Shipping.SwissPostShipping/Views/" + viewName + ".cshtml";
+            return "~/Plugins/MelveVo.Plugin.Shipping.SwissPostShipping/Views/" + viewName + ".cshtml";
         }
         #region Methods
         private async Task<bool> OrderBelongsToSwissPostAsync(Order order)

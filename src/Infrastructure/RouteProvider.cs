@@ -12,18 +12,18 @@ public class RouteProvider : IRouteProvider
     {
         endpointRouteBuilder.MapControllerRoute(
             name: "MelveVo.SwissPostShipping.PublicPickupPointsList",
-            pattern: "Plugins/SwissPostShipping/PublicPickupPointsList",
-            defaults: new { controller = "PublicSwissPostShipping", action = "PublicPickupPointsList" });
+            pattern: "SwissPostShipping/Pickup/List",
+            defaults: new { controller = "SwissPostShippingPublic", action = "PickupPoints" });
 
         endpointRouteBuilder.MapControllerRoute(
             name: "MelveVo.SwissPostShipping.PublicShowPickupPointOnMap",
-            pattern: "Plugins/SwissPostShipping/PublicShowPickupPointOnMap",
-            defaults: new { controller = "PublicSwissPostShipping", action = "PublicShowPickupPointOnMap" });
+            pattern: "SwissPostShipping/Pickup/Save",
+            defaults: new { controller = "SwissPostShippingPublic", action = "SavePickupPoint" });
 
         endpointRouteBuilder.MapControllerRoute(
             name: "MelveVo.SwissPostShipping.PublicShowPickupPointOnMapModal",
-            pattern: "Plugins/SwissPostShipping/PublicShowPickupPointOnMapModal/{id:int}",
-            defaults: new { controller = "PublicSwissPostShipping", action = "PublicShowPickupPointOnMapModal" });
+            pattern: "SwissPostShipping/Pickup/Clear",
+            defaults: new { controller = "SwissPostShippingPublic", action = "ClearPickupPoint" });
     }
 
     #endregion
