@@ -12,6 +12,7 @@ using Nop.Services.Security;
 using Nop.Services.Shipping;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Framework;
+using Nop.Web.Framework.Mvc.Filters;
 
 namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers;
 
@@ -19,6 +20,8 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 {
     #region Methods
 
+    [HttpPost]
+    [CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
     public async Task<IActionResult> Shipments(ShippingLabelModel model)
     {
         if (await IsAccessDeniedAsync())

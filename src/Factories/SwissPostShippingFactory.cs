@@ -715,7 +715,7 @@ public class SwissPostShippingFactory(IOrderModelFactory orderModelFactory,
         foreach (var file in files)
         {
             var fileName = System.Net.WebUtility.HtmlEncode(_fileProvider.GetFileName(file));
-            model.Files.Add($"https://{System.Net.WebUtility.UrlEncode(_fileProvider.GetFileName(file))}?download={isReturn}&file={fileName}");
+            model.Files.Add($"/Admin/SwissPostShippingAdmin/Download?isReturn={isReturn}&file={System.Net.WebUtility.UrlEncode(fileName)}");
         }
 
         return Task.FromResult(model);
