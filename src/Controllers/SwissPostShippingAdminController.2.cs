@@ -183,13 +183,13 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 			return RedirectToAction("ReturnLabel", new { orderId });
 
 		if (shipmentId == 0 && newShipmentId > 0)
-			return RedirectToAction("PrePrintReturnLabel", new { orderId = orderId, shipmentId = newShipmentId });
+			return RedirectToAction("ReturnLabel", new { orderId = orderId, shipmentId = newShipmentId });
 
 		if (shipmentId == 0)
 		{
 			ErrorNotification(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.Logs.ShipmentNotFound"), shipmentId));
 			
-			return RedirectToAction("Details", "Order", new { area = "" });
+			return RedirectToAction("Edit", "Order", new { area = "Admin", id = orderId });
 		}
 
 		var model = await bps.PrepareReturnLabelModelAsync(null, shipmentId);
@@ -197,7 +197,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 		{
 			ErrorNotification(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.Logs.ShipmentNotFound"), shipmentId));
 
-			return RedirectToAction("Details", "Order", new { area = "" });
+			return RedirectToAction("Edit", "Order", new { area = "Admin", id = orderId });
 		}
 		
 		if (model.Errors.Any())
@@ -207,7 +207,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 				ErrorNotification(error);
 			}
 
-			return RedirectToAction("Details", "Order", new { area = "" });
+			return RedirectToAction("Edit", "Order", new { area = "Admin", id = orderId });
 		}
 
 		return View(GetFilePath("ReturnLabel.cshtml"), model);
@@ -223,14 +223,14 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
 		if (model.ShipmentId == 0)
 		{
-			return RedirectToAction("PrePrintReturnLabel", "", new { area = "" });
+			return RedirectToAction("ReturnLabel", new { orderId = model?.OrderId ?? 0 });
 		}
 
 		PickUpRatePackageParameters(model);
 		model = await bps.PrepareReturnLabelModelAsync(model, model.ShipmentId);
 		if (model == null)
 		{
-			return RedirectToAction("PrePrintReturnLabel", "", new { area = "" });
+			return RedirectToAction("ReturnLabel", new { orderId = model?.OrderId ?? 0 });
 		}
 
 		return View(GetFilePath("ReturnLabel.cshtml"), model);
@@ -246,14 +246,14 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
 		if (model.ShipmentId == 0)
 		{
-			return RedirectToAction("GetReturnShippingInformation", "", new { area = "" });
+			return RedirectToAction("ReturnLabel", new { orderId = model?.OrderId ?? 0 });
 		}
 
 		model.Packages.Clear();
 		model = await bps.PrepareReturnLabelModelAsync(model, model.ShipmentId);
 		if (model == null)
 		{
-			return RedirectToAction("GetReturnShippingInformation", "", new { area = "" });
+			return RedirectToAction("ReturnLabel", new { orderId = model?.OrderId ?? 0 });
 		}
 
 		return View(GetFilePath("ReturnLabel.cshtml"), model);

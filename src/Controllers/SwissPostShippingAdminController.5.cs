@@ -29,6 +29,8 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 {
     #region Code
 
+    [HttpPost]
+    [CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
     [AutoValidateAntiforgeryToken]
     public async Task<IActionResult> ReturnLabelPopup(ReturnLabelModel model)
     {
@@ -188,7 +190,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         {
             _notificationService.ErrorNotification($"During printing a return label, an error occured: {exc.Message}", true);
 
-            return RedirectToAction("ReturnLabelPopup", new { orderId = shipment.OrderId, shipmentId = model.ShipmentId });
+            return RedirectToAction("ReturnLabel", new { orderId = shipment.OrderId, shipmentId = model.ShipmentId });
         }
     }
 
