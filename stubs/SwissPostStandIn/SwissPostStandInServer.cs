@@ -40,7 +40,7 @@ internal class SwissPostApi
     private readonly JsonNode _data;
     private readonly ConcurrentDictionary<string, (string[] Scopes, DateTime Expires)> _tokens = new();
     private readonly ConcurrentDictionary<string, string> _users = new();
-    private long _counter;
+    private long _counter = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() % 100_000_000; // ident codes stay unique across restarts
 
     public SwissPostApi(IConfiguration settings, string dataFile)
     {
