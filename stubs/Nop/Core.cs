@@ -28,11 +28,7 @@ namespace Nop.Core
     public static class MimeTypes
     {
         public const string ApplicationOctetStream = "application/octet-stream";
-        public const string ApplicationPdf = "application/pdf";
-        public const string ApplicationJson = "application/json";
         public const string TextCsv = "text/csv";
-        public const string TextPlain = "text/plain";
-        public const string ImagePng = "image/png";
     }
 
     public interface IPagedList<T> : IList<T>
@@ -117,7 +113,6 @@ namespace Nop.Core.Caching
         CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters);
         Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters);
         Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
-        Task ClearAsync();
     }
 
     /// <summary>In-memory cache: entries by key, removal by key or by any of the prefixes the key was made with.</summary>
@@ -151,12 +146,6 @@ namespace Nop.Core.Caching
             prefix = prefixParameters.Any() ? string.Format(prefix, prefixParameters) : prefix;
             foreach (var pair in _entries.Where(p => p.Value.Prefixes.Any(x => x.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))).ToList())
                 _entries.TryRemove(pair.Key, out _);
-            return Task.CompletedTask;
-        }
-
-        public Task ClearAsync()
-        {
-            _entries.Clear();
             return Task.CompletedTask;
         }
     }
@@ -220,7 +209,6 @@ namespace Nop.Core.Infrastructure
         void CreateDirectory(string path);
         IEnumerable<string> EnumerateFiles(string directoryPath, string searchPattern, bool topDirectoryOnly = true);
         void DeleteFile(string filePath);
-        bool FileExists(string filePath);
     }
 
     /// <summary>Real files under the host's content root; "~/" maps to it.</summary>
@@ -250,8 +238,6 @@ namespace Nop.Core.Infrastructure
             if (File.Exists(filePath))
                 File.Delete(filePath);
         }
-
-        public bool FileExists(string filePath) => File.Exists(filePath);
     }
 }
 
@@ -263,7 +249,6 @@ namespace Nop.Data
     {
         IQueryable<TEntity> Table { get; }
         Task<TEntity> GetByIdAsync(int? id);
-        Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null);
         Task InsertAsync(TEntity entity, bool publishEvent = true);
         Task InsertAsync(IList<TEntity> entities, bool publishEvent = true);
         Task UpdateAsync(TEntity entity, bool publishEvent = true);
@@ -291,9 +276,6 @@ namespace Nop.Data
         {
             lock (_lock) return Task.FromResult(_items.FirstOrDefault(e => e.Id == id));
         }
-
-        public Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null)
-            => Task.FromResult<IList<TEntity>>((func ?? (q => q))(Table).ToList());
 
         public Task InsertAsync(TEntity entity, bool publishEvent = true) => InsertAsync([entity], publishEvent);
 
@@ -356,6 +338,5 @@ namespace System.Linq
         public static Task<bool> AnyAsync<T>(this IQueryable<T> source) => Task.FromResult(source.Any());
         public static Task<bool> AnyAsync<T>(this IQueryable<T> source, System.Linq.Expressions.Expression<Func<T, bool>> predicate)
             => Task.FromResult(source.Any(predicate));
-        public static Task<T> FirstOrDefaultAsync<T>(this IQueryable<T> source) => Task.FromResult(source.FirstOrDefault());
     }
 }

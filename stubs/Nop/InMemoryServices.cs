@@ -265,7 +265,6 @@ namespace Nop.Services.InMemory
     public class InMemoryAddressService(IRepository<Address> addresses) : IAddressService
     {
         public Task<Address> GetAddressByIdAsync(int addressId) => addresses.GetByIdAsync(addressId);
-        public Task InsertAddressAsync(Address address) => addresses.InsertAsync(address);
     }
 
     public class InMemoryCustomerService(IRepository<Customer> customers, IRepository<Address> addresses) : ICustomerService

@@ -68,7 +68,6 @@ namespace Nop.Services.Common
     public interface IAddressService
     {
         Task<Address> GetAddressByIdAsync(int addressId);
-        Task InsertAddressAsync(Address address);
     }
 
     public interface IGenericAttributeService
