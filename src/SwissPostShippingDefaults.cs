@@ -254,7 +254,7 @@ public class SwissPostShippingDefaults
 
         if (!twentyDigitBarcode.IsMatch(code)) return code;
 
-        return $"{code[..2]} {code[2..4]} {code[4..10]} {code[10..18]}";
+        return $"{code[..2]} {code[2..4]} {code[4..10]} {code[10..]}";
     }
 
     /// <summary>

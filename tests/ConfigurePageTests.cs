@@ -60,6 +60,10 @@ public class ConfigurePageTests
             Assert.DoesNotContain(PluginLog.SystemName, (await s.GetRequiredService<ISettingService>().LoadSettingAsync<ShippingSettings>()).ActiveShippingRateComputationMethodSystemNames);
             return true;
         });
+
+        var refused = await admin.PostFormAsync(Url + "Configure", Settings("demo-secret", ("TokenUrl", tokenUrl), ("RequestTimeout", "abc"), ("EconomyName", "Not saved")));
+        Assert.Contains("The value 'abc' is not valid for Request timeout.", WebUtility.HtmlDecode(await refused.Content.ReadAsStringAsync()));
+        Assert.Equal("Economy parcel", await host.InScopeAsync(async s => (await s.GetRequiredService<ISettingService>().LoadSettingAsync<SwissPostShippingSettings>()).EconomyName));
     }
 
     [Fact]

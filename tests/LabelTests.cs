@@ -84,7 +84,7 @@ public class LabelTests
         var notes = await host.InScopeAsync(s => Task.FromResult(s.GetRequiredService<IRepository<OrderNote>>().Table.Where(n => n.OrderId == order.Id).ToList()));
         Assert.Contains(notes, n => n.Note.StartsWith($"Shipping label created: {shipment.TrackingNumber}."));
         var details = await (await host.ClientAsync()).GetStringAsync("/Order/Details/" + order.Id);
-        Assert.Contains(SwissPostShippingDefaults.GetTrackingUrl(shipment.TrackingNumber).Replace("|", "%7C").Split("packetvc/")[0][..30], details);
+        Assert.All(codes, code => Assert.Contains($"{code[4..10]}%20{code[10..]}", details));
 
         var reprint = await admin.PostAsync($"/Admin/SwissPostShippingAdmin/RePrintShippingLabel?orderId={order.Id}&shipmentId={shipment.Id}", null);
         Assert.Equal(2, (await reprint.Content.ReadAsStringAsync()).Split("class=\"label-file\"").Length - 1);
@@ -119,7 +119,9 @@ public class LabelTests
         Assert.Contains("class=\"discard-label\"", await admin.GetStringAsync("/Admin/Order/ShipmentDetails/" + shipment.Id));
 
         var response = await admin.PostAsync($"/Admin/SwissPostShippingAdmin/DiscardLabel?orderId={order.Id}&shipmentId={shipment.Id}", null);
-        Assert.True(JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("success").GetBoolean());
+        var reply = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+        Assert.True(reply.GetProperty("success").GetBoolean());
+        Assert.Equal("/Admin/Order/Edit/" + order.Id, reply.GetProperty("url").GetString());
         Assert.All(files, file => Assert.False(File.Exists(file)));
         Assert.Null(await ShipmentAsync(host, order));
         var notes = await host.InScopeAsync(s => Task.FromResult(s.GetRequiredService<IRepository<OrderNote>>().Table.Where(n => n.OrderId == order.Id).ToList()));

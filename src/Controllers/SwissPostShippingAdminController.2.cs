@@ -79,7 +79,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 		{
 			errorMessage = await bqa.GetResourceAsync("Plugins.Shipping.SwissPostShipping.Logs.NotAuthenticated");
 			
-			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "" }) });
+			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "Admin" }) });
 		}
 
 		if (orderId == 0)
@@ -87,12 +87,12 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 			errorMessage = string.Format(await GetLocaleResourceAsync("Plugins.Shipping.SwissPostShipping.DiscardLabel.OrderNotFound"), orderId, shipmentId);
 			ErrorNotification(errorMessage);
 
-			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "" }) });
+			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "Admin" }) });
 		}
 
 		var (needNewTracking, newShipmentId) = await CreateNewShipment(orderId, shipmentId);
 		if (needNewTracking)
-			return Json(new { success = false, message = "", url = Url.Action("ShippingLabel", "SwissPostShippingAdmin", new { area = "", orderId = orderId }) });
+			return Json(new { success = false, message = "", url = Url.Action("ShippingLabel", "SwissPostShippingAdmin", new { area = "Admin", orderId = orderId }) });
 		
 		shipmentId = newShipmentId;
 		Shipment shipment = null;
@@ -104,7 +104,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 			errorMessage = string.Format(await GetLocaleResourceAsync("Plugins.Shipping.SwissPostShipping.PrePrintLabel.ShipmentNotFound"), shipmentId);
 			ErrorNotification(errorMessage);
 
-			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "", Id = orderId }) });
+			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "Admin", Id = orderId }) });
 		}
 
 		var trackingNumberStr = shipment.TrackingNumber?.Trim();
@@ -113,7 +113,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 			errorMessage = await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.TrakingNumberNotFound");
 			ErrorNotification(errorMessage);
 			
-			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "", Id = orderId }) });
+			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "Admin", Id = orderId }) });
 		}
 
 		// delivery date is not null then the order is already closed
@@ -122,7 +122,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 			errorMessage = await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.Closed");
 			ErrorNotification(errorMessage);
 
-			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "", Id = orderId }) });
+			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "Admin", Id = orderId }) });
 		}
 
 		errorMessage = "";
@@ -162,7 +162,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 			await bpy.DeleteShipmentAsync(shipment);
 		}
 
-		return Json(new { success = string.IsNullOrWhiteSpace(errorMessage), message = errorMessage, url = Url.Action("Edit", "Order", new { area = "", Id = orderId }) });
+		return Json(new { success = string.IsNullOrWhiteSpace(errorMessage), message = errorMessage, url = Url.Action("Edit", "Order", new { area = "Admin", Id = orderId }) });
 	}
 
 	[CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]

@@ -122,9 +122,13 @@ namespace Nop.Web.Framework.Mvc.Routing
 
 namespace Nop.Web.Framework.Mvc.ModelBinding
 {
+    /// <summary>The display name is the key's locale resource in the working language (the key when it has none).</summary>
     public class NopResourceDisplayNameAttribute(string resourceKey) : DisplayNameAttribute(resourceKey)
     {
         public string ResourceKey { get; } = resourceKey;
+
+        public override string DisplayName
+            => Nop.Core.Infrastructure.EngineContext.Current?.Resolve<ILocalizationService>().GetResourceAsync(ResourceKey).Result ?? ResourceKey;
     }
 }
 
