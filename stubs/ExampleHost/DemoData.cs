@@ -1,5 +1,6 @@
 // Example host: the demo shop (stand-in data, not nopCommerce's): a store with a Swiss origin address, countries, CHF,
-// kg/cm, an admin, a shopper with a Swiss shipping address and a cart, products with weights and sizes, an e-mail account.
+// kg/cm, an admin, a shopper with a Swiss shipping address, a second address in Germany and a cart, products with weights and
+// sizes, an e-mail account.
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
@@ -63,7 +64,8 @@ public static class DemoData
         var addresses = Repo<IRepository<Address>>();
         var origin = new Address { Company = "Demo Shop AG", FirstName = "Demo", LastName = "Shop", Address1 = "Bahnhofplatz 10", ZipPostalCode = "3011", City = "Bern", CountryId = countryId("CH"), Email = "shop@example.com", PhoneNumber = "+41311234567" };
         var shopperAddress = new Address { FirstName = "Anna", LastName = "Muster", Address1 = "Marktgasse 5", ZipPostalCode = "3011", City = "Bern", CountryId = countryId("CH"), Email = "shopper@example.com", PhoneNumber = "+41791234567" };
-        await addresses.InsertAsync(new List<Address> { origin, shopperAddress });
+        var shopperAddressAbroad = new Address { FirstName = "Anna", LastName = "Muster", Address1 = "Friedrichstrasse 50", ZipPostalCode = "10117", City = "Berlin", CountryId = countryId("DE"), Email = "shopper@example.com", PhoneNumber = "+49301234567" };
+        await addresses.InsertAsync(new List<Address> { origin, shopperAddress, shopperAddressAbroad });
 
         await Repo<IRepository<Store>>().InsertAsync(new Store { Name = "Demo Shop", CompanyName = "Demo Shop AG", Url = "http://127.0.0.1:5080/" });
         await Repo<IRepository<Warehouse>>().InsertAsync(new Warehouse { Name = "Bern", AddressId = origin.Id });
@@ -75,6 +77,11 @@ public static class DemoData
         await customers.InsertAsync(new Customer { Email = "admin@example.com", Username = "admin", FirstName = "Admin", LastName = "Demo", IsAdmin = true });
         var shopper = new Customer { Email = "shopper@example.com", Username = "shopper", FirstName = "Anna", LastName = "Muster", Gender = "F", ShippingAddressId = shopperAddress.Id, BillingAddressId = shopperAddress.Id };
         await customers.InsertAsync(shopper);
+        await Repo<IRepository<CustomerAddressMapping>>().InsertAsync(new List<CustomerAddressMapping>
+        {
+            new() { CustomerId = shopper.Id, AddressId = shopperAddress.Id },
+            new() { CustomerId = shopper.Id, AddressId = shopperAddressAbroad.Id }
+        });
 
         var products = Repo<IRepository<Product>>();
         await products.InsertAsync(new List<Product>
@@ -94,4 +101,11 @@ public static class DemoData
         await accounts.InsertAsync(new EmailAccount { Email = "shop@example.com", DisplayName = "Demo Shop" });
         await settings.SaveSettingAsync(new EmailAccountSettings { DefaultEmailAccountId = accounts.Table.First().Id });
     }
+}
+
+/// <summary>An address of a customer's address book (nopCommerce's customer-address mapping).</summary>
+public class CustomerAddressMapping : Nop.Core.BaseEntity
+{
+    public int CustomerId { get; set; }
+    public int AddressId { get; set; }
 }

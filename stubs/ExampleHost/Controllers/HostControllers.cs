@@ -1,5 +1,6 @@
-// Example host (stand-in for nopCommerce's public and admin pages): only the pages the plug-in hooks into: sign-in, the checkout
-// shipping-method step and order confirmation, the public order details, the admin order and shipment pages and system warnings.
+// Example host (stand-in for nopCommerce's public and admin pages): only the pages the plug-in hooks into: sign-in, add to cart,
+// the checkout shipping-address and shipping-method steps and order confirmation, the public order details, the admin order and
+// shipment pages and system warnings.
 using MelveVo.Plugin.Shipping.SwissPostShipping;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ViewComponents;
@@ -23,9 +24,35 @@ using Nop.Web.Framework.Mvc.Filters;
 
 namespace ExampleHost.Controllers;
 
-public class HomeController(IWorkContext workContext, IRepository<Customer> customers, IConfiguration configuration) : Controller
+public class HomeController(IWorkContext workContext, IRepository<Customer> customers, IConfiguration configuration,
+    IRepository<Product> products, IRepository<ShoppingCartItem> cart) : Controller
 {
-    public async Task<IActionResult> Index() => View(await workContext.GetCurrentCustomerAsync());
+    public async Task<IActionResult> Index()
+    {
+        var customer = await workContext.GetCurrentCustomerAsync();
+        ViewBag.Products = products.Table.ToList();
+        ViewBag.Cart = cart.Table.Where(item => item.CustomerId == customer.Id).ToList()
+            .Select(item => (Product: products.Table.First(p => p.Id == item.ProductId), item.Quantity)).ToList();
+        return View(customer);
+    }
+
+    /// <summary>Adds the product to the current customer's cart (nopCommerce's add to cart on the catalog pages).</summary>
+    [HttpPost]
+    public async Task<IActionResult> AddToCart(int productId, int quantity)
+    {
+        var customer = await workContext.GetCurrentCustomerAsync();
+        if (quantity <= 0 || !products.Table.Any(p => p.Id == productId))
+            return RedirectToAction(nameof(Index));
+        var line = cart.Table.FirstOrDefault(item => item.CustomerId == customer.Id && item.ProductId == productId);
+        if (line != null)
+        {
+            line.Quantity += quantity;
+            await cart.UpdateAsync(line);
+        }
+        else
+            await cart.InsertAsync(new ShoppingCartItem { CustomerId = customer.Id, StoreId = 1, ProductId = productId, Quantity = quantity, ShoppingCartType = ShoppingCartType.ShoppingCart });
+        return RedirectToAction(nameof(Index));
+    }
 
     [HttpPost]
     public IActionResult Login(string email, string password)
@@ -42,8 +69,29 @@ public class HomeController(IWorkContext workContext, IRepository<Customer> cust
 public class CheckoutController(IWorkContext workContext, IStoreContext storeContext, ICustomerService customerService,
     IAddressService addressService, IRepository<ShoppingCartItem> cart, IRepository<Product> products, IShippingPluginManager pluginManager,
     IGenericAttributeService genericAttributeService, ShippingSettings shippingSettings, IOrderService orderService,
-    IRepository<Order> orders, IRepository<OrderItem> orderItems, IRepository<Address> addresses, EventPublisher eventPublisher) : Controller
+    IRepository<Order> orders, IRepository<OrderItem> orderItems, IRepository<Address> addresses, EventPublisher eventPublisher,
+    IRepository<Customer> customers, IRepository<CustomerAddressMapping> customerAddresses) : Controller
 {
+    /// <summary>The shipping address step: the customer picks one of their addresses.</summary>
+    public async Task<IActionResult> ShippingAddress()
+    {
+        var customer = await workContext.GetCurrentCustomerAsync();
+        var ids = customerAddresses.Table.Where(m => m.CustomerId == customer.Id).Select(m => m.AddressId).ToList();
+        ViewBag.Selected = customer.ShippingAddressId;
+        return View(addresses.Table.Where(a => ids.Contains(a.Id)).ToList());
+    }
+
+    [HttpPost]
+    public async Task<IActionResult> ShippingAddress(int addressId)
+    {
+        var customer = await workContext.GetCurrentCustomerAsync();
+        if (!customerAddresses.Table.Any(m => m.CustomerId == customer.Id && m.AddressId == addressId))
+            return RedirectToAction(nameof(ShippingAddress));
+        customer.ShippingAddressId = addressId;
+        await customers.UpdateAsync(customer);
+        return RedirectToAction(nameof(ShippingMethod));
+    }
+
     private async Task<(GetShippingOptionRequest Request, List<ShippingOption> Options, List<string> Errors)> GetOptionsAsync()
     {
         var customer = await workContext.GetCurrentCustomerAsync();
@@ -81,6 +129,8 @@ public class CheckoutController(IWorkContext workContext, IStoreContext storeCon
             NopCustomerDefaults.SelectedShippingOptionAttribute, request.StoreId);
         ViewBag.Selected = selected?.Name;
         ViewBag.Errors = errors;
+        var address = request.ShippingAddress;
+        ViewBag.ShippingAddress = address == null ? null : $"{address.Address1}, {address.ZipPostalCode} {address.City}";
         return View(options);
     }
 

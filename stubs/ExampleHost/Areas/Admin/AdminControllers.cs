@@ -1,5 +1,5 @@
-// Example host (stand-in for nopCommerce's admin pages): the order and shipment pages with the plug-in's widget zones, and the
-// system warnings page.
+// Example host (stand-in for nopCommerce's admin pages): the order and shipment pages with the plug-in's widget zones (the shipment
+// set as delivered, its tracking link), and the system warnings page.
 using Microsoft.AspNetCore.Mvc;
 using Nop.Services.Orders;
 using Nop.Services.Shipping;
@@ -8,7 +8,8 @@ using Nop.Web.Areas.Admin.Models.Common;
 
 namespace ExampleHost.Areas.Admin;
 
-public class OrderController(IOrderService orderService, IShipmentService shipmentService, Nop.Data.IRepository<Nop.Core.Domain.Orders.Order> orders) : BaseAdminController
+public class OrderController(IOrderService orderService, IShipmentService shipmentService, Nop.Data.IRepository<Nop.Core.Domain.Orders.Order> orders,
+    IShippingPluginManager pluginManager) : BaseAdminController
 {
     public IActionResult List() => View(orders.Table.OrderByDescending(o => o.Id).ToList());
 
@@ -24,7 +25,33 @@ public class OrderController(IOrderService orderService, IShipmentService shipme
     public async Task<IActionResult> ShipmentDetails(int id)
     {
         var shipment = await shipmentService.GetShipmentByIdAsync(id);
-        return shipment == null ? NotFound() : View(shipment);
+        if (shipment == null)
+            return NotFound();
+        var order = await orderService.GetOrderByIdAsync(shipment.OrderId);
+        var method = await pluginManager.LoadPluginBySystemNameAsync(order.ShippingRateComputationMethodSystemName);
+        var tracker = method == null ? null : await method.GetShipmentTrackerAsync();
+        ViewBag.TrackingUrl = tracker == null || string.IsNullOrEmpty(shipment.TrackingNumber) ? null : await tracker.GetUrlAsync(shipment.TrackingNumber, shipment);
+        return View(shipment);
+    }
+
+    /// <summary>Sets the shipment delivered; the order is delivered when all its shipments are.</summary>
+    [HttpPost]
+    public async Task<IActionResult> SetAsDelivered(int id)
+    {
+        var shipment = await shipmentService.GetShipmentByIdAsync(id);
+        if (shipment == null)
+            return NotFound();
+        if (!shipment.ShippedDateUtc.HasValue)
+            return BadRequest("This shipment is not shipped yet.");
+        shipment.DeliveryDateUtc = DateTime.UtcNow;
+        await shipmentService.UpdateShipmentAsync(shipment);
+        var order = await orderService.GetOrderByIdAsync(shipment.OrderId);
+        if ((await shipmentService.GetShipmentsByOrderIdAsync(order.Id)).All(s => s.DeliveryDateUtc.HasValue))
+        {
+            order.ShippingStatus = Nop.Core.Domain.Shipping.ShippingStatus.Delivered;
+            await orderService.UpdateOrderAsync(order);
+        }
+        return RedirectToAction(nameof(ShipmentDetails), new { id });
     }
 }
 
