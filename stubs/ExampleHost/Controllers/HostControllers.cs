@@ -211,14 +211,21 @@ public class OrderController(IOrderService orderService, IShipmentService shipme
         if (order == null)
             return NotFound();
         var links = new List<(Shipment Shipment, string Url)>();
-        var method = await pluginManager.LoadPluginBySystemNameAsync(order.ShippingRateComputationMethodSystemName);
         foreach (var shipment in await shipmentService.GetShipmentsByOrderIdAsync(order.Id))
-        {
-            var tracker = method == null ? null : await method.GetShipmentTrackerAsync();
-            links.Add((shipment, tracker == null || string.IsNullOrEmpty(shipment.TrackingNumber) ? null : await tracker.GetUrlAsync(shipment.TrackingNumber, shipment)));
-        }
+            links.Add((shipment, await pluginManager.GetTrackingUrlAsync(order, shipment)));
         ViewBag.Shipments = links;
         return View(order);
+    }
+}
+
+public static class ShipmentTracking
+{
+    /// <summary>The tracking page of the shipment from its order's shipping method's shipment tracker; null when there is none.</summary>
+    public static async Task<string> GetTrackingUrlAsync(this IShippingPluginManager pluginManager, Order order, Shipment shipment)
+    {
+        var method = await pluginManager.LoadPluginBySystemNameAsync(order.ShippingRateComputationMethodSystemName);
+        var tracker = method == null ? null : await method.GetShipmentTrackerAsync();
+        return tracker == null || string.IsNullOrEmpty(shipment.TrackingNumber) ? null : await tracker.GetUrlAsync(shipment.TrackingNumber, shipment);
     }
 }
 

@@ -1,5 +1,6 @@
 // Example host (stand-in for nopCommerce's admin pages): the order and shipment pages with the plug-in's widget zones (the shipment
 // set as delivered, its tracking link), and the system warnings page.
+using ExampleHost.Controllers;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Services.Orders;
 using Nop.Services.Shipping;
@@ -27,10 +28,7 @@ public class OrderController(IOrderService orderService, IShipmentService shipme
         var shipment = await shipmentService.GetShipmentByIdAsync(id);
         if (shipment == null)
             return NotFound();
-        var order = await orderService.GetOrderByIdAsync(shipment.OrderId);
-        var method = await pluginManager.LoadPluginBySystemNameAsync(order.ShippingRateComputationMethodSystemName);
-        var tracker = method == null ? null : await method.GetShipmentTrackerAsync();
-        ViewBag.TrackingUrl = tracker == null || string.IsNullOrEmpty(shipment.TrackingNumber) ? null : await tracker.GetUrlAsync(shipment.TrackingNumber, shipment);
+        ViewBag.TrackingUrl = await pluginManager.GetTrackingUrlAsync(await orderService.GetOrderByIdAsync(shipment.OrderId), shipment);
         return View(shipment);
     }
 
