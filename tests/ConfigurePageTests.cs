@@ -64,6 +64,17 @@ public class ConfigurePageTests
         var refused = await admin.PostFormAsync(Url + "Configure", Settings("demo-secret", ("TokenUrl", tokenUrl), ("RequestTimeout", "abc"), ("EconomyName", "Not saved")));
         Assert.Contains("The value 'abc' is not valid for Request timeout.", WebUtility.HtmlDecode(await refused.Content.ReadAsStringAsync()));
         Assert.Equal("Economy parcel", await host.InScopeAsync(async s => (await s.GetRequiredService<ISettingService>().LoadSettingAsync<SwissPostShippingSettings>()).EconomyName));
+
+        await host.InScopeAsync(async s =>
+        {
+            var settingService = s.GetRequiredService<ISettingService>();
+            var shippingSettings = await settingService.LoadSettingAsync<ShippingSettings>();
+            shippingSettings.ShippingOriginAddressId = 0;
+            await settingService.SaveSettingAsync(shippingSettings);
+            return true;
+        });
+        response = await admin.PostFormAsync(Url + "Configure", Settings("demo-secret", ("TokenUrl", tokenUrl), ("ApiBaseUrl", tokenUrl.Replace("/OAuthServer/token", "/api/v1"))));
+        Assert.Contains("success: Swiss Post credentials validated (client demo-client, franking licence 60000001).", HostExtensions.Notifications(await response.Content.ReadAsStringAsync()));
     }
 
     [Fact]
@@ -154,7 +165,7 @@ public class ConfigurePageTests
         Assert.Contains("Row 3: invalid price 'abc'", notifications[0]);
         Assert.Equal(exported, await admin.GetByteArrayAsync(Url + "ExportRates"));
 
-        Assert.Equal(["success: 1 rate(s) imported."], await ImportAsync(admin, Encoding.UTF8.GetBytes("product;zone;weight;price\nPRI;1;50;3\n"), replace: false));
+        Assert.Equal(["success: 1 rate(s) imported."], await ImportAsync(admin, Encoding.UTF8.GetBytes("sep=\t\nproduct\tzone\tweight\tprice\nPRI\t1\t50\t3\n"), replace: false));
         Assert.Contains("PRI;1;50;3", Encoding.UTF8.GetString(await admin.GetByteArrayAsync(Url + "ExportRates")));
         Assert.Contains("INT;3;*;6.5", Encoding.UTF8.GetString(await admin.GetByteArrayAsync(Url + "ExportRates")));
     }

@@ -64,7 +64,7 @@ public class LabelTests
         var admin = await host.AdminAsync();
         Assert.Contains("class=\"create-label\"", await admin.GetStringAsync("/Admin/Order/Edit/" + order.Id));
 
-        var response = await CreateLabelAsync(admin, order, 0, ("Signature", "true"), ("Fragile", "true"));
+        var response = await CreateLabelAsync(admin, order, 0, ("Signature", "true"), ("Fragile", "true"), ("NotifyRecipient", "true"));
         var page = await response.Content.ReadAsStringAsync();
         Assert.Equal(2, page.Split("class=\"label-file\"").Length - 1);
 
@@ -125,6 +125,6 @@ public class LabelTests
         Assert.All(files, file => Assert.False(File.Exists(file)));
         Assert.Null(await ShipmentAsync(host, order));
         var notes = await host.InScopeAsync(s => Task.FromResult(s.GetRequiredService<IRepository<OrderNote>>().Table.Where(n => n.OrderId == order.Id).ToList()));
-        Assert.Equal(2, notes.Count(n => n.Note.EndsWith(" отменена.")));
+        Assert.Equal(2, notes.Count(n => n.Note.StartsWith("The label ") && n.Note.EndsWith(" was discarded.")));
     }
 }

@@ -81,7 +81,7 @@ public class ReturnLabelTests
         await host.InScopeAsync(s => Task.FromResult(shipment.DeliveryDateUtc = null));
         var refused = await CreateReturnLabelAsync(admin, order, shipment, email: true);
         Assert.Equal(HttpStatusCode.Redirect, refused.StatusCode);
-        Assert.Contains("error: Plugins.SwissPostShipping.TransactionNotAllowed2", await admin.NotificationsAsync());
+        Assert.Contains("error: Transaction not allowed: the shipment has no tracking number or is not delivered yet.", await admin.NotificationsAsync());
         Assert.Empty(await EmailsAsync(host));
     }
 }

@@ -23,6 +23,7 @@ public static class SwissPostLogSanitizer
         "countryCode",
         "phone",
         "mobile",
+        "mobileNumber",
         "email",
         "firstName",
         "lastName",

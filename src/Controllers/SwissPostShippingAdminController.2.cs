@@ -140,7 +140,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 				await bpu.InsertOrderNoteAsync(new OrderNote
 				{
 					OrderId = shipment.OrderId,
-					Note = "Plugins.Shipping.SwissPostShipping.DiscardLabel.OrderNotFound" + oneTrackingNum + " отменена.",
+					Note = string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.Успешно"), oneTrackingNum),
 					DisplayToCustomer = false,
 					CreatedOnUtc = DateTime.UtcNow
 				});
@@ -269,7 +269,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         var shipments = await GetShipmentsAsync(orderId, shipmentId);
         if (!shipments.Any())
         {
-            ErrorNotification("Плагины.Доставка.SwissPostShipping.ReturnLabel.NotFound");
+            ErrorNotification(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.ReturnLabel.NotFound"));
             return RedirectToPrintAction(orderId, shipmentId);
         }
         

@@ -48,7 +48,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         Shipment? shipment = await _shipmentService.GetShipmentByIdAsync(model.ShipmentId);
         if (shipment is null)
         {
-            _notificationService.ErrorNotification("Plugins.SwissPostShipping.ShipmentNotFound", true);
+            _notificationService.ErrorNotification(await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.ShipmentNotFound"), true);
 
             return RedirectToAction("Shipments", "Order", new { area = AreaNames.ADMIN });
         }
@@ -56,7 +56,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         Order? order = await _orderService.GetOrderByIdAsync(shipment.OrderId);
         if (order is null)
         {
-            _notificationService.ErrorNotification("Plugins.SwissPostShipping.OrderNotFound", true);
+            _notificationService.ErrorNotification(await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.OrderNotFound"), true);
 
             return RedirectToAction("Shipments", "Order", new { area = AreaNames.ADMIN });
         }
@@ -64,14 +64,14 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
         if (!await _factory.IsLabelAddressAllowedAsync(order, model.AddressFromId, model.AddressToId, returnLabel: true))
         {
-            _notificationService.ErrorNotification("Plugins.SwissPostShipping.TransactionNotAllowed", true);
+            _notificationService.ErrorNotification(await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.TransactionNotAllowed"), true);
 
             return RedirectToShipmentEdit(shipment.OrderId, model.ShipmentId);
         }
 
         if (string.IsNullOrWhiteSpace(shipment.TrackingNumber) || shipment.DeliveryDateUtc is null)
         {
-            _notificationService.ErrorNotification("Plugins.SwissPostShipping.TransactionNotAllowed2", true);
+            _notificationService.ErrorNotification(await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.TransactionNotAllowed2"), true);
 
             return RedirectToShipmentEdit(shipment.OrderId, model.ShipmentId);
         }

@@ -208,7 +208,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
             }
         }
 
-        return (!shipments.Any() || addressIdString is null, addressId);
+        return (shipments.Any() && addressIdString is not null, addressId);
     }
 
     private IActionResult RedirectToShippingLabel(int orderId, int shipmentId)

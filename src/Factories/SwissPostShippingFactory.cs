@@ -714,7 +714,7 @@ public class SwissPostShippingFactory(IOrderModelFactory orderModelFactory,
 
         foreach (var file in files)
         {
-            var fileName = System.Net.WebUtility.HtmlEncode(_fileProvider.GetFileName(file));
+            var fileName = _fileProvider.GetFileName(file);
             model.Files.Add($"/Admin/SwissPostShippingAdmin/Download?isReturn={isReturn}&file={System.Net.WebUtility.UrlEncode(fileName)}");
         }
 

@@ -192,7 +192,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Helpers
 
                 if (headerColumns == null)
                 {
-                    var trimmedHeaderLine = line.Trim();
+                    var trimmedHeaderLine = line.Trim(' ');
                     if (trimmedHeaderLine.Length == 5
                         && trimmedHeaderLine.StartsWith(BaseStructureDefault.XDelimitSelection, StringComparison.OrdinalIgnoreCase))
                     {

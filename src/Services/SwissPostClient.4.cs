@@ -54,7 +54,7 @@ public partial class SwissPostClient : ISwissPostClient
                 Street = GetOwnerAddress.Street,
                 Zip = GetOwnerAddress.Zip,
                 City = GetOwnerAddress.City,
-                Country = defaultSender.ToUpperInvariant()
+                Country = SwissPostShippingDefaults.DefaultCountryCode
             };
         }
 

@@ -83,7 +83,7 @@ public partial class SwissPostClient : ISwissPostClient
                 {
                     new()
                     {
-                        Type = "SMS",
+                        Type = "EMAIL",
                         Service = SwissPostShippingDefaults.NotificationServiceDeliveryInfo,
                         Language = notificationLanguage,
                         Communication = new SwissPostLabelCommunication { Email = recipient.Email }

@@ -142,6 +142,11 @@ internal class SwissPostApi
                 errors.Add(("E2001", $"The recipient's {field} is missing."));
         if (string.IsNullOrWhiteSpace((string)request?["customer"]?["name1"]) || string.IsNullOrWhiteSpace((string)request?["customer"]?["zip"]))
             errors.Add(("E2002", "The sender (customer) name and zip are required."));
+        if (request?["customer"]?["country"] is JsonNode senderCountry && ((string)senderCountry).Length != 2)
+            errors.Add(("E2006", $"The sender's country '{senderCountry}' is not an ISO alpha-2 code."));
+        foreach (var notification in request?["item"]?["notification"]?.AsArray() ?? [])
+            if (string.IsNullOrWhiteSpace((string)notification?["communication"]?[(string)notification?["type"] == "SMS" ? "mobile" : "email"]))
+                errors.Add(("E2007", $"The {notification?["type"]} notification has no {((string)notification?["type"] == "SMS" ? "mobile number" : "e-mail address")}."));
 
         var weight = (int?)request?["item"]?["attributes"]?["weight"] ?? 0;
         if (weight <= 0 || weight > 30000)
