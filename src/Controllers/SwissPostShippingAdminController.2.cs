@@ -28,15 +28,15 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 	[CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
 	public async Task<IActionResult> RePrintShippingLabel(int orderId, int shipmentId)
 	{
-		if (await IsNotAuthenticatedAsync())
+		if (await AccessDeniedAsync())
 			return AccessDeniedView();
 
-		var shipments = await GetShipmentsAsync(orderId, shipmentId);
+		var shipments = await GetCurrentContextShipmentsAsync(shipmentId, orderId);
 		if (!shipments.Any())
 		{
-			ErrorNotification("Расходная накладная не найдена");
+			ShowErrorMessage("Расходная накладная не найдена");
 			
-			return RedirectToPrintAction(orderId, shipmentId);
+			return RedirectToShippingLabel(orderId, shipmentId);
 		}
 
 		var filenames = new List<string>();
@@ -45,27 +45,27 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 			if (string.IsNullOrWhiteSpace(shipment.TrackingNumber))
 				continue;
 
-			var files = bpy.GetShippingLabelFilePath(shipment.TrackingNumber.Trim());
+			var files = _swissPostClient.GetShippingLabelFilePath(shipment.TrackingNumber.Trim());
 			if (!files.Any())
 			{
-				ErrorNotification(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.Этикетка.ФайлыНеСуществуют"), shipment.TrackingNumber.Trim()));
+				ShowErrorMessage(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.Этикетка.ФайлыНеСуществуют"), shipment.TrackingNumber.Trim()));
 			}
 			
 			filenames.AddRange(files);
 		}
 
 		if (!filenames.Any())
-			return RedirectToPrintAction(orderId, shipmentId);
+			return RedirectToShippingLabel(orderId, shipmentId);
 		
 		try
 		{
-			return await BuildActionResultAsync(filenames, false);
+			return await Invoice(filenames, false);
 		}
 		catch (Exception ex)
 		{
-			ErrorNotification("Невозможно отобразить этикетки" + ex.Message);
+			ShowErrorMessage("Невозможно отобразить этикетки" + ex.Message);
 			
-			return RedirectToPrintAction(orderId, shipmentId);
+			return RedirectToShippingLabel(orderId, shipmentId);
 		}
 	}
 	
@@ -75,9 +75,9 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 	{
 		string errorMessage;
 
-		if (await IsNotAuthenticatedAsync())
+		if (await AccessDeniedAsync())
 		{
-			errorMessage = await bqa.GetResourceAsync("Plugins.Shipping.SwissPostShipping.Logs.NotAuthenticated");
+			errorMessage = await _localizationService.GetResourceAsync("Plugins.Shipping.SwissPostShipping.Logs.NotAuthenticated");
 			
 			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "Admin" }) });
 		}
@@ -85,24 +85,24 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 		if (orderId == 0)
 		{
 			errorMessage = string.Format(await GetLocaleResourceAsync("Plugins.Shipping.SwissPostShipping.DiscardLabel.OrderNotFound"), orderId, shipmentId);
-			ErrorNotification(errorMessage);
+			ShowErrorMessage(errorMessage);
 
 			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "Admin" }) });
 		}
 
-		var (needNewTracking, newShipmentId) = await CreateNewShipment(orderId, shipmentId);
+		var (needNewTracking, newShipmentId) = await GetTrackedShipmentIdAsync(orderId, shipmentId);
 		if (needNewTracking)
 			return Json(new { success = false, message = "", url = Url.Action("ShippingLabel", "SwissPostShippingAdmin", new { area = "Admin", orderId = orderId }) });
 		
 		shipmentId = newShipmentId;
 		Shipment shipment = null;
 		if (shipmentId != 0)
-			shipment = await bpx.GetShipmentByIdAsync(shipmentId);
+			shipment = await _shipmentService.GetShipmentByIdAsync(shipmentId);
 		
 		if (shipment == null)
 		{
 			errorMessage = string.Format(await GetLocaleResourceAsync("Plugins.Shipping.SwissPostShipping.PrePrintLabel.ShipmentNotFound"), shipmentId);
-			ErrorNotification(errorMessage);
+			ShowErrorMessage(errorMessage);
 
 			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "Admin", Id = orderId }) });
 		}
@@ -111,7 +111,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 		if (string.IsNullOrWhiteSpace(trackingNumberStr))
 		{
 			errorMessage = await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.TrakingNumberNotFound");
-			ErrorNotification(errorMessage);
+			ShowErrorMessage(errorMessage);
 			
 			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "Admin", Id = orderId }) });
 		}
@@ -120,7 +120,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 		if (shipment.DeliveryDateUtc.HasValue)
 		{
 			errorMessage = await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.Closed");
-			ErrorNotification(errorMessage);
+			ShowErrorMessage(errorMessage);
 
 			return Json(new { success = false, message = errorMessage, url = Url.Action("Edit", "Order", new { area = "Admin", Id = orderId }) });
 		}
@@ -129,15 +129,15 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 		var trackingNumbers = trackingNumberStr.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(t => t.Trim()).ToList();
 		foreach (var oneTrackingNum in trackingNumbers.ToList())
 		{
-			GetDiscardLabelResponse discardResponse = await bpy.DiscardLabelAsync(shipment, oneTrackingNum);
+			GetDiscardLabelResponse discardResponse = await _swissPostClient.DiscardLabelAsync(shipment, oneTrackingNum);
 
 			if (discardResponse.Success)
 			{
 				trackingNumbers.Remove(oneTrackingNum);
 				shipment.TrackingNumber = trackingNumbers.Any() ? string.Join(',', trackingNumbers) : "";
-				await bpx.UpdateShipmentAsync(shipment);
+				await _shipmentService.UpdateShipmentAsync(shipment);
 
-				await bpu.InsertOrderNoteAsync(new OrderNote
+				await _orderService.InsertOrderNoteAsync(new OrderNote
 				{
 					OrderId = shipment.OrderId,
 					Note = string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.Успешно"), oneTrackingNum),
@@ -145,13 +145,13 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 					CreatedOnUtc = DateTime.UtcNow
 				});
 
-				SuccessNotification(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.Успешно"), oneTrackingNum));
+				ShowSuccessMessage(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.Успешно"), oneTrackingNum));
 				continue;
 			}
 
 			foreach (var error in discardResponse.Errors)
 			{
-				ErrorNotification(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.Ошибка"), oneTrackingNum, error));
+				ShowErrorMessage(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.DiscardLabel.Ошибка"), oneTrackingNum, error));
 			}
 
 			errorMessage = string.Join("; ", discardResponse.Errors);
@@ -159,7 +159,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
 		if (string.IsNullOrWhiteSpace(shipment.TrackingNumber))
 		{
-			await bpy.DeleteShipmentAsync(shipment);
+			await _swissPostClient.DeleteShipmentAsync(shipment);
 		}
 
 		return Json(new { success = string.IsNullOrWhiteSpace(errorMessage), message = errorMessage, url = Url.Action("Edit", "Order", new { area = "Admin", Id = orderId }) });
@@ -168,17 +168,17 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 	[CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
 	public async Task<IActionResult> ReturnLabel(int orderId, int shipmentId)
 	{
-		if (await IsNotAuthenticatedAsync())
+		if (await AccessDeniedAsync())
 			return AccessDeniedView();
 
-		if (string.IsNullOrWhiteSpace(bqe.GasFrankingLicense))
+		if (string.IsNullOrWhiteSpace(_swissPostShippingSettings.GasFrankingLicense))
 		{
-			ErrorNotification(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.ReturnLabel.GasFrankingLicenseNeedFill"));
+			ShowErrorMessage(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.ReturnLabel.GasFrankingLicenseNeedFill"));
 
-			return RedirectToPrintAction(orderId, shipmentId);
+			return RedirectToShippingLabel(orderId, shipmentId);
 		}
 
-		var (needNewTracking, newShipmentId) = await CreateNewReturnShipment(orderId, shipmentId);
+		var (needNewTracking, newShipmentId) = await GetDeliveredShipmentIdAsync(orderId, shipmentId);
 		if (needNewTracking)
 			return RedirectToAction("ReturnLabel", new { orderId });
 
@@ -187,15 +187,15 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
 		if (shipmentId == 0)
 		{
-			ErrorNotification(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.Logs.ShipmentNotFound"), shipmentId));
+			ShowErrorMessage(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.Logs.ShipmentNotFound"), shipmentId));
 			
 			return RedirectToAction("Edit", "Order", new { area = "Admin", id = orderId });
 		}
 
-		var model = await bps.PrepareReturnLabelModelAsync(null, shipmentId);
+		var model = await _factory.PrepareReturnLabelModelAsync(null, shipmentId);
 		if (model == null)
 		{
-			ErrorNotification(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.Logs.ShipmentNotFound"), shipmentId));
+			ShowErrorMessage(string.Format(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.Logs.ShipmentNotFound"), shipmentId));
 
 			return RedirectToAction("Edit", "Order", new { area = "Admin", id = orderId });
 		}
@@ -204,13 +204,13 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 		{
 			foreach (var error in model.Errors)
 			{
-				ErrorNotification(error);
+				ShowErrorMessage(error);
 			}
 
 			return RedirectToAction("Edit", "Order", new { area = "Admin", id = orderId });
 		}
 
-		return View(GetFilePath("ReturnLabel.cshtml"), model);
+		return View(GetViewPath("ReturnLabel"), model);
 	}
 
 	[HttpPost, ActionName("ReturnLabel")]
@@ -218,7 +218,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 	[FormValueRequired("btnUpdateRates")]
 	public async Task<IActionResult> ReturnLabelUpdateRates(ReturnLabelModel model)
 	{
-		if (await IsNotAuthenticatedAsync())
+		if (await AccessDeniedAsync())
 			return AccessDeniedView();
 
 		if (model.ShipmentId == 0)
@@ -226,14 +226,14 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 			return RedirectToAction("ReturnLabel", new { orderId = model?.OrderId ?? 0 });
 		}
 
-		PickUpRatePackageParameters(model);
-		model = await bps.PrepareReturnLabelModelAsync(model, model.ShipmentId);
+		ParsePackages(model);
+		model = await _factory.PrepareReturnLabelModelAsync(model, model.ShipmentId);
 		if (model == null)
 		{
 			return RedirectToAction("ReturnLabel", new { orderId = model?.OrderId ?? 0 });
 		}
 
-		return View(GetFilePath("ReturnLabel.cshtml"), model);
+		return View(GetViewPath("ReturnLabel"), model);
 	}
 
 	[HttpPost, ActionName("ReturnLabel")]
@@ -241,7 +241,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 	[FormValueRequired("recalculate")]
 	public async Task<IActionResult> ReturnLabelRecalculate(ReturnLabelModel model)
 	{
-		if (await IsNotAuthenticatedAsync())
+		if (await AccessDeniedAsync())
 			return AccessDeniedView();
 
 		if (model.ShipmentId == 0)
@@ -250,41 +250,41 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 		}
 
 		model.Packages.Clear();
-		model = await bps.PrepareReturnLabelModelAsync(model, model.ShipmentId);
+		model = await _factory.PrepareReturnLabelModelAsync(model, model.ShipmentId);
 		if (model == null)
 		{
 			return RedirectToAction("ReturnLabel", new { orderId = model?.OrderId ?? 0 });
 		}
 
-		return View(GetFilePath("ReturnLabel.cshtml"), model);
+		return View(GetViewPath("ReturnLabel"), model);
 	}
 
     [CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
     [HttpPost]
     public async Task<IActionResult> RePrintReturnLabel(int orderId, int shipmentId)
     {
-        if (await IsNotAuthenticatedAsync())
+        if (await AccessDeniedAsync())
             return AccessDeniedView();
 
-        var shipments = await GetShipmentsAsync(orderId, shipmentId);
+        var shipments = await GetCurrentContextShipmentsAsync(shipmentId, orderId);
         if (!shipments.Any())
         {
-            ErrorNotification(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.ReturnLabel.NotFound"));
-            return RedirectToPrintAction(orderId, shipmentId);
+            ShowErrorMessage(await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.ReturnLabel.NotFound"));
+            return RedirectToShippingLabel(orderId, shipmentId);
         }
         
         var filenames = new List<string>();
         foreach (var shipment in shipments)
         {
-            var trackingNumber = await bqb.GetAttributeAsync<string>(shipment, SwissPostShippingDefaults.GenericAttributeReturnLabel);
+            var trackingNumber = await _genericAttributeService.GetAttributeAsync<string>(shipment, SwissPostShippingDefaults.GenericAttributeReturnLabel);
             
             if (string.IsNullOrWhiteSpace(trackingNumber))
                 continue;
 
-            var files = bpy.GetReturnLabelFilePath(trackingNumber);
+            var files = _swissPostClient.GetReturnLabelFilePath(trackingNumber);
             if (!files.Any())
             {
-                ErrorNotification(string.Format(
+                ShowErrorMessage(string.Format(
                     await GetLocaleResourceAsync("Плагины.Доставка.SwissPostShipping.ReturnLabel.FilesNotFound"),
                     trackingNumber));
                 continue;
@@ -294,16 +294,16 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         }
 
         if (!filenames.Any())
-            return RedirectToPrintAction(orderId, shipmentId);
+            return RedirectToShippingLabel(orderId, shipmentId);
 
         try
         {
-            return await BuildActionResultAsync(filenames, true);
+            return await Invoice(filenames, true);
         }
         catch (Exception ex)
         {
-            ErrorNotification("Невозможно отобразить отправления" + ex.Message);
-            return RedirectToPrintAction(orderId, shipmentId);
+            ShowErrorMessage("Невозможно отобразить отправления" + ex.Message);
+            return RedirectToShippingLabel(orderId, shipmentId);
         }
     }
 

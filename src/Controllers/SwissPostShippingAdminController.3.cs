@@ -21,25 +21,25 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers
             if (await AccessDeniedAsync())
                 return AccessDeniedView();
 
-            var safeName = bqd.GetFileName(file ?? string.Empty);
+            var safeName = _fileProvider.GetFileName(file ?? string.Empty);
             if (string.IsNullOrWhiteSpace(safeName) || safeName != file)
             {
-                WarningNotification($"The label file {file} was not found.", true);
+                ShowWarningMessage($"The label file {file} was not found.", true);
                 return RedirectToAction("List", "Order", new { area = AreaNames.ADMIN });
             }
 
-            var folder = isReturn ? bpy.GetReturnLabelsFolder() : bpy.GetShippingLabelsFolder();
-            var filename = bqd.Combine(folder, safeName);
+            var folder = isReturn ? _swissPostClient.GetReturnLabelsFolder() : _swissPostClient.GetShippingLabelsFolder();
+            var filename = _fileProvider.Combine(folder, safeName);
 
             try
             {
-                var bytes = await bqd.ReadAllBytesAsync(filename);
-                return File(bytes, Name(filename), safeName);
+                var bytes = await _fileProvider.ReadAllBytesAsync(filename);
+                return File(bytes, GetContentType(filename), safeName);
             }
             catch (Exception ex)
             {
-                await LogErrorAsync($"Download failed (file: {file}, isReturn: {isReturn}): {ex.Message}");
-                WarningNotification($"The label file {file} was not found.", true);
+                await _zendatraLogger.ErrorAsync($"Download failed (file: {file}, isReturn: {isReturn}): {ex.Message}", null);
+                ShowWarningMessage($"The label file {file} was not found.", true);
                 return RedirectToAction("List", "Order", new { area = AreaNames.ADMIN });
             }
         }
@@ -50,24 +50,24 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers
             if (filenames.Count == 1)
             {
                 var filename = filenames.First();
-                var name = bqd.GetFileName(filename ?? string.Empty);
+                var name = _fileProvider.GetFileName(filename ?? string.Empty);
                 if (string.IsNullOrWhiteSpace(name))
                 {
-                    WarningNotification($"The label file {filename} was not found.", true);
+                    ShowWarningMessage($"The label file {filename} was not found.", true);
                     return RedirectToAction("List", "Order", new { area = AreaNames.ADMIN });
                 }
 
-                var folder = isReturn ? bpy.GetReturnLabelsFolder() : bpy.GetShippingLabelsFolder();
-                var path = bqd.Combine(folder, name);
-                var bytes = await bqd.ReadAllBytesAsync(path);
-                return File(bytes, Name(path), name);
+                var folder = isReturn ? _swissPostClient.GetReturnLabelsFolder() : _swissPostClient.GetShippingLabelsFolder();
+                var path = _fileProvider.Combine(folder, name);
+                var bytes = await _fileProvider.ReadAllBytesAsync(path);
+                return File(bytes, GetContentType(path), name);
             }
 
-            var model = await _modelFactory.PrepareInvoiceModelAsync(filenames, isReturn);
+            var model = await _factory.PrepareInvoiceModelAsync(filenames, isReturn);
             return View(GetViewPath("Invoice"), model);
         }
 
-        internal static decimal Decimal(string value)
+        internal static decimal ParseDecimal(string value)
         {
             return !decimal.TryParse((value ?? string.Empty).Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var number) ? decimal.Zero : number;
         }

@@ -40,7 +40,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         if (string.IsNullOrWhiteSpace(pointId))
             return null;
 
-        var currentPickup = await _swissPostShippingOrderProcessingService.GetOrderPickupPointAsync(order);
+        var currentPickup = await _swissPostClient.GetOrderPickupPointAsync(order);
 
         // Ids are compared trimmed and case-insensitively, so stored "AB12" matches " ab12 " and
         // the stored point returns unchanged, keeping its original SelectedOnUtc and skipping the
@@ -54,7 +54,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
         // A null address or unmatched country passes nulls for the country code, zip, city and
         // street into the lookup.
-        var points = await _swissPostShippingOrderProcessingService.GetPickupPointListAsync(country?.TwoLetterIsoCode, recipientAddress?.ZipPostalCode, recipientAddress?.City, recipientAddress?.Address1);
+        var points = await _swissPostClient.GetPickupPointListAsync(country?.TwoLetterIsoCode, recipientAddress?.ZipPostalCode, recipientAddress?.City, recipientAddress?.Address1);
 
         var pickupPoint = points
             .FirstOrDefault(x => string.Equals(x.Id, pointId.Trim(), StringComparison.OrdinalIgnoreCase));
@@ -103,9 +103,9 @@ public partial class SwissPostShippingAdminController : BaseAdminController
     protected async Task LogIfEnabledAsync(string message)
     {
         // With the flag off or no logger, the message is dropped without error.
-        if (_enableDetailedExceptionLogging && _logger != null)
+        if (_showDebugInfo && _zendatraLogger != null)
         {
-            await _logger.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
         }
     }
     #endregion Logging

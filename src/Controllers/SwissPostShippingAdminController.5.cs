@@ -66,25 +66,25 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         {
             _notificationService.ErrorNotification(await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.TransactionNotAllowed"), true);
 
-            return RedirectToShipmentEdit(shipment.OrderId, model.ShipmentId);
+            return RedirectToShippingLabel(shipment.OrderId, model.ShipmentId);
         }
 
         if (string.IsNullOrWhiteSpace(shipment.TrackingNumber) || shipment.DeliveryDateUtc is null)
         {
             _notificationService.ErrorNotification(await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.TransactionNotAllowed2"), true);
 
-            return RedirectToShipmentEdit(shipment.OrderId, model.ShipmentId);
+            return RedirectToShippingLabel(shipment.OrderId, model.ShipmentId);
         }
 
-        PreparePackagingModel(model);
+        ParsePackages(model);
 
-        if (string.IsNullOrWhiteSpace(_swissPostConfiguration.GasFrankingLicense))
+        if (string.IsNullOrWhiteSpace(_swissPostShippingSettings.GasFrankingLicense))
         {
             var errors = new List<string>();
             var errorText = await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.InvalidFrankingLicense");
             errors.Add(errorText);
 
-            return await ReturnLabelPopupViewAsync(model, errors);
+            return await ReturnLabelViewAsync(model, errors);
         }
 
         // It is better to create a separate request to have possibility to customize all request parameters
@@ -100,7 +100,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
             SendLabelByEmail = model.SendLabelByEmail,
         };
 
-        FillRequestOptions(swissPostShippingRequest, model);
+        ApplyCommonLabelSettings(swissPostShippingRequest, model);
         swissPostShippingRequest.SaturdayDelivery = swissPostShippingRequest.Assurance = swissPostShippingRequest.Signature = false;
         swissPostShippingRequest.Fragile = swissPostShippingRequest.PersonalDelivery = swissPostShippingRequest.ManualProcessing = false;
         swissPostShippingRequest.DeliveryInstruction = string.Empty;
@@ -111,17 +111,17 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
         try
         {
-            swissPostShippingResponse = await _swissPostLabelService.GetReturnLabelAsync(swissPostShippingRequest);
+            swissPostShippingResponse = await _swissPostClient.GetReturnLabelAsync(swissPostShippingRequest);
         }
         catch (Exception ex)
         {
-            await LogErrorAsync($"{PluginLog.SystemName}: error on get the return label: {ex.Message}");
+            await _zendatraLogger.ErrorAsync($"{PluginLog.SystemName}: error on get the return label: {ex.Message}", null);
 
             var errors = new List<string>();
             var errorText = await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.ReturnLabelError");
             errors.Add(string.Format(errorText, ex.Message));
 
-            return await ReturnLabelPopupViewAsync(model, errors);
+            return await ReturnLabelViewAsync(model, errors);
         }
 
         if (!swissPostShippingResponse.Success)
@@ -129,7 +129,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
             foreach (var warning in swissPostShippingResponse.Warnings)
                 _notificationService.WarningNotification(warning, true);
 
-            return await ReturnLabelPopupViewAsync(model, swissPostShippingResponse.Errors);
+            return await ReturnLabelViewAsync(model, swissPostShippingResponse.Errors);
         }
 
         var noteText = new StringBuilder($"The label with the tracking number(s) {string.Join(',', swissPostShippingResponse.TrackingNumbers)} has been created for this order. Product: {SwissPostProducts.GetDisplayName(swissPostShippingRequest.ProductCode)}. {(swissPostShippingResponse.IsSpecimen ? ". The return label is specimen!" : string.Empty)}.");
@@ -159,7 +159,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
             var errorText = await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.NoTrackingNumbers");
             errors.Add(errorText);
 
-            return await ReturnLabelPopupViewAsync(model, errors);
+            return await ReturnLabelViewAsync(model, errors);
         }
 
         foreach (var warning in swissPostShippingResponse.Warnings)
@@ -172,19 +172,19 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         }
 
         var attributeKeys = await _genericAttributeService.GetAttributeAsync<string>(shipment, SwissPostShippingDefaults.GenericAttributeReturnLabel);
-        IList<string> labelPaths = _swissPostLabelService.GetReturnLabelFilePath(attributeKeys);
+        IList<string> labelPaths = _swissPostClient.GetReturnLabelFilePath(attributeKeys);
 
         if (!labelPaths.Any())
         {
             var successText = await _localizationService.GetResourceAsync("Plugins.SwissPostShipping.ReturnLabelCreatedNotSaved");
             _notificationService.SuccessNotification(successText, true);
 
-            return RedirectToShipmentEdit(model.OrderId, model.ShipmentId);
+            return RedirectToShippingLabel(model.OrderId, model.ShipmentId);
         }
 
         try
         {
-            return await PrintReturnLabel(labelPaths, true);
+            return await Invoice(labelPaths, true);
         }
         catch (Exception exc)
         {

@@ -11,15 +11,15 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 {
     private async Task<IActionResult> ReturnLabelViewAsync(ReturnLabelModel model, IList<string> errors)
     {
-        var preparedModel = await swissPostService.PrepareReturnLabelModelAsync(model, model.ShipmentId);
+        var preparedModel = await _factory.PrepareReturnLabelModelAsync(model, model.ShipmentId);
         if (preparedModel == null)
         {
             foreach (var error in errors)
             {
-                ErrorNotification(error, true);
+                ShowErrorMessage(error, true);
             }
 
-            return RedirectToShipmentDetails(model.OrderId, model.ShipmentId);
+            return RedirectToShippingLabel(model.OrderId, model.ShipmentId);
         }
 
         foreach (var error in errors)
@@ -32,15 +32,15 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
     private async Task<IActionResult> ShippingLabelViewAsync(ShippingLabelModel model, IList<string> errors)
     {
-        var preparedModel = await swissPostService.PrepareShippingLabelModelAsync(model, model.OrderId, model.ShipmentId);
+        var preparedModel = await _factory.PrepareShippingLabelModelAsync(model, model.OrderId, model.ShipmentId);
         if (preparedModel == null)
         {
             foreach (var error in errors)
             {
-                ErrorNotification(error, true);
+                ShowErrorMessage(error, true);
             }
 
-            return RedirectToShipmentDetails(model.OrderId, model.ShipmentId);
+            return RedirectToShippingLabel(model.OrderId, model.ShipmentId);
         }
 
         foreach (var error in errors)

@@ -24,13 +24,13 @@ public partial class SwissPostShippingAdminController : BaseAdminController
     [CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
     public async Task<IActionResult> Shipments(ShippingLabelModel model)
     {
-        if (await IsAccessDeniedAsync())
+        if (await AccessDeniedAsync())
             return AccessDeniedView();
 
         if (model.OrderId == 0 && model.ShipmentId == 0)
         {
             var url = await GetLocaleResourceAsync("Admin.Orders.Shipments");
-            WriteToLog(string.Format(url, model.OrderId, model.ShipmentId), true);
+            ShowErrorMessage(string.Format(url, model.OrderId, model.ShipmentId), true);
             return RedirectToAction("List", "Order", new { area = AreaNames.ADMIN });
         }
 
@@ -41,28 +41,28 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
         if (order is not null && order.PickupInStore && string.IsNullOrWhiteSpace(model.PickupPointId))
         {
-            WriteToLog("Plugins.Shipping.FNSSwissPost.PickupPointNotSelected", true);
-            return RedirectToShipment(model.OrderId, model.ShipmentId);
+            ShowErrorMessage("Plugins.Shipping.FNSSwissPost.PickupPointNotSelected", true);
+            return RedirectToShippingLabel(model.OrderId, model.ShipmentId);
         }
 
         var carrierService = (model.CarrierService ?? string.Empty).Trim().ToUpperInvariant();
         if (!SwissPostProducts.CarrierServices.ContainsKey(carrierService))
         {
-            LogCriticalErrors(model);
-            return await PopulateAndShowHomeAsync(model, new List<string>
+            ParsePackages(model);
+            return await ShippingLabelViewAsync(model, new List<string>
             {
                 await GetLocaleResourceAsync("Plugins.Shipping.FNSSwissPost.CarrierServiceNotSupported")
             });
         }
 
-        if (order is not null && !await _swissPostAddressService.IsLabelAddressAllowedAsync(
+        if (order is not null && !await _factory.IsLabelAddressAllowedAsync(
                 order,
                 model.AddressFromId,
                 model.AddressToId,
                 false))
         {
-            WriteToLog("Plugins.Shipping.FNSSwissPost.LabelAddressNotAllowed", true);
-            return RedirectToShipment(model.OrderId, model.ShipmentId);
+            ShowErrorMessage("Plugins.Shipping.FNSSwissPost.LabelAddressNotAllowed", true);
+            return RedirectToShippingLabel(model.OrderId, model.ShipmentId);
         }
 
         // Only domestic parcels are permitted. Block foreign destinations early.
@@ -72,8 +72,8 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         var destinationCountry = await _countryService.GetCountryByAddressAsync(addressTo);
         if (addressTo is not null && !SwissPostShippingDefaults.IsDomesticCountry(destinationCountry?.TwoLetterIsoCode))
         {
-            LogCriticalErrors(model);
-            return await PopulateAndShowHomeAsync(model, new List<string>
+            ParsePackages(model);
+            return await ShippingLabelViewAsync(model, new List<string>
             {
                 await GetLocaleResourceAsync("Plugins.Shipping.FNSSwissPost.ExportLabelsNotSupported")
             });
@@ -83,13 +83,13 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         {
             try
             {
-                shipment = await _swissPostShippingService.CreateShipmentsAsync(order);
+                shipment = await _swissPostClient.CreateShipmentsAsync(order);
             }
             catch (Exception ex)
             {
-                await WriteLogAsync($"Plugins.Shipping.FNSSwissPost.CouldNotCreateShipment {ex.Message}");
-                LogCriticalErrors(model);
-                return await PopulateAndShowHomeAsync(model, new List<string>
+                await _zendatraLogger.ErrorAsync($"Plugins.Shipping.FNSSwissPost.CouldNotCreateShipment {ex.Message}", null);
+                ParsePackages(model);
+                return await ShippingLabelViewAsync(model, new List<string>
                 {
                     string.Format(await GetLocaleResourceAsync("Plugins.Shipping.FNSSwissPost.CreateShipmentFailed"), ex.Message)
                 });
@@ -98,18 +98,18 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
         if (order is null || shipment is null)
         {
-            WriteToLog("Plugins.Shipping.FNSSwissPost.ShipmentNotFound", true);
+            ShowErrorMessage("Plugins.Shipping.FNSSwissPost.ShipmentNotFound", true);
             return RedirectToAction("List", "Order", new { area = AreaNames.ADMIN });
         }
 
         if (!string.IsNullOrWhiteSpace(shipment.TrackingNumber) || shipment.DeliveryDateUtc.HasValue)
         {
-            WriteToLog("Plugins.Shipping.FNSSwissPost.ShipmentAlreadyShipped", true);
-            return RedirectToShipment(model.OrderId, model.ShipmentId);
+            ShowErrorMessage("Plugins.Shipping.FNSSwissPost.ShipmentAlreadyShipped", true);
+            return RedirectToShippingLabel(model.OrderId, model.ShipmentId);
         }
 
         model.ShipmentId = shipment.Id;
-        LogCriticalErrors(model);
+        ParsePackages(model);
         var shipmentRequest = new GetShippingLabelRequest
         {
             Order = order,
@@ -117,16 +117,16 @@ public partial class SwissPostShippingAdminController : BaseAdminController
             AddressFrom = addressFrom,
             AddressTo = addressTo
         };
-        ProcessShippingLabel(shipmentRequest, model);
+        ApplyCommonLabelSettings(shipmentRequest, model);
 
         var pickupPoint = !string.IsNullOrWhiteSpace(model.PickupPointId)
-            ? await PlugSelectedPickupPointAsync(order, addressTo, model.PickupPointId)
+            ? await SwissPostSetPickupPoint(order, addressTo, model.PickupPointId)
             : null;
         if (!string.IsNullOrWhiteSpace(model.PickupPointId) || pickupPoint is not null)
         {
             if (pickupPoint is null)
             {
-                return await PopulateAndShowHomeAsync(model, new List<string>
+                return await ShippingLabelViewAsync(model, new List<string>
                 {
                     await _localizationService.GetResourceAsync("Plugins.Shipping.FNSSwissPost.PickupPointInfoMissing")
                 });
@@ -135,7 +135,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
             var userId = string.IsNullOrWhiteSpace(model.PickupUserId) ? pickupPoint.UserId : model.PickupUserId.Trim();
             if (string.IsNullOrWhiteSpace(userId))
             {
-                return await PopulateAndShowHomeAsync(model, new List<string>
+                return await ShippingLabelViewAsync(model, new List<string>
                 {
                     await GetLocaleResourceAsync("Plugins.Shipping.FNSSwissPost.UserIdMissing")
                 });
@@ -153,12 +153,12 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         GetShippingLabelResponse response;
         try
         {
-            response = await _swissPostShippingService.GetShippingLabelAsync(shipmentRequest);
+            response = await _swissPostClient.GetShippingLabelAsync(shipmentRequest);
         }
         catch (Exception ex)
         {
-            await WriteLogAsync($"Plugins.Shipping.FNSSwissPost.ShippingLabelError {ex.Message}");
-            return await PopulateAndShowHomeAsync(model, new List<string>
+            await _zendatraLogger.ErrorAsync($"Plugins.Shipping.FNSSwissPost.ShippingLabelError {ex.Message}", null);
+            return await ShippingLabelViewAsync(model, new List<string>
             {
                 string.Format(await GetLocaleResourceAsync("Plugins.Shipping.FNSSwissPost.CreateShipmentFailed"), ex.Message)
             });
@@ -167,12 +167,12 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         if (!response.Success)
         {
             foreach (var warning in response.Warnings)
-                WriteWarningToLog(warning, true);
+                ShowWarningMessage(warning, true);
 
-            return await PopulateAndShowHomeAsync(model, response.Errors);
+            return await ShippingLabelViewAsync(model, response.Errors);
         }
 
-        await _swissPostShippingService.SaveOrderPickupPointAsync(order, pickupPoint);
+        await _swissPostClient.SaveOrderPickupPointAsync(order, pickupPoint);
 
         var existsMessages = new StringBuilder();
         existsMessages.AppendLine($"Shipping label created: {string.Join(", ", response.TrackingNumbers)}. Product: {SwissPostProducts.GetDisplayName(shipmentRequest.ProductCode)}{(response.IsSpecimen ? " (Specimen)" : string.Empty)}");
@@ -200,31 +200,31 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
         if (!response.TrackingNumbers.Any())
         {
-            return await PopulateAndShowHomeAsync(model, new List<string>
+            return await ShippingLabelViewAsync(model, new List<string>
             {
                 await GetLocaleResourceAsync("Plugins.Shipping.FNSSwissPost.TrackingNumberMissing")
             });
         }
 
         foreach (var errorMessage in response.Warnings)
-            WriteWarningToLog(errorMessage, true);
+            ShowWarningMessage(errorMessage, true);
 
         shipment = await _shipmentService.GetShipmentByIdAsync(shipment.Id);
-        var labelFilePath = _swissPostShippingService.GetShippingLabelFilePath(shipment.TrackingNumber);
+        var labelFilePath = _swissPostClient.GetShippingLabelFilePath(shipment.TrackingNumber);
         if (!labelFilePath.Any())
         {
-            WriteToLog("Plugins.Shipping.FNSSwissPost.ShipmentFileAccess", true);
-            return RedirectToShipment(model.OrderId, model.ShipmentId);
+            ShowErrorMessage("Plugins.Shipping.FNSSwissPost.ShipmentFileAccess", true);
+            return RedirectToShippingLabel(model.OrderId, model.ShipmentId);
         }
 
         try
         {
-            return await ShowLabelAsync(labelFilePath, false);
+            return await Invoice(labelFilePath, false);
         }
         catch (Exception ex)
         {
-            WriteToLog($"Plugins.Shipping.FNSSwissPost.ShipmentFileError {ex.Message}", true);
-            return RedirectToShipment(model.OrderId, model.ShipmentId);
+            ShowErrorMessage($"Plugins.Shipping.FNSSwissPost.ShipmentFileError {ex.Message}", true);
+            return RedirectToShippingLabel(model.OrderId, model.ShipmentId);
         }
     }
     #endregion

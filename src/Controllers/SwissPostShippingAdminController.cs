@@ -371,54 +371,6 @@ public partial class SwissPostShippingAdminController : BaseAdminController
             return null;
         }
     }
-    private ISwissPostClient bpy => _swissPostClient;
-    private ISwissPostClient _swissPostShippingOrderProcessingService => _swissPostClient;
-    private ISwissPostClient _swissPostLabelService => _swissPostClient;
-    private ISwissPostClient _swissPostShippingService => _swissPostClient;
-    private ISwissPostShippingFactory bps => _factory;
-    private ISwissPostShippingFactory _modelFactory => _factory;
-    private ISwissPostShippingFactory swissPostService => _factory;
-    private ISwissPostShippingFactory _swissPostAddressService => _factory;
-    private Nop.Services.Localization.ILocalizationService bqa => _localizationService;
-    private Nop.Services.Shipping.IShipmentService bpx => _shipmentService;
-    private Nop.Services.Orders.IOrderService bpu => _orderService;
-    private IGenericAttributeService bqb => _genericAttributeService;
-    private INopFileProvider bqd => _fileProvider;
-    private SwissPostShippingSettings bqe => _swissPostShippingSettings;
-    private SwissPostShippingSettings _swissPostConfiguration => _swissPostShippingSettings;
-    private bool _enableDetailedExceptionLogging => _showDebugInfo;
-    private ZENDATRALogger _logger => _zendatraLogger;
-
-    private Task<bool> IsNotAuthenticatedAsync() => AccessDeniedAsync();
-    private Task<bool> IsAccessDeniedAsync() => AccessDeniedAsync();
-    private Task<IList<Shipment>> GetShipmentsAsync(int orderId, int shipmentId) => GetCurrentContextShipmentsAsync(shipmentId, orderId);
-    private Task<(bool, int)> CreateNewShipment(int orderId, int shipmentId) => GetTrackedShipmentIdAsync(orderId, shipmentId);
-    private Task<(bool, int)> CreateNewReturnShipment(int orderId, int shipmentId) => GetDeliveredShipmentIdAsync(orderId, shipmentId);
-    private IActionResult RedirectToPrintAction(int orderId, int shipmentId) => RedirectToShippingLabel(orderId, shipmentId);
-    private IActionResult RedirectToShipmentEdit(int orderId, int shipmentId) => RedirectToShippingLabel(orderId, shipmentId);
-    private IActionResult RedirectToShipmentDetails(int orderId, int shipmentId) => RedirectToShippingLabel(orderId, shipmentId);
-    private IActionResult RedirectToShipment(int orderId, int shipmentId) => RedirectToShippingLabel(orderId, shipmentId);
-    private static string GetFilePath(string fileName) => GetViewPath(Path.GetFileNameWithoutExtension(fileName));
-    private void PickUpRatePackageParameters(CommonLabelModel model) => ParsePackages(model);
-    private void PreparePackagingModel(CommonLabelModel model) => ParsePackages(model);
-    private void LogCriticalErrors(CommonLabelModel model) => ParsePackages(model);
-    private Task<IActionResult> BuildActionResultAsync(IList<string> filenames, bool isReturn) => Invoice(filenames, isReturn);
-    private Task<IActionResult> PrintReturnLabel(IList<string> filenames, bool isReturn) => Invoice(filenames, isReturn);
-    private Task<IActionResult> ShowLabelAsync(IList<string> filenames, bool isReturn) => Invoice(filenames, isReturn);
-    private string Name(string fileName) => GetContentType(fileName);
-    private static decimal ParseDecimal(string value) => Decimal(value);
-    private Task LogErrorAsync(string message) => _zendatraLogger.ErrorAsync(message, null);
-    private Task WriteLogAsync(string message) => _zendatraLogger.ErrorAsync(message, null);
-    private static void FillRequestOptions(GetCommonLabelRequest request, CommonLabelModel model) => ApplyCommonLabelSettings(request, model);
-    private static void ProcessShippingLabel(GetCommonLabelRequest request, CommonLabelModel model) => ApplyCommonLabelSettings(request, model);
-    private Task<SwissPostSelectedPickupPoint> PlugSelectedPickupPointAsync(Order order, Address address, string pointId) => SwissPostSetPickupPoint(order, address, pointId);
-    private Task<IActionResult> PopulateAndShowHomeAsync(ShippingLabelModel model, IList<string> errors) => ShippingLabelViewAsync(model, errors);
-    private Task<IActionResult> ReturnLabelPopupViewAsync(ReturnLabelModel model, IList<string> errors) => ReturnLabelViewAsync(model, errors);
-    private void ErrorNotification(string message, bool showMessage = true) => ShowErrorMessage(message, showMessage);
-    private void SuccessNotification(string message, bool showMessage = true) => ShowSuccessMessage(message, showMessage);
-    private void WarningNotification(string message, bool showMessage = true) => ShowWarningMessage(message, showMessage);
-    private void WriteToLog(string message, bool showMessage = true) => ShowErrorMessage(message, showMessage);
-    private void WriteWarningToLog(string message, bool showMessage = true) => ShowWarningMessage(message, showMessage);
 
     #endregion
 
