@@ -34,90 +34,90 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers
 
             if (model.Enabled)
             {
-                if (!shippingSettings.ActiveShippingRateComputationMethodSystemNames.Contains(PluginLog.SystemName))
-                    shippingSettings.ActiveShippingRateComputationMethodSystemNames.Add(PluginLog.SystemName);
+                if (!_shippingSettings.ActiveShippingRateComputationMethodSystemNames.Contains(PluginLog.SystemName))
+                    _shippingSettings.ActiveShippingRateComputationMethodSystemNames.Add(PluginLog.SystemName);
             }
-            else if (shippingSettings.ActiveShippingRateComputationMethodSystemNames.Contains(PluginLog.SystemName))
-                shippingSettings.ActiveShippingRateComputationMethodSystemNames.Remove(PluginLog.SystemName);
+            else if (_shippingSettings.ActiveShippingRateComputationMethodSystemNames.Contains(PluginLog.SystemName))
+                _shippingSettings.ActiveShippingRateComputationMethodSystemNames.Remove(PluginLog.SystemName);
 
-            await settingService.SaveSettingAsync(shippingSettings);
+            await _settingService.SaveSettingAsync(_shippingSettings);
 
-            swissPostShippingSettings.ClientId = (model.ClientId ?? "").Trim();
-            swissPostShippingSettings.ClientSecret = (model.ClientSecret ?? "").Trim();
-            swissPostShippingSettings.FrankingLicense = (model.FrankingLicense ?? "").Trim();
-            swissPostShippingSettings.PrintPreview = model.PrintPreview;
-            swissPostShippingSettings.RequestTimeout = model.RequestTimeout;
-            swissPostShippingSettings.TokenUrl = NormalizeUrlSetting(model.TokenUrl, SwissPostShippingDefaults.DefaultTokenUrl, false);
-            swissPostShippingSettings.ApiBaseUrl = NormalizeUrlSetting(model.ApiBaseUrl, SwissPostShippingDefaults.DefaultApiBaseUrl, true);
+            _settings.ClientId = (model.ClientId ?? "").Trim();
+            _settings.ClientSecret = (model.ClientSecret ?? "").Trim();
+            _settings.FrankingLicense = (model.FrankingLicense ?? "").Trim();
+            _settings.PrintPreview = model.PrintPreview;
+            _settings.RequestTimeout = model.RequestTimeout;
+            _settings.TokenUrl = NormalizeUrl(model.TokenUrl, SwissPostShippingDefaults.DefaultTokenUrl, false);
+            _settings.ApiBaseUrl = NormalizeUrl(model.ApiBaseUrl, SwissPostShippingDefaults.DefaultApiBaseUrl, true);
 
-            swissPostShippingSettings.EnableEconomy = model.EnableEconomy;
-            swissPostShippingSettings.EnablePriority = model.EnablePriority;
-            swissPostShippingSettings.EnableInternational = model.EnableInternational;
-            swissPostShippingSettings.EconomyName = string.IsNullOrWhiteSpace(model.EconomyName) ? SwissPostShippingDefaults.DefaultEconomyName : model.EconomyName.Trim();
-            swissPostShippingSettings.PriorityName = string.IsNullOrWhiteSpace(model.PriorityName) ? SwissPostShippingDefaults.DefaultPriorityName : model.PriorityName.Trim();
-            swissPostShippingSettings.InternationalName = string.IsNullOrWhiteSpace(model.InternationalName) ? SwissPostShippingDefaults.DefaultInternationalName : model.InternationalName.Trim();
-            swissPostShippingSettings.EconomyDescription = (model.EconomyDescription ?? string.Empty).Trim();
-            swissPostShippingSettings.PriorityDescription = (model.PriorityDescription ?? string.Empty).Trim();
-            swissPostShippingSettings.InternationalDescription = (model.InternationalDescription ?? string.Empty).Trim();
-            swissPostShippingSettings.EconomyTransitDays = Math.Max(model.EconomyTransitDays, 0);
-            swissPostShippingSettings.PriorityTransitDays = Math.Max(model.PriorityTransitDays, 0);
-            swissPostShippingSettings.InternationalTransitDays = Math.Max(model.InternationalTransitDays, 0);
-            swissPostShippingSettings.AdditionalHandlingCharge = model.AdditionalHandlingCharge;
-            swissPostShippingSettings.AdditionalHandlingChargePercentage = model.AdditionalHandlingChargePercentage;
-            swissPostShippingSettings.RoundToFiveRappen = model.RoundToFiveRappen;
-            swissPostShippingSettings.BulkyGoodsSurchargeDomestic = Math.Max(model.BulkyGoodsSurchargeDomestic, 0);
-            swissPostShippingSettings.BulkyGoodsSurchargeInternational = Math.Max(model.BulkyGoodsSurchargeInternational, 0);
-            swissPostShippingSettings.PackingType = (PackingType)model.PackingType;
-            swissPostShippingSettings.PackingPackageVolume = model.PackingPackageVolume;
-            swissPostShippingSettings.MinimumPackageWeight = Math.Max(model.MinimumPackageWeight, 0);
-            swissPostShippingSettings.LabelLayout = Enum.IsDefined(typeof(LabelLayoutType), model.LabelLayout) ? (LabelLayoutType)model.LabelLayout : LabelLayoutType.A6;
-            swissPostShippingSettings.LabelFormat = Enum.IsDefined(typeof(LabelFormatType), model.LabelFormat) ? (LabelFormatType)model.LabelFormat : LabelFormatType.PDF;
-            swissPostShippingSettings.LabelResolution = Enum.IsDefined(typeof(LabelResolution), model.LabelResolution) ? (LabelResolution)model.LabelResolution : LabelResolution.Dpi300;
-            swissPostShippingSettings.MarkShipmentAsShipped = model.MarkShipmentAsShipped;
-            swissPostShippingSettings.DefaultProduct = SwissPostProducts.NormalizeLabelProduct(model.DefaultProduct);
-            swissPostShippingSettings.DefaultSignature = model.DefaultSignature;
-            swissPostShippingSettings.DefaultSaturdayDelivery = model.DefaultSaturdayDelivery;
-            swissPostShippingSettings.DefaultAssurance = model.DefaultAssurance;
-            swissPostShippingSettings.DefaultFragile = model.DefaultFragile;
-            swissPostShippingSettings.DefaultManualProcessing = model.DefaultManualProcessing;
-            swissPostShippingSettings.DefaultPersonalDelivery = model.DefaultPersonalDelivery;
-            swissPostShippingSettings.DefaultDeliveryInstruction = SwissPostShippingDefaults.DeliveryInstructions.ContainsKey(model.DefaultDeliveryInstruction ?? string.Empty)
+            _settings.EnableEconomy = model.EnableEconomy;
+            _settings.EnablePriority = model.EnablePriority;
+            _settings.EnableInternational = model.EnableInternational;
+            _settings.EconomyName = string.IsNullOrWhiteSpace(model.EconomyName) ? SwissPostShippingDefaults.DefaultEconomyName : model.EconomyName.Trim();
+            _settings.PriorityName = string.IsNullOrWhiteSpace(model.PriorityName) ? SwissPostShippingDefaults.DefaultPriorityName : model.PriorityName.Trim();
+            _settings.InternationalName = string.IsNullOrWhiteSpace(model.InternationalName) ? SwissPostShippingDefaults.DefaultInternationalName : model.InternationalName.Trim();
+            _settings.EconomyDescription = (model.EconomyDescription ?? string.Empty).Trim();
+            _settings.PriorityDescription = (model.PriorityDescription ?? string.Empty).Trim();
+            _settings.InternationalDescription = (model.InternationalDescription ?? string.Empty).Trim();
+            _settings.EconomyTransitDays = Math.Max(model.EconomyTransitDays, 0);
+            _settings.PriorityTransitDays = Math.Max(model.PriorityTransitDays, 0);
+            _settings.InternationalTransitDays = Math.Max(model.InternationalTransitDays, 0);
+            _settings.AdditionalHandlingCharge = model.AdditionalHandlingCharge;
+            _settings.AdditionalHandlingChargePercentage = model.AdditionalHandlingChargePercentage;
+            _settings.RoundToFiveRappen = model.RoundToFiveRappen;
+            _settings.BulkyGoodsSurchargeDomestic = Math.Max(model.BulkyGoodsSurchargeDomestic, 0);
+            _settings.BulkyGoodsSurchargeInternational = Math.Max(model.BulkyGoodsSurchargeInternational, 0);
+            _settings.PackingType = (PackingType)model.PackingType;
+            _settings.PackingPackageVolume = model.PackingPackageVolume;
+            _settings.MinimumPackageWeight = Math.Max(model.MinimumPackageWeight, 0);
+            _settings.LabelLayout = Enum.IsDefined(typeof(LabelLayoutType), model.LabelLayout) ? (LabelLayoutType)model.LabelLayout : LabelLayoutType.A6;
+            _settings.LabelFormat = Enum.IsDefined(typeof(LabelFormatType), model.LabelFormat) ? (LabelFormatType)model.LabelFormat : LabelFormatType.PDF;
+            _settings.LabelResolution = Enum.IsDefined(typeof(LabelResolution), model.LabelResolution) ? (LabelResolution)model.LabelResolution : LabelResolution.Dpi300;
+            _settings.MarkShipmentAsShipped = model.MarkShipmentAsShipped;
+            _settings.DefaultProduct = SwissPostProducts.NormalizeLabelProduct(model.DefaultProduct);
+            _settings.DefaultSignature = model.DefaultSignature;
+            _settings.DefaultSaturdayDelivery = model.DefaultSaturdayDelivery;
+            _settings.DefaultAssurance = model.DefaultAssurance;
+            _settings.DefaultFragile = model.DefaultFragile;
+            _settings.DefaultManualProcessing = model.DefaultManualProcessing;
+            _settings.DefaultPersonalDelivery = model.DefaultPersonalDelivery;
+            _settings.DefaultDeliveryInstruction = SwissPostShippingDefaults.DeliveryInstructions.ContainsKey(model.DefaultDeliveryInstruction ?? string.Empty)
                 ? model.DefaultDeliveryInstruction ?? string.Empty
                 : string.Empty;
-            swissPostShippingSettings.NotifyRecipientByEmail = model.NotifyRecipientByEmail;
-            swissPostShippingSettings.GasFrankingLicense = (model.GasFrankingLicense ?? "").Trim();
-            swissPostShippingSettings.SendReturnLabelByEmail = model.SendReturnLabelByEmail;
-            swissPostShippingSettings.ReturnLabelEmailAccountId = Math.Max(model.ReturnLabelEmailAccountId, 0);
+            _settings.NotifyRecipientByEmail = model.NotifyRecipientByEmail;
+            _settings.GasFrankingLicense = (model.GasFrankingLicense ?? "").Trim();
+            _settings.SendReturnLabelByEmail = model.SendReturnLabelByEmail;
+            _settings.ReturnLabelEmailAccountId = Math.Max(model.ReturnLabelEmailAccountId, 0);
 
-            swissPostShippingSettings.PickupPointsEnabled = model.PickupPointsEnabled;
-            swissPostShippingSettings.PickupPointServices = NormalizePickupPointServices(model.PickupPointServices);
-            swissPostShippingSettings.PickupPointsMaxNumber = model.PickupPointsMaxNumber <= 0 ? SwissPostShippingDefaults.DefaultPickupPointsNumber : Math.Min(model.PickupPointsMaxNumber, SwissPostShippingDefaults.MaxPickupPointsNumber);
-            swissPostShippingSettings.PickupPointFee = model.PickupPointFee < decimal.Zero ? decimal.Zero : model.PickupPointFee;
-            swissPostShippingSettings.PickupPointFeeOverride = model.PickupPointFeeOverride;
-            swissPostShippingSettings.PickupPointCountries = NormalizePickupPointCountries(model.PickupPointCountries);
-            swissPostShippingSettings.PickupPointAllowSearch = model.PickupPointAllowSearch;
-            swissPostShippingSettings.PickupPointAutoSelectNearest = model.PickupPointAutoSelectNearest;
+            _settings.PickupPointsEnabled = model.PickupPointsEnabled;
+            _settings.PickupPointServices = FormatPickupServices(model.PickupPointServices);
+            _settings.PickupPointsMaxNumber = model.PickupPointsMaxNumber <= 0 ? SwissPostShippingDefaults.DefaultPickupPointsNumber : Math.Min(model.PickupPointsMaxNumber, SwissPostShippingDefaults.MaxPickupPointsNumber);
+            _settings.PickupPointFee = model.PickupPointFee < decimal.Zero ? decimal.Zero : model.PickupPointFee;
+            _settings.PickupPointFeeOverride = model.PickupPointFeeOverride;
+            _settings.PickupPointCountries = FormatCountryCodes(model.PickupPointCountries);
+            _settings.PickupPointAllowSearch = model.PickupPointAllowSearch;
+            _settings.PickupPointAutoSelectNearest = model.PickupPointAutoSelectNearest;
 
-            swissPostShippingSettings.PickPostPointsPath = string.IsNullOrWhiteSpace(model.PickPostPointsPath) ? SwissPostShippingDefaults.DefaultPickPostPointsPath : model.PickPostPointsPath.Trim().Trim('/');
-            swissPostShippingSettings.ConvertNonWesternChars = model.ConvertNonWesternChars;
-            swissPostShippingSettings.showDebugInfo = model.showDebugInfo;
-            swissPostShippingSettings.SerialNumber = string.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim();
+            _settings.PickPostPointsPath = string.IsNullOrWhiteSpace(model.PickPostPointsPath) ? SwissPostShippingDefaults.DefaultPickPostPointsPath : model.PickPostPointsPath.Trim().Trim('/');
+            _settings.ConvertNonWesternChars = model.ConvertNonWesternChars;
+            _settings.showDebugInfo = model.showDebugInfo;
+            _settings.SerialNumber = string.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim();
 
-            await settingService.SaveSettingAsync(swissPostShippingSettings);
+            await _settingService.SaveSettingAsync(_settings);
 
-            await memoryCache.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+            await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
             foreach (var item in model.Locales)
             {
-                await localizationService.SaveLocalizedSettingAsync(swissPostShippingSettings, x => x.EconomyName, item.LanguageId, (item.EconomyName ?? string.Empty).Trim());
-                await localizationService.SaveLocalizedSettingAsync(swissPostShippingSettings, x => x.PriorityName, item.LanguageId, (item.PriorityName ?? string.Empty).Trim());
-                await localizationService.SaveLocalizedSettingAsync(swissPostShippingSettings, x => x.InternationalName, item.LanguageId, (item.InternationalName ?? string.Empty).Trim());
-                await localizationService.SaveLocalizedSettingAsync(swissPostShippingSettings, x => x.EconomyDescription, item.LanguageId, (item.EconomyDescription ?? string.Empty).Trim());
-                await localizationService.SaveLocalizedSettingAsync(swissPostShippingSettings, x => x.PriorityDescription, item.LanguageId, (item.PriorityDescription ?? string.Empty).Trim());
-                await localizationService.SaveLocalizedSettingAsync(swissPostShippingSettings, x => x.InternationalDescription, item.LanguageId, (item.InternationalDescription ?? string.Empty).Trim());
+                await _localizationService.SaveLocalizedSettingAsync(_settings, x => x.EconomyName, item.LanguageId, (item.EconomyName ?? string.Empty).Trim());
+                await _localizationService.SaveLocalizedSettingAsync(_settings, x => x.PriorityName, item.LanguageId, (item.PriorityName ?? string.Empty).Trim());
+                await _localizationService.SaveLocalizedSettingAsync(_settings, x => x.InternationalName, item.LanguageId, (item.InternationalName ?? string.Empty).Trim());
+                await _localizationService.SaveLocalizedSettingAsync(_settings, x => x.EconomyDescription, item.LanguageId, (item.EconomyDescription ?? string.Empty).Trim());
+                await _localizationService.SaveLocalizedSettingAsync(_settings, x => x.PriorityDescription, item.LanguageId, (item.PriorityDescription ?? string.Empty).Trim());
+                await _localizationService.SaveLocalizedSettingAsync(_settings, x => x.InternationalDescription, item.LanguageId, (item.InternationalDescription ?? string.Empty).Trim());
             }
 
-            string refreshHelper = await localizationService.GetResourceAsync("Plugins.Misc.SwissPostShipping.RefreshHelper");
+            string refreshHelper = await _localizationService.GetResourceAsync("Plugins.Misc.SwissPostShipping.RefreshHelper");
             NotifySuccess(refreshHelper);
 
             await TestCredentialsAsync(model);
@@ -125,22 +125,12 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Controllers
             return await Configure();
         }
 
-        private ShippingSettings shippingSettings => _shippingSettings;
-        private ISettingService settingService => _settingService;
-        private SwissPostShippingSettings swissPostShippingSettings => _settings;
-        private IStaticCacheManager memoryCache => _staticCacheManager;
-        private ILocalizationService localizationService => _localizationService;
-
-        private static string NormalizeUrlSetting(string url, string defaultUrl, bool appendSuffix) => NormalizeUrl(url, defaultUrl, appendSuffix);
-        private static string NormalizePickupPointServices(string value) => FormatPickupServices(value);
-        private static string NormalizePickupPointCountries(string value) => FormatCountryCodes(value);
-
         private async Task<IList<SelectListItem>> GetEnumSelectionAsync<TEnum>(int selected) where TEnum : struct, Enum
         {
             List<SelectListItem> result = [];
             foreach (TEnum value in Enum.GetValues(typeof(TEnum)).Cast<TEnum>())
             {
-                string label = await localizationService.GetLocalizedEnumAsync(value);
+                string label = await _localizationService.GetLocalizedEnumAsync(value);
                 result.Add(new SelectListItem(label, Convert.ToInt32(value).ToString(System.Globalization.CultureInfo.InvariantCulture), Convert.ToInt32(value) == selected));
             }
 

@@ -121,7 +121,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     {
         try
         {
-            await _logger.Information(message);
+            await _logger.InformationAsync(message);
         }
         catch
         {

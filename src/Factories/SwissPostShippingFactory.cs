@@ -69,7 +69,7 @@ public class SwissPostShippingFactory(IOrderModelFactory orderModelFactory,
     private readonly SwissPostShippingSettings _settings = settings;
 
     private readonly bool _showDebug = settings.showDebugInfo;
-    private readonly ZENDATRALogger _zendatraHelper = zendatraLogger;
+    private readonly ZENDATRALogger _zendatraLogger = zendatraLogger;
 
     #endregion
 
@@ -80,8 +80,8 @@ public class SwissPostShippingFactory(IOrderModelFactory orderModelFactory,
         if (!_showDebug)
             return;
 
-        if (_zendatraHelper != null)
-            await _zendatraHelper.LogMessageAsync(message);
+        if (_zendatraLogger != null)
+            await _zendatraLogger.LogMessageAsync(message);
 
     }
 

@@ -36,8 +36,6 @@ public class ZENDATRALogger
 
     public Task InformationAsync(string message) => WriteAsync("INFO", message, null, _showDebugInfo);
 
-    public Task Information(string message) => InformationAsync(message);
-
     public Task ErrorAsync(string message, Exception exception) => WriteAsync("ERROR", message, exception, true);
 
     public void LogMessage(object payload, string message, string method)
