@@ -482,9 +482,9 @@ public class SwissPostShippingDefaults
     /// </summary>
     public static class Locales
     {
-        public const string Label_ClientSusa = "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.Credentials.Validated";
-        public const string Label_PoPointsValidated = "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.Credentials.PickupPointsValidated";
-        public const string Label_PoPointsValidatedNone = "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.Credentials.PickupPointsNone";
+        public const string Label_CredentialsValidated = "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.Credentials.Validated";
+        public const string Label_PickupPointsValidated = "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.Credentials.PickupPointsValidated";
+        public const string Label_PickupPointsNone = "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.Credentials.PickupPointsNone";
         public const string Label_CredentialsValidationFailed = "Admin.MelveVo.Plugin.Shipping.SwissPostShipping.Credentials.Failed";
     }
 
@@ -522,7 +522,7 @@ public class SwissPostShippingDefaults
     /// <summary>
     /// The placeholder of the option name in the pickup option name format
     /// </summary>
-    public static string PickupOptionTokenThree => "{0}";
+    public static string PickupOptionFormatToken => "{0}";
 
     /// <summary>
     /// Separators of the country and pickup service lists shown on the configuration page
@@ -533,7 +533,7 @@ public class SwissPostShippingDefaults
     /// <summary>
     /// The end every API base URL has
     /// </summary>
-    public static string UrlTrimEnd => "/";
+    public static string UrlTrailingSlash => "/";
 
     /// <summary>
     /// Two-letter ISO code of the default (origin) country

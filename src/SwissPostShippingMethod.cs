@@ -173,7 +173,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping
                 PickupPointsEnabled = false,
                 PickupPointServices = SwissPostShippingDefaults.PickupServicePickPost + "," + SwissPostShippingDefaults.PickupServiceMyPost24,
                 PickupPointsMaxNumber = SwissPostShippingDefaults.DefaultPickupPointsNumber,
-                PickupPointCountries = "CH",
+                PickupPointCountries = SwissPostShippingDefaults.DefaultCountryCode,
                 PickupPointAllowSearch = true,
                 PickupPointAutoSelectNearest = true,
                 PickupPointFee = decimal.Zero,
@@ -181,7 +181,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping
                 ConvertNonWesternChars = false,
                 SerialNumber = string.Empty,
                 showDebugInfo = false,
-                Version = 100,
+                Version = PluginLog.ReleaseVersion,
             }, storeId: 0);
 
             var widgetSettings = EngineContext.Current.Resolve<WidgetSettings>();
@@ -214,7 +214,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping
 
         public override async Task UpdateAsync(string currentVersion, string targetVersion)
         {
-            await Logger.InstallLocaleResources.UpdateAsync();
+            await Logger.InstallLocaleResources.InstallAsync();
         }
     }
 }

@@ -68,7 +68,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
             await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
             NotifySuccess(string.Format(
-                await _localizationService.GetResourceAsync(SwissPostShippingDefaults.Locales.Label_ClientSusa),
+                await _localizationService.GetResourceAsync(SwissPostShippingDefaults.Locales.Label_CredentialsValidated),
                 settings.ClientId, settings.FrankingLicense), true);
 
             await LogInformationAsync($"Credentials validated — Client SUSA: {settings.ClientId}, SUSAnr (test label): {testSusaNr}. Settings saved.");
@@ -83,13 +83,13 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
                     if (count > 0)
                     {
                         NotifySuccess(string.Format(
-                            await _localizationService.GetResourceAsync(SwissPostShippingDefaults.Locales.Label_PoPointsValidated),
+                            await _localizationService.GetResourceAsync(SwissPostShippingDefaults.Locales.Label_PickupPointsValidated),
                             count, zip, city), true);
                     }
                     else
                     {
                         _notificationService.WarningNotification(string.Format(
-                            await _localizationService.GetResourceAsync(SwissPostShippingDefaults.Locales.Label_PoPointsValidatedNone),
+                            await _localizationService.GetResourceAsync(SwissPostShippingDefaults.Locales.Label_PickupPointsNone),
                             zip, city), true);
                     }
                 }
@@ -98,7 +98,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
                     await LogInformationAsync(string.Concat("Pickup points test failed: ", ppEx.Message));
                     _notificationService.WarningNotification(string.Concat(
                         string.Format(
-                            await _localizationService.GetResourceAsync(SwissPostShippingDefaults.Locales.Label_PoPointsValidatedNone),
+                            await _localizationService.GetResourceAsync(SwissPostShippingDefaults.Locales.Label_PickupPointsNone),
                             zip, city),
                         " — ",
                         ppEx.Message), true);

@@ -152,9 +152,9 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     private static string NormalizeUrl(string url, string defaultUrl, bool appendSuffix)
     {
         var value = string.IsNullOrWhiteSpace(url) ? defaultUrl : url.Trim();
-        if (appendSuffix && !value.EndsWith(SwissPostShippingDefaults.UrlTrimEnd, StringComparison.Ordinal))
+        if (appendSuffix && !value.EndsWith(SwissPostShippingDefaults.UrlTrailingSlash, StringComparison.Ordinal))
         {
-            value += SwissPostShippingDefaults.UrlTrimEnd;
+            value += SwissPostShippingDefaults.UrlTrailingSlash;
         }
 
         return value;
@@ -195,7 +195,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [CheckPermission("Configuration.ManageShippingSettings", CheckPermissionAttribute.CheckPermissionResultType.Default)]
     public async Task<IActionResult> Configure()
     {
-        await MelveVo.Plugin.Shipping.SwissPostShipping.Logger.InstallLocaleResources.UpdateAsync();
+        await MelveVo.Plugin.Shipping.SwissPostShipping.Logger.InstallLocaleResources.InstallAsync();
 
         if (!_widgetSettings.ActiveWidgetSystemNames.Contains(PluginLog.SystemName))
         {

@@ -16,8 +16,6 @@ public static class InstallLocaleResources
         await EngineContext.Current.Resolve<ILocalizationService>().AddOrUpdateLocaleResourceAsync(LoadResources());
     }
 
-    public static Task UpdateAsync() => InstallAsync();
-
     public static async Task UnInstallAsync(string prefix)
     {
         var localizationService = EngineContext.Current.Resolve<ILocalizationService>();

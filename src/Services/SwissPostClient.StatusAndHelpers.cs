@@ -121,9 +121,8 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
         #region Utilities
 
         private const string ERROR_API = "Swiss Post API: ";
-        private const string WEIGHT_KG_SYSTEM_KEYWORD = "kg";
-        private const string MEASURE_HEIGHT_SYSTEM_KEYWORD = "cm";
-        private const string INCHE_HEIGHT_SYSTEM_KEYWORD = "inches";
+        private const string DIMENSION_CM_SYSTEM_KEYWORD = "cm";
+        private const string DIMENSION_INCHES_SYSTEM_KEYWORD = "inches";
 
         private async Task LogMessageAsync(string message)
         {
@@ -152,11 +151,11 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
         private async Task GetMeasureSettingsAsync()
         {
             //get the weight measure (we use it to convert the package weight to the required weight)
-            _measureWeight = await _measureService.GetMeasureWeightBySystemKeywordAsync(WEIGHT_KG_SYSTEM_KEYWORD)
+            _measureWeight = await _measureService.GetMeasureWeightBySystemKeywordAsync(SwissPostShippingDefaults.MeasureWeightSystemKeywordKg)
                 ?? throw new NopException(ERROR_API + "Measure weight could not be loaded");
 
-            _measureDimension = await _measureService.GetMeasureDimensionBySystemKeywordAsync(MEASURE_HEIGHT_SYSTEM_KEYWORD)
-                ?? await _measureService.GetMeasureDimensionBySystemKeywordAsync(INCHE_HEIGHT_SYSTEM_KEYWORD);
+            _measureDimension = await _measureService.GetMeasureDimensionBySystemKeywordAsync(DIMENSION_CM_SYSTEM_KEYWORD)
+                ?? await _measureService.GetMeasureDimensionBySystemKeywordAsync(DIMENSION_INCHES_SYSTEM_KEYWORD);
 
             if (_measureDimension == null)
             {
@@ -164,13 +163,13 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Services
                 var newHeight = new MeasureDimension
                 {
                     Name = "Inch height",
-                    SystemKeyword = INCHE_HEIGHT_SYSTEM_KEYWORD,
-                    Ratio = (await _measureService.GetMeasureDimensionBySystemKeywordAsync(MEASURE_HEIGHT_SYSTEM_KEYWORD))?.Ratio * 2.54M ?? 1,
+                    SystemKeyword = DIMENSION_INCHES_SYSTEM_KEYWORD,
+                    Ratio = (await _measureService.GetMeasureDimensionBySystemKeywordAsync(DIMENSION_CM_SYSTEM_KEYWORD))?.Ratio * 2.54M ?? 1,
                     DisplayOrder = 1
                 };
 
                 await measureService.InsertMeasureDimensionAsync(newHeight);
-                _measureDimension = await _measureService.GetMeasureDimensionBySystemKeywordAsync(INCHE_HEIGHT_SYSTEM_KEYWORD);
+                _measureDimension = await _measureService.GetMeasureDimensionBySystemKeywordAsync(DIMENSION_INCHES_SYSTEM_KEYWORD);
             }
 
             if (_measureDimension == null)

@@ -598,7 +598,7 @@ public partial class SwissPostClient : ISwissPostClient
         }
 
         if (string.IsNullOrWhiteSpace(optionFormat) ||
-            !optionFormat.Contains(SwissPostShippingDefaults.PickupOptionTokenThree, StringComparison.Ordinal))
+            !optionFormat.Contains(SwissPostShippingDefaults.PickupOptionFormatToken, StringComparison.Ordinal))
         {
             optionFormat = fallbackFormat;
         }
