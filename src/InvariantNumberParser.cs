@@ -21,7 +21,7 @@ internal static class InvariantNumberParser
             return string.Empty;
         }
 
-        return value.Replace(e.a("\u0005DC$#rFê", 59074), string.Empty, System.StringComparison.OrdinalIgnoreCase).Replace(e.a("\u0019wrîØ\u008eÝ", 59265), string.Empty).Replace(e.a("\u0086ô9¥\u009d¬M\u0012", 62168), string.Empty).Replace(e.a("2»¨¿ Â<³", 61648), string.Empty).Replace(e.a("ÚY\u009b«\u008füN\b$", 60069), string.Empty).Replace(e.a("±>²\u0019Â\\ú", 63071), string.Empty).Replace(e.a("\u001c*Ó®=[\u0084", 62049), string.Empty).Replace(e.a("qÇ76öÑ¥\u009f", 61568), string.Empty).Trim();
+        return value.Replace(e.a("\u0005DC$#rFê", 59074), string.Empty, StringComparison.OrdinalIgnoreCase).Replace(e.a("\u0019wrîØ\u008eÝ", 59265), string.Empty).Replace(e.a("\u0086ô9¥\u009d¬M\u0012", 62168), string.Empty).Replace(e.a("2»¨¿ Â<³", 61648), string.Empty).Replace(e.a("ÚY\u009b«\u008füN\b$", 60069), string.Empty).Replace(e.a("±>²\u0019Â\\ú", 63071), string.Empty).Replace(e.a("\u001c*Ó®=[\u0084", 62049), string.Empty).Replace(e.a("qÇ76öÑ¥\u009f", 61568), string.Empty).Trim();
     }
 
     /// <summary>

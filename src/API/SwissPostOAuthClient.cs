@@ -31,7 +31,7 @@ public class SwissPostOAuthClient : SwissPostApiClientBase
 
     private string CacheKey()
     {
-        string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(_settings.ClientSecret ?? string.Empty)))[..16];
+        string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(_settings.ClientSecret ?? string.Empty)))[..16];
         return $"{_settings.ClientId}|{hash}|{_scopeString}";
     }
 

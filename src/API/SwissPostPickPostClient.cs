@@ -46,7 +46,7 @@ public class SwissPostPickPostClient : SwissPostApiClientBase
     private static void AddIfNotEmpty(List<string> parameters, string name, string? value)
     {
         if (!string.IsNullOrWhiteSpace(value))
-            parameters.Add(name + "=" + System.Uri.EscapeDataString(value.Trim()));
+            parameters.Add(name + "=" + Uri.EscapeDataString(value.Trim()));
     }
 
     private static IList<SwissPostPoint> ParsePoints(string body)
@@ -80,7 +80,7 @@ public class SwissPostPickPostClient : SwissPostApiClientBase
     public async Task<IList<SwissPostPoint>> GetPointsAsync(SwissPostPickPostPointsRequest body)
     {
         if (body == null)
-            throw new System.ArgumentNullException(nameof(body));
+            throw new ArgumentNullException(nameof(body));
 
         string responseBody;
         try
@@ -105,7 +105,7 @@ public class SwissPostPickPostClient : SwissPostApiClientBase
     public async Task<SwissPostPickPostUserResponse?> CreateUserAsync(SwissPostPickPostUserRequest body)
     {
         if (body == null)
-            throw new System.ArgumentNullException(nameof(body));
+            throw new ArgumentNullException(nameof(body));
 
         string url = GetBaseUrl() + SwissPostShippingDefaults.PickPostPath + "api/pickandpost/user";
         using var request = new HttpRequestMessage(HttpMethod.Post, url)

@@ -28,11 +28,11 @@ public partial class SwissPostShippingAdminController : BaseAdminController
     private readonly ISwissPostShippingFactory _factory;
     private readonly IOrderModelFactory _orderModelFactory;
     private readonly Nop.Services.Orders.IOrderService _orderService;
-    private readonly Nop.Services.Common.IAddressService _addressService;
+    private readonly IAddressService _addressService;
     private readonly Nop.Services.Directory.ICountryService _countryService;
     private readonly Nop.Services.Shipping.IShipmentService _shipmentService;
     private readonly ISwissPostClient _swissPostClient;
-    private readonly Nop.Services.Messages.INotificationService _notificationService;
+    private readonly INotificationService _notificationService;
     private readonly Nop.Services.Localization.ILocalizationService _localizationService;
     private readonly IGenericAttributeService _genericAttributeService;
     private readonly IWorkContext _workContext;
@@ -51,11 +51,11 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         ISwissPostShippingFactory factory,
         IOrderModelFactory orderModelFactory,
         Nop.Services.Orders.IOrderService orderService,
-        Nop.Services.Common.IAddressService addressService,
+        IAddressService addressService,
         Nop.Services.Directory.ICountryService countryService,
         Nop.Services.Shipping.IShipmentService shipmentService,
         ISwissPostClient swissPostClient,
-        Nop.Services.Messages.INotificationService notificationService,
+        INotificationService notificationService,
         Nop.Services.Localization.ILocalizationService localizationService,
         IGenericAttributeService genericAttributeService,
         IWorkContext workContext,
@@ -117,7 +117,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
     private async Task<bool> AccessDeniedAsync()
     {
         return
-            !await _permissionService.AuthorizeAsync(Nop.Services.Security.StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE);
+            !await _permissionService.AuthorizeAsync(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE);
     }
 
     private async Task<(bool hasError, int shipmentId)> GetShipmentIdAsync(int orderId, int shipmentId, bool useUnshippedItems = false)
@@ -330,8 +330,8 @@ public partial class SwissPostShippingAdminController : BaseAdminController
     }
 
     private async Task<SwissPostSelectedPickupPoint?> LoadSelectedPickupPointAsync(
-        Nop.Core.Domain.Orders.Order? order,
-        Nop.Core.Domain.Common.Address? recipientAddress,
+        Order? order,
+        Address? recipientAddress,
         string? pointId)
     {
         if (order is null ||

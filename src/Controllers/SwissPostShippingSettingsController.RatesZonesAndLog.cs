@@ -42,7 +42,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
         => viewName.StartsWith("~/", StringComparison.Ordinal) ? viewName : $"~/Plugins/MelveVo.Plugin.Shipping.SwissPostShipping/Views/SwissPost{viewName}.cshtml";
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public async System.Threading.Tasks.Task<IActionResult> GetLogFile()
+    public async Task<IActionResult> GetLogFile()
     {
         var content = await _logger.ReadAllBytesAsync();
         if (content != null)
@@ -57,7 +57,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
 
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public virtual async System.Threading.Tasks.Task<IActionResult> RateList(SwissPostRateSearchModel searchModel)
+    public virtual async Task<IActionResult> RateList(SwissPostRateSearchModel searchModel)
     {
         var rates = await _zoneRateService.GetAllRatesAsync();
         var zoneNames = await _zoneRateService.GetZoneNamesAsync();
@@ -84,7 +84,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public virtual async System.Threading.Tasks.Task<IActionResult> RatePivot()
+    public virtual async Task<IActionResult> RatePivot()
     {
         var viewName = GetViewName("~/Plugins/MelveVo.Plugin.Shipping.SwissPostShipping/Views/SwissPostRateList.cshtml");
         var pivot = await CreateRatePivotListModelAsync();
@@ -93,7 +93,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
 
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public virtual async System.Threading.Tasks.Task<IActionResult> RateAdd(ConfigureModel model)
+    public virtual async Task<IActionResult> RateAdd(ConfigureModel model)
     {
         var rateModel = model.NewRate ?? new SwissPostRateModel();
         var validationErrors = await ValidateRateAsync(rateModel, 0);
@@ -119,7 +119,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
 
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public virtual async System.Threading.Tasks.Task<IActionResult> RateDelete(int id)
+    public virtual async Task<IActionResult> RateDelete(int id)
     {
         var rate = await _zoneRateService.GetRateByIdAsync(id);
         if (rate != null)
@@ -129,7 +129,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public virtual async System.Threading.Tasks.Task<IActionResult> RateEdit(int id)
+    public virtual async Task<IActionResult> RateEdit(int id)
     {
         var rate = await _zoneRateService.GetRateByIdAsync(id);
         if (rate == null)
@@ -146,7 +146,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [HttpPost]
     [ParameterBasedOnFormName("save-continue", "continueEditing")]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public virtual async System.Threading.Tasks.Task<IActionResult> RateEdit(SwissPostRateModel model, bool continueEditing)
+    public virtual async Task<IActionResult> RateEdit(SwissPostRateModel model, bool continueEditing)
     {
         var rate = await _zoneRateService.GetRateByIdAsync(model.Id);
         if (rate == null)
@@ -181,7 +181,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
 
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public virtual async System.Threading.Tasks.Task<IActionResult> ZoneList(SwissPostZoneSearchModel searchModel)
+    public virtual async Task<IActionResult> ZoneList(SwissPostZoneSearchModel searchModel)
     {
         var zones = await _zoneRateService.GetAllZonesAsync();
 
@@ -214,7 +214,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
 
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public virtual async System.Threading.Tasks.Task<IActionResult> ZoneAdd(ConfigureModel model)
+    public virtual async Task<IActionResult> ZoneAdd(ConfigureModel model)
     {
         var zoneModel = model.NewZone ?? new SwissPostZoneModel();
         var validationErrors = await ValidateZoneAsync(zoneModel);
@@ -244,7 +244,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
 
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public virtual async System.Threading.Tasks.Task<IActionResult> ZoneDelete(int id)
+    public virtual async Task<IActionResult> ZoneDelete(int id)
     {
         var zone = await _zoneRateService.GetZoneByIdAsync(id);
         if (zone != null)
@@ -254,7 +254,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public virtual async System.Threading.Tasks.Task<IActionResult> ZoneEdit(int id)
+    public virtual async Task<IActionResult> ZoneEdit(int id)
     {
         var zone = await _zoneRateService.GetZoneByIdAsync(id);
         if (zone == null)
@@ -269,7 +269,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [HttpPost]
     [ParameterBasedOnFormName("save-continue", "continueEditing")]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public virtual async System.Threading.Tasks.Task<IActionResult> ZoneEdit(SwissPostZoneModel model, bool continueEditing)
+    public virtual async Task<IActionResult> ZoneEdit(SwissPostZoneModel model, bool continueEditing)
     {
         var zone = await _zoneRateService.GetZoneByIdAsync(model.Id);
         if (zone == null)
@@ -308,7 +308,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
 
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public virtual async System.Threading.Tasks.Task<IActionResult> ImportRates(bool replaceRates, IFormFile importratesfile)
+    public virtual async Task<IActionResult> ImportRates(bool replaceRates, IFormFile importratesfile)
     {
         try
         {
@@ -329,7 +329,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
                 "ZENDATRA.SwissPostShipping.Rates.Import.Partial",
                 result.Count);
         }
-        catch (System.Exception exc)
+        catch (Exception exc)
         {
             await _notificationService.ErrorNotificationAsync(exc);
         }
@@ -338,7 +338,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public virtual async System.Threading.Tasks.Task<IActionResult> ExportRates()
+    public virtual async Task<IActionResult> ExportRates()
     {
         var content = await _importExportService.ExportRatesAsync();
         return File(content, MimeTypes.TextCsv, "swisspost-rates.csv");
@@ -348,7 +348,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
 
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
-    public async System.Threading.Tasks.Task<IActionResult> ExtendTrial()
+    public async Task<IActionResult> ExtendTrial()
     {
         var trialIsOver = !await _testDataPlugin.RenewTrialPeriodAsync();
 

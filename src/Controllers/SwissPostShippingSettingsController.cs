@@ -195,7 +195,7 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
     [CheckPermission("Configuration.ManageShippingSettings", CheckPermissionAttribute.CheckPermissionResultType.Default)]
     public async Task<IActionResult> Configure()
     {
-        await MelveVo.Plugin.Shipping.SwissPostShipping.Logger.InstallLocaleResources.InstallAsync();
+        await InstallLocaleResources.InstallAsync();
 
         if (!_widgetSettings.ActiveWidgetSystemNames.Contains(PluginLog.SystemName))
         {

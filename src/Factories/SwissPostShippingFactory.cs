@@ -715,7 +715,7 @@ public class SwissPostShippingFactory(IOrderModelFactory orderModelFactory,
         foreach (var file in files)
         {
             var fileName = _fileProvider.GetFileName(file);
-            model.Files.Add($"/Admin/SwissPostShippingAdmin/Download?isReturn={isReturn}&file={System.Net.WebUtility.UrlEncode(fileName)}");
+            model.Files.Add($"/Admin/SwissPostShippingAdmin/Download?isReturn={isReturn}&file={WebUtility.UrlEncode(fileName)}");
         }
 
         return Task.FromResult(model);

@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Infrastructure
         private readonly Nop.Services.Customers.ICustomerService _customerService;
         private readonly IOrderService _orderService;
         private readonly ILocalizationService _localizationService;
-        private readonly Nop.Services.Logging.ILogger _logger;
+        private readonly ILogger _logger;
         private readonly ISwissPostClient _swissPostClient;
         private readonly SwissPostShippingSettings _settings;
         private readonly ZENDATRALogger _zendatraLogger;
@@ -36,7 +36,7 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Infrastructure
             Nop.Services.Customers.ICustomerService customerService,
             IOrderService orderService,
             ILocalizationService localizationService,
-            Nop.Services.Logging.ILogger logger,
+            ILogger logger,
             ISwissPostClient swissPostClient,
             SwissPostShippingSettings settings,
             ZENDATRALogger zendatraLogger)

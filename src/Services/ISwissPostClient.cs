@@ -53,8 +53,8 @@ public interface ISwissPostClient
     /// Generic over any nopCommerce entity, so a selected point can be kept against a customer or
     /// another entity. The storeId defaults to 0.
     /// </summary>
-    Task<SwissPostSelectedPickupPoint?> GetSelectedPickupPointAsync<TEntity>(TEntity entity, int storeId = 0) where TEntity : Nop.Core.BaseEntity;
-    Task SaveSelectedPickupPointAsync<TEntity>(TEntity entity, SwissPostSelectedPickupPoint point, int storeId = 0) where TEntity : Nop.Core.BaseEntity;
+    Task<SwissPostSelectedPickupPoint?> GetSelectedPickupPointAsync<TEntity>(TEntity entity, int storeId = 0) where TEntity : BaseEntity;
+    Task SaveSelectedPickupPointAsync<TEntity>(TEntity entity, SwissPostSelectedPickupPoint point, int storeId = 0) where TEntity : BaseEntity;
     Task<SwissPostSelectedPickupPoint?> GetOrderPickupPointAsync(Order order);
     Task SaveOrderPickupPointAsync(Order order, SwissPostSelectedPickupPoint point);
     /// <summary>

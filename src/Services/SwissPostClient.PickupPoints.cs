@@ -302,7 +302,7 @@ public partial class SwissPostClient : ISwissPostClient
                 : SwissPostShippingDefaults.PickupServicePickPost
         };
 
-        var answer = await GetTrackingAccessTokenResultAsync<SwissPostPickPostUserResponse>(_swissPostShippingSettings, token => new SwissPostPickPostClient(CreateHttpClient(), _swissPostShippingSettings, token).CreateUserAsync(body));
+        var answer = await GetTrackingAccessTokenResultAsync(_swissPostShippingSettings, token => new SwissPostPickPostClient(CreateHttpClient(), _swissPostShippingSettings, token).CreateUserAsync(body));
         if (string.IsNullOrWhiteSpace(answer?.Id))
             throw new NopException("P.o.Net API 1.5 did not return MyPOST/PickPost user ID.");
 
