@@ -69,10 +69,10 @@ namespace MelveVo.Plugin.Shipping.SwissPostShipping.Components
 
                 var raw = RouteData.Values[key];
 
-                if (raw is int get)
-                    return get;
+                if (raw is int number)
+                    return number;
 
-                return (int.TryParse(RouteData.Values[key] as string, out int get1)) ? get1 : 0;
+                return (int.TryParse(RouteData.Values[key] as string, out int value)) ? value : 0;
             }
             catch
             {

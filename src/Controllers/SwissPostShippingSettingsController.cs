@@ -295,8 +295,8 @@ public partial class SwissPostShippingSettingsController : BaseAdminController
         client.PrimaryStoreCurrencyCode = client.RatePivots.PrimaryStoreCurrencyCode;
         client.ErrorPrimaryCurrencyNotChf = !string.Equals(client.PrimaryStoreCurrencyCode, SwissPostShippingDefaults.SwissCurrencyCode, StringComparison.OrdinalIgnoreCase);
 
-        var psm = await _shippingPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName);
-        client.Enabled = _shippingPluginManager.IsPluginActive(psm);
+        var shippingMethod = await _shippingPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName);
+        client.Enabled = _shippingPluginManager.IsPluginActive(shippingMethod);
         client.ErrorPickupPointsPluginDisabled = _settings.PickupPointsEnabled && !client.Enabled;
         client.LicenseStatus = await _testDataPlugin.GetLicenseStatusAsync();
         client.StoreUrl = await _testDataPlugin.GetStoreUrlAsync();
