@@ -112,8 +112,6 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         _notificationService.WarningNotification(message, showMessage);
     }
 
-    private async Task<string> GetLocaleStringAsync(string key) => await _localizationService.GetResourceAsync(key);
-
     private async Task<bool> AccessDeniedAsync()
     {
         return
@@ -434,7 +432,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         var model = await _factory.PrepareShippingLabelModelAsync(null, orderId, shipmentId);
         if (model is null)
         {
-            ShowErrorMessage(string.Format(await GetLocaleStringAsync(global::e.a("qEe3dfWVZDt/ViGf0rHY4x/pmxiB2M/BpW4B6DB9+KI=")), orderId, shipmentId));
+            ShowErrorMessage(string.Format(await GetLocaleResourceAsync(global::e.a("qEe3dfWVZDt/ViGf0rHY4x/pmxiB2M/BpW4B6DB9+KI=")), orderId, shipmentId));
             return RedirectToAction(global::e.a("PVBQ2ugqv90G/5oGjIVgRg=="), global::e.a("BnUfoROGbJ7nCdtR6UyHYA=="), new { area = global::e.a("EuyGvgpFfY9iWLP+hxUG1w==") });
         }
 
@@ -463,7 +461,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
         if (model.OrderId == 0 && model.ShipmentId == 0)
         {
-            ShowErrorMessage(string.Format(await GetLocaleStringAsync(global::e.a("OOJJyrcpZvur6UXguaXabm7JzIbtDJsGJ2b8hwHXADg=")), model.OrderId, model.ShipmentId));
+            ShowErrorMessage(string.Format(await GetLocaleResourceAsync(global::e.a("OOJJyrcpZvur6UXguaXabm7JzIbtDJsGJ2b8hwHXADg=")), model.OrderId, model.ShipmentId));
             return RedirectToAction(global::e.a("l3evsyXCfgctj/QG+9VBZg=="), global::e.a("RKoI/0ZCpiHgOAhe2Jza6Q=="), new { area = string.Empty });
         }
 
@@ -489,7 +487,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
 
         if (model.OrderId == 0 && model.ShipmentId == 0)
         {
-            ShowErrorMessage(string.Format(await GetLocaleStringAsync(global::e.a("amNsun6hnQFOd57/IBYfWfR3OU0ml94QM4IFRREODr4=")), model.OrderId, model.ShipmentId));
+            ShowErrorMessage(string.Format(await GetLocaleResourceAsync(global::e.a("amNsun6hnQFOd57/IBYfWfR3OU0ml94QM4IFRREODr4=")), model.OrderId, model.ShipmentId));
             return RedirectToAction(global::e.a("0OWVikevWjQtGZh1ZdNCrw=="), global::e.a("IDbzkxER/a95DjqGTw5K5w=="), new { area = global::e.a("EuyGvgpFfY9iWLP+hxUG1w==") });
         }
 
