@@ -120,7 +120,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
         ApplyCommonLabelSettings(shipmentRequest, model);
 
         var pickupPoint = !string.IsNullOrWhiteSpace(model.PickupPointId)
-            ? await SwissPostSetPickupPoint(order, addressTo, model.PickupPointId)
+            ? await ResolvePickupPointAsync(order, addressTo, model.PickupPointId)
             : null;
         if (!string.IsNullOrWhiteSpace(model.PickupPointId) || pickupPoint is not null)
         {

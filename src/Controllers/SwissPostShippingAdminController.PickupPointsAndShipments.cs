@@ -31,7 +31,7 @@ public partial class SwissPostShippingAdminController : BaseAdminController
     /// <summary>
     /// Returns null for a blank id or an id absent from the fetched list.
     /// </summary>
-    protected virtual async Task<SwissPostSelectedPickupPoint> SwissPostSetPickupPoint(
+    protected virtual async Task<SwissPostSelectedPickupPoint> ResolvePickupPointAsync(
         Order order,
         Address recipientAddress,
         string pointId
